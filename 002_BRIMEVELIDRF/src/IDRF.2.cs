@@ -4,8 +4,6 @@ using System.Text;
 using System.IO.Compression;
 using System.Drawing.Imaging;
 using BRIMEVEL.General;
-using BRIMEVEL.COMMON.General;
-using BRIMEVEL.COMMON.Images;
 using BRIMEVEL.COMMON.BinaryFormat;
 using System.Xml.Serialization;
 using System.Windows.Forms;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using BRIMEVEL.General;
-using SDMS.InteropServices;
 
 namespace BRIMEVEL.IDRF
 {

@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using System.Drawing;
 using BRIMEVEL.General;
-using SDMS.InteropServices;
 using SDMS.Silverlight.Drawing;
 
 namespace BRIMEVEL.IDRF

@@ -5,7 +5,7 @@ using System.Text;
 using System.ComponentModel;
 using System.Windows.Forms;
 using System.Drawing;
-using TmDicComponent;
+using BRIMEVEL.TranslationManager;
 
 namespace BRIMEVEL.IDRF
 {

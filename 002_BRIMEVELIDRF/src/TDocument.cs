@@ -4,11 +4,8 @@ using System.Drawing;
 using System.Threading;
 
 using CommonBO;
-using CommonLib;
-using CommonClasses;
 using SupportingWebServices;
-using TmDicComponent;
-using TranslateManagerData;
+using BRIMEVEL.TranslationManager;
 using System.Windows.Forms;
 
 namespace BRIMEVEL.IDRF

@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using BRIMEVEL.COMMON.PdfWriter;
 using System.Drawing;
 using System.Windows.Forms;
 using BRIMEVEL.COMMON.BinaryFormat;
-using BRIMEVEL.IDRF.Collections;
 
 namespace BRIMEVEL.IDRF
 {

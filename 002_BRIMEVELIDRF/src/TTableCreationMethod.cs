@@ -40,6 +40,10 @@ namespace BRIMEVEL.IDRF
         /// <summary>
         /// Method was canceled.
         /// </summary>
-        Cancel
+        Cancel,
+        /// <summary>
+        /// Proceed without asking: no creation event was given.
+        /// </summary>
+        Ok
     }
 }

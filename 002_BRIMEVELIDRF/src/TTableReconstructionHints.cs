@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.ComponentModel;
 using BRIMEVEL.COMMON.BinaryFormat;
-using BRIMEVEL.COMMON.Forms;
 using System.Reflection;
 
 #endregion

@@ -147,9 +147,9 @@ namespace BRIMEVEL.IDRF
             // reads from where the first one stopped.
             XmlTextReader txtReader = new XmlTextReader(m_xml);
             XmlValidatingReader valReader = new XmlValidatingReader(txtReader);
-            // With no resolver, external entities and referenced resources are not fetched while
-            // reading.
-            valReader.XmlResolver = null;
+            // With a resolver that fetches nothing, external entities and referenced resources are
+            // not fetched while reading (a null resolver makes Mono drop the schemas).
+            valReader.XmlResolver = new NoFetchResolver();
             valReader.ValidationType = ValidationType.Schema;
             // A schema read problem goes to XSDOpenEventHandler, which throws, so validation never
             // starts against a broken schema.
@@ -211,6 +211,17 @@ namespace BRIMEVEL.IDRF
                 case XmlSeverityType.Error: m_results.Add(string.Format("Error: {0}", e.Message)); m_errorCount++; break;
                 // The warning text has no colon after the label, unlike the error text.
                 case XmlSeverityType.Warning : m_results.Add(string.Format("Warning {0}", e.Message)); m_warningCount++; break;
+            }
+        }
+
+        /// <summary>
+        /// Resolves every external resource to empty content.
+        /// </summary>
+        private class NoFetchResolver : XmlUrlResolver
+        {
+            public override object GetEntity(Uri absoluteUri, string role, Type ofObjectToReturn)
+            {
+                return new MemoryStream();
             }
         }
 

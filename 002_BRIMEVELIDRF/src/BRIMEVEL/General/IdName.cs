@@ -1,0 +1,18 @@
+namespace BRIMEVEL.General
+{
+    /// <summary>
+    /// An id with its display name.
+    /// </summary>
+    public class IdName
+    {
+        public IdName(int Id, string Name)
+        {
+            this.Id = Id;
+            this.Name = Name;
+        }
+
+        public int Id { get; set; }
+
+        public string Name { get; set; }
+    }
+}

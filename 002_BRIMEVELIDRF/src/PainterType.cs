@@ -1,0 +1,10 @@
+namespace BRIMEVEL.IDRF
+{
+    /// <summary>
+    /// What a canvas paint is for.
+    /// </summary>
+    public enum PainterType
+    {
+        Screenshot
+    }
+}
