@@ -1,29 +1,30 @@
 namespace BRIMEVEL.IDRF
 {
     /// <summary>
-    /// Tags of the page record (mtPage) and of the page size and counters record (mtPageSize).
-    /// A marker ending in 2 holds a float. Stored values.
+    /// Tags of the page record (mtPage, read by the binary processor as its bare page) and of the
+    /// page size and counters record (mtPageSize, its page counters). The size markers ending in
+    /// 2 hold floats; the plain ones are the older whole-number form. Stored values.
     /// </summary>
     public enum EFieldMarkers
     {
-        mtPage = 0x08000000,
-        mtPageSize = 0x08100000,
-        mfPageHeight = 0x08010000,
-        mfPageHeight2 = 0x08010100,
-        mfPageWidth = 0x08020000,
-        mfPageWidth2 = 0x08020100,
-        mtPageHeader = 0x08030000,
-        mtPageFooter = 0x08040000,
-        mtPageGfx = 0x08050000,
-        mfPageIndex = 0x08060000,
-        mfWordscount = 0x08070000,
-        mfParagraphscount = 0x08080000,
-        mfTablecount = 0x08090000,
-        mfMetaTagscount = 0x080A0000,
-        mfGraphscount = 0x080B0000,
-        mfTextBoxcount = 0x080C0000,
-        mfAnchorcount = 0x080D0000,
-        mfKeywordscount = 0x080E0000,
-        mfImagescount = 0x080F0000
+        mtPage = 0x07000000,
+        mfPageHeight2 = 0x07010000,
+        mfPageWidth2 = 0x07020000,
+        mtPageGfx = 0x07030000,
+        mfAnchorcount = 0x07040000,
+        mfImagescount = 0x07050000,
+        mfWordscount = 0x07060000,
+        mfParagraphscount = 0x07070000,
+        mfTablecount = 0x07080000,
+        mfTextBoxcount = 0x07090000,
+        mfGraphscount = 0x070A0000,
+        mfKeywordscount = 0x070B0000,
+        mfMetaTagscount = 0x070C0000,
+        mfPageIndex = 0x070D0000,
+        mfPageHeight = 0x07110000,
+        mfPageWidth = 0x07120000,
+        mtPageHeader = 0x19000000,
+        mtPageFooter = 0x1A000000,
+        mtPageSize = 0x7F080000
     }
 }

@@ -116,6 +116,20 @@ namespace BRIMEVEL.IDRF
             m_runningOffset += 4;
         }
 
+        internal void WriteHeader(byte[] Destination, long Type, int InternalsLength, int ReferencesLength, int Reserved1, int Reserved2)
+        {
+            WriteHeader(Destination, (int)Type, InternalsLength, ReferencesLength, Reserved1, Reserved2);
+        }
+
+        /// <summary>
+        /// A header whose two reserved values both repeat the length, for readers that check
+        /// that they agree.
+        /// </summary>
+        internal void WriteHeader(byte[] Destination, int Type, int InternalsLength)
+        {
+            WriteHeader(Destination, Type, InternalsLength, 0, InternalsLength, InternalsLength);
+        }
+
         internal void WriteHeader(
             MemoryStream Buffer,
             int Type,
@@ -140,6 +154,11 @@ namespace BRIMEVEL.IDRF
             m_runningOffset += 4;
             Buffer.BlockCopy(Source, 0, Destination, m_runningOffset, Source.Length);
             m_runningOffset += Source.Length;
+        }
+
+        internal void WriteDataElement(byte[] Source, byte[] Destination, long Type)
+        {
+            WriteDataElement(Source, Destination, (int)Type);
         }
 
         internal void WriteDataElement(byte[] Source, System.IO.MemoryStream DestinationStream, int Type)
@@ -227,6 +246,11 @@ namespace BRIMEVEL.IDRF
             foreach (byte[] buffer in Data)
                 length += buffer.Length + 8;
             return new byte[20 + length];
+        }
+
+        internal byte[] AllocateMemory(int InternalsLength)
+        {
+            return AllocateMemory(InternalsLength, 0);
         }
 
         internal byte[] AllocateMemory(int InternalsLength, int ReferencesLength)

@@ -1,11 +1,10 @@
 namespace BRIMEVEL.IDRF
 {
     /// <summary>
-    /// An element that the document itself holds (as opposed to one derived from it), with its
-    /// flags.
+    /// A document element that the document itself holds (as opposed to one derived from it);
+    /// its flags come with IDocumentElement.
     /// </summary>
-    public interface INativeElement
+    public interface INativeElement : IDocumentElement
     {
-        TElementFlags ElementFlags { get; set; }
     }
 }

@@ -128,13 +128,13 @@ namespace BRIMEVEL.IDRF
 		public static bool operator ==(TLocation loc1, TLocation loc2)
 		{
 			if (ReferenceEquals(loc1, null) || ReferenceEquals(loc2, null))
-				return true;
+				return ReferenceEquals(loc1, loc2);
 			return loc1.Equals(loc2);
 		}
 		public static bool operator !=(TLocation loc1, TLocation loc2)
 		{
 			if (ReferenceEquals(loc1, null) || ReferenceEquals(loc2, null))
-				return true;
+				return !ReferenceEquals(loc1, loc2);
 			return !(loc1.Equals(loc2));
 		}
 

@@ -345,10 +345,9 @@ namespace BRIMEVEL.IDRF
             wr.SetRunningOffset(0);
             wr.WriteHeader(Word, (int)EFieldMarkers.mtPageSize, totalSize, 0, m_index, m_index);
             wr.SetRunningOffset(20);
-            // Here the size uses the plain mfPageHeight and mfPageWidth markers, but the bytes are
-            // still floats, while FromArray reads those markers as Int32.
-            wr.WriteDataElement(bpHeight, Word, (int)EFieldMarkers.mfPageHeight);
-            wr.WriteDataElement(bpWidth, Word, (int)EFieldMarkers.mfPageWidth);
+            // The size is written as floats under the float markers, as ToArray writes it.
+            wr.WriteDataElement(bpHeight, Word, (int)EFieldMarkers.mfPageHeight2);
+            wr.WriteDataElement(bpWidth, Word, (int)EFieldMarkers.mfPageWidth2);
 
             if (flg)
             {

@@ -220,7 +220,7 @@ namespace BRIMEVEL.IDRF
             byte[] colourBuffer = BitConverter.GetBytes(this.m_fontColour.ToArgb());
             byte[] textBuffer = Encoding.Unicode.GetBytes(this.m_text);
             // A null font name is written as an empty element. A zero-length element is skipped
-            // when read back, so that field comes back null and the word fails to load.
+            // when read back, so that field comes back null.
             byte[] fontNameBuffer = Encoding.Unicode.GetBytes(this.m_fontName ?? String.Empty);
             byte[] nameBuffer = Encoding.Unicode.GetBytes(this.m_name);
             byte[] fontSizeBuffer = BitConverter.GetBytes(this.m_fontSize);
@@ -466,15 +466,14 @@ namespace BRIMEVEL.IDRF
                     pos2 += length + 8;
                 }
 
-                // Every field except charSpacing must be present, otherwise null is returned.
-                // Records without a spacing element keep the default of 0. The flags that were
+                // Every field except charSpacing and fontName must be present, otherwise null is
+                // returned. Records without a spacing element keep the default of 0. The flags that were
                 // decoded are never applied, and cellIndex is required here but not assigned.
                 if (
                     location != null
                     && fontStyle != null
                     && fontColour != null
                     && text != null
-                    && fontName != null
                     && name != null
                     && fontSize != null
                     && angle != null
