@@ -469,10 +469,10 @@ namespace FlowChartGraphics
 
 
                         string name = "";
-                        // A name wider than Width - 55 is cut to its first 10 characters plus
-                        // "..." and measured again. The hint anchored below still carries the full
-                        // stage name.
-                        if (width > wfi.Width - 55)
+                        // A name wider than Width - 55 and longer than 10 characters is cut to its
+                        // first 10 characters plus "..." and measured again. The hint anchored
+                        // below still carries the full stage name.
+                        if (width > wfi.Width - 55 && wfi.stagename.Length > 10)
                         {
                             name = wfi.stagename.Substring(0, 10) + "...";
                             rct1 = MeasureStringInPixels(g, name, name_font);
@@ -573,9 +573,9 @@ namespace FlowChartGraphics
                 }
                 if (!wfi.Operator)
                 {
-                    if (wfi.FilesList.Count != 0)
+                    if (wfi.FilesList != null)
                     {
-                        if (wfi.FilesList != null)
+                        if (wfi.FilesList.Count != 0)
                         {
                             for (int cntr = 0; cntr < wfi.FilesList.Count; cntr++)
                             {
@@ -740,7 +740,7 @@ namespace FlowChartGraphics
                                     string caption = tm.TextFromDictionary("FlowChartGraphics.FlowChartGraphicsClass", "Edit", "Edit");
                                     int addwidth = 0;
 
-                                    rct1 = MeasureStringInPixels(g, str, framefont);
+                                    rct1 = MeasureStringInPixels(g, caption, framefont);
                                     width = Convert.ToInt32(rct1.Width);
                                     caption_h = Convert.ToInt32(rct1.Height);
                                     locationD = new TLocation(wfi.Top + i, wfi.Left + 17 + 100, wfi.Top + i + caption_h, wfi.Left + 17 + 100 + width, 0, 0);
@@ -1070,7 +1070,7 @@ namespace FlowChartGraphics
                     }
                         else 
                     { 
-                        if (wfi.Actions.Count != 0)
+                        if (wfi.Actions != null && wfi.Actions.Count != 0)
                         {
                             // In simulation, inactive stages list their linked actions. observer
                             // is fixed to true, so these entries are always grey and never
