@@ -81,6 +81,7 @@ namespace BRIMEVEL.IDRF
             m_tagplist = new List<TTagPrimitive>();
             m_uxmld = null;
             m_ft = FileType;
+            m_wf = new IdName(-1, null);
             m_name = Name;
         }
 
@@ -436,6 +437,7 @@ namespace BRIMEVEL.IDRF
                 MemoryStream resbuff = new MemoryStream();
                 resbuff.Write(bufferKey, 0, bufferKey.Length);
                 resbuff.Write(sha2key, 0, sha2key.Length);
+                resbuff.Position = 0;
 
                 return resbuff;
             }
@@ -584,7 +586,7 @@ namespace BRIMEVEL.IDRF
         {
             foreach (IDocumentElement elm in Tag.Elements)
             {
-                if (!(elm is TParagraph))
+                if (!(elm is TParagraph) && !(elm is TWord))
                     return false;
             }
             return true;
@@ -597,11 +599,13 @@ namespace BRIMEVEL.IDRF
             StringBuilder s = new StringBuilder();
             foreach (IDocumentElement elm in Tag.Elements)
             {
-                TParagraph pg = (TParagraph)elm;
-                foreach (TWord w in pg.Words)
-                    s.Append(w.Text).Append(" ");
+                if (elm is TWord)
+                    s.Append(((TWord)elm).Text).Append(" ");
+                else
+                    foreach (TWord w in ((TParagraph)elm).Words)
+                        s.Append(w.Text).Append(" ");
             }
-            return s.Remove(s.Length - 1, 1).ToString();
+            return s.Length == 0 ? string.Empty : s.Remove(s.Length - 1, 1).ToString();
 
         }
 

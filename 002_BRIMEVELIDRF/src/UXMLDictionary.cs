@@ -506,6 +506,9 @@ namespace BRIMEVEL.IDRF
                                 {
                                     int type = BitConverter.ToInt32(Buffer, entry + 8);
                                     entry += tsize + 8;
+                                    // The type element is passed already, so without a dictionary
+                                    // element the shared step below must not move on again.
+                                    tsize = -8;
 
                                     UXMLDictionary uxml_dict = null;
 

@@ -3,6 +3,7 @@ namespace BRIMEVEL.General
     /// <summary>
     /// An id with its display name.
     /// </summary>
+    [System.Serializable]
     public class IdName
     {
         public IdName(int Id, string Name)

@@ -36,6 +36,16 @@ namespace BRIMEVEL.TranslationManager
         }
 
         /// <summary>
+        /// Sets the translated text of Key (the caller's language). It replaces the text
+        /// registered under Key, and later registrations (AddText) do not replace it.
+        /// </summary>
+        public void SetText(string Key, string Text)
+        {
+            lock (m_texts)
+                m_texts[Key] = Text;
+        }
+
+        /// <summary>
         /// Registers a text under Key unless one is registered already.
         /// </summary>
         internal void AddText(string Key, string Text)
