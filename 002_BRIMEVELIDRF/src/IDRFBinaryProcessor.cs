@@ -1665,7 +1665,7 @@ public class IDRFBinaryProcessor
       if (IDRF != null)
       {
         IDRF.BinaryRandomID = m_random_id;
-        IDRF.InitPreparation(new TConditions(), false);
+        IDRF.InitPreparation(IDRF.Conditions ?? new TConditions(), false);
       }
       
       m_rt.Clear();

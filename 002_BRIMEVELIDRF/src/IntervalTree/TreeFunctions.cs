@@ -467,6 +467,13 @@ namespace BRIMEVEL.IDRF.IntervalTree
             try
             {
                 TAnchor oldAnchor = OldTable.ParentElement as TAnchor;
+                // The anchors and the NextSimilar chain are taken before removal, which detaches
+                // the anchors and takes the similar tables out of the document.
+                TAnchor oldUpperAnchor = OldTable.UpperAnchor;
+                TAnchor oldLowerAnchor = OldTable.LowerAnchor;
+                List<TTable> oldTTableList = new List<TTable>();
+                oldTTableList.Add(OldTable);
+                while (oldTTableList[oldTTableList.Count - 1] != null) oldTTableList.Add(oldTTableList[oldTTableList.Count - 1].NextSimilar);
 
                 IDRF.Document.RemoveElement(OldTable, false);
                
@@ -496,11 +503,11 @@ namespace BRIMEVEL.IDRF.IntervalTree
                         (table.BuildReconstructionHints as TTableReconstructionHints).UseByBorderInAutomatic = rect.UseByBorderInAutomatic;
                     }
                     
-                    table.UpperAnchor = OldTable.UpperAnchor;
+                    table.UpperAnchor = oldUpperAnchor;
                     // The old anchors are reused directly, and the table is appended to their
                     // attached lists without a duplicate check.
                     if (table.UpperAnchor != null) table.UpperAnchor.AttachedElements.Add(table);
-                    table.LowerAnchor = OldTable.LowerAnchor;
+                    table.LowerAnchor = oldLowerAnchor;
                     if (table.LowerAnchor != null) table.LowerAnchor.AttachedElements.Add(table);
                     table.ParentElement = oldParent;
                     // A key column of -1 means none. Any other value regroups the rows by that
@@ -514,9 +521,6 @@ namespace BRIMEVEL.IDRF.IntervalTree
                 {
                     if (table != null) IDRF.Document.RemoveElement(table);
                     
-                    List<TTable> oldTTableList = new List<TTable>();
-                    oldTTableList.Add(OldTable);
-                    while (oldTTableList[oldTTableList.Count - 1] != null) oldTTableList.Add(oldTTableList[oldTTableList.Count - 1].NextSimilar);
                     for (int i = oldTTableList.Count - 2; i >= 0; i--)
                     {
                         oldTTableList[i].NextSimilar = oldTTableList[i + 1];
@@ -1233,7 +1237,7 @@ namespace BRIMEVEL.IDRF.IntervalTree
 
                                 bool IsFRP = false;
                                 int matchedWords = 1;
-                                int wordIndex = wordMatch + 1;
+                                int wordIndex = 1;
                                 for (; wordIndex < words.Length; wordIndex++)
                                 {
                                     if (CheckOverrides != null)
@@ -1246,9 +1250,9 @@ namespace BRIMEVEL.IDRF.IntervalTree
                                             IsFRP = true; break;
                                         }
                                     }
-                                    if (wordIndex < par.Words.Count && par.Words[wordIndex].Text == words[wordIndex])
+                                    if (wordMatch + wordIndex < par.Words.Count && par.Words[wordMatch + wordIndex].Text == words[wordIndex])
                                     {
-                                        result.Add(par.Words[wordIndex]);
+                                        result.Add(par.Words[wordMatch + wordIndex]);
                                         matchedWords++;
                                     }
                                     else
@@ -1524,7 +1528,7 @@ namespace BRIMEVEL.IDRF.IntervalTree
 
                                     bool IsFRP = false;
                                     int matchedWords = 1;
-                                    int wordIndex = wordMatch + 1;
+                                    int wordIndex = 1;
                                     for (; wordIndex < words.Length; wordIndex++)
                                     {
                                         if (CheckOverrides != null)
@@ -1534,9 +1538,9 @@ namespace BRIMEVEL.IDRF.IntervalTree
                                                 IsFRP = true; break;
                                             }
                                         }
-                                        if (wordIndex < par.Words.Count && par.Words[wordIndex].Text == words[wordIndex])
+                                        if (wordMatch + wordIndex < par.Words.Count && par.Words[wordMatch + wordIndex].Text == words[wordIndex])
                                         {
-                                            result.Add(par.Words[wordIndex]);
+                                            result.Add(par.Words[wordMatch + wordIndex]);
                                             matchedWords++;
                                         }
                                         else
