@@ -41,9 +41,10 @@ namespace BRIMEVEL.IDRF
 
             int PageNumber = FullRegionI.StartPage - 1;
             TPage Page = null;
-            // Y is reduced by page heights until it turns negative. Page.Height + Y is then the
-            // offset inside the page where the point landed. With a start of page 1, pages 1000
-            // high and Y 1300, Y ends at -700 on page 2, giving top 300.
+            // Y is reduced by page heights, and by the separator drawn below each page, until it
+            // turns negative. Page.Height + Y is then the offset inside the page where the point
+            // landed. With a start of page 1, pages 1000 high, zoom 100 and Y 1302, Y ends at -700
+            // on page 2, giving top 300; a point on a separator goes to the top of the next page.
             while (Y >= 0)
             {
                 PageNumber++;
@@ -60,6 +61,8 @@ namespace BRIMEVEL.IDRF
                     break;
                 }
                 Y -= Page.Height;
+                if (Y >= 0)
+                    Y = Math.Max(Y - TDocument.VERTICAL_PAGE_SEPARATOR_HEIGHT * 100f / Multiplyer, 0);
             }
 
             if (Page == null)

@@ -469,9 +469,7 @@ namespace BRIMEVEL.IDRF
 										this.m_graphImage.Dispose();
 										this.m_graphImage = null;
 									}
-									// Copies the whole stream buffer, which is its capacity and
-									// can include unused bytes past the written PNG length.
-									this.m_graphImage = new PNGMemoryStream(pngStream.GetBuffer());
+									this.m_graphImage = new PNGMemoryStream(pngStream.ToArray());
 									pngStream.Dispose();
 									bitmap.Dispose();
 								}

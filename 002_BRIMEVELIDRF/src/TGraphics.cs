@@ -3997,7 +3997,7 @@ namespace BRIMEVEL.IDRF
                         if (m_WrappingParent.GState.DashPattern != null)
                         {
                             m_parent.RunningPen.DashPattern = new float[m_WrappingParent.GState.DashPattern.Length];
-                            m_parent.GState.DashPattern.CopyTo(m_WrappingParent.RunningPen.DashPattern, 0);
+                            m_parent.GState.DashPattern.CopyTo(m_parent.RunningPen.DashPattern, 0);
                         }
                         else
                         {
@@ -5166,7 +5166,7 @@ namespace BRIMEVEL.IDRF
 
                 ew.SetRunningOffset(0);
 
-                ew.WriteHeader(ret, typeFillPathNonZero, 0, 0, m_parent.GfxPage, m_parent.GfxPage);
+                ew.WriteHeader(ret, typeFillPathNonZero, ret.Length - 20, 0, m_parent.GfxPage, m_parent.GfxPage);
 
                 ew.WriteDataElement(_alpha, ret, typeFillPathNonZero_Alpha);
 
@@ -5515,7 +5515,7 @@ namespace BRIMEVEL.IDRF
 
                 ew.SetRunningOffset(0);
 
-                ew.WriteHeader(ret, typeFillPathEvenOdd, 0, 0, m_parent.GfxPage, m_parent.GfxPage);
+                ew.WriteHeader(ret, typeFillPathEvenOdd, ret.Length - 20, 0, m_parent.GfxPage, m_parent.GfxPage);
 
                 ew.WriteDataElement(_alpha, ret, typeFillPathEvenOdd_Alpha);
 
@@ -5815,7 +5815,7 @@ namespace BRIMEVEL.IDRF
 
                 ew.SetRunningOffset(0);
 
-                ew.WriteHeader(ret, typeStrokePath, 0, 0, m_parent.GfxPage, m_parent.GfxPage);
+                ew.WriteHeader(ret, typeStrokePath, ret.Length - 20, 0, m_parent.GfxPage, m_parent.GfxPage);
 
                 ew.SetRunningOffset(20);
 
@@ -6802,8 +6802,9 @@ namespace BRIMEVEL.IDRF
 
                         // Snapshots the running pen, colours and open flag onto the current
                         // wrapper. Replays of this wrapper then use the state in force when it was
-                        // recorded.
-                        Wrappers[Wrappers.Count - 1].RunningPen = RunningPen;
+                        // recorded; the pen is copied, so later changes to the running pen (a
+                        // dismissed brush, a dash) do not reach wrappers already recorded.
+                        Wrappers[Wrappers.Count - 1].RunningPen = (TInternalPen)RunningPen.Clone();
                         Wrappers[Wrappers.Count - 1].StrokingColor = StrokingColor;
                         Wrappers[Wrappers.Count - 1].NonStrokingColor = NonStrokingColor;
                         Wrappers[Wrappers.Count - 1].IsPathOpen = IsPathOpen;
@@ -7053,7 +7054,7 @@ namespace BRIMEVEL.IDRF
 
         public void ExecuteAll(Graphics gfx, float x, float y)
         {
-
+            ExecuteAll(gfx, x, y, true);
         }
 
         /// <summary>
@@ -7064,9 +7065,8 @@ namespace BRIMEVEL.IDRF
         /// <param name="OffsetY">The vertical offset.</param>
         public void ExecuteAll(Graphics gfx, float OffsetX, float OffsetY, bool isWrapper)
         {
-            // This TGraphics takes ownership of the Graphics it receives: a previous Graphics is
-            // disposed here, and the current one is disposed by Dispose. Exceptions during replay
-            // are swallowed.
+            // The Graphics belongs to the caller: it is kept only as the target of this run and
+            // is not disposed here. Exceptions during replay are swallowed.
             try
             {
                 lock (m_lock)
@@ -7077,11 +7077,6 @@ namespace BRIMEVEL.IDRF
                     {
                         m_rp.Brush.Dispose();
                         m_rp.Brush = null;
-                    }
-                    if (m_gfx != null)
-                    {
-                        m_gfx.Dispose();
-                        m_gfx = null;
                     }
 
                     m_gfx = gfx;
@@ -7575,8 +7570,8 @@ namespace BRIMEVEL.IDRF
         #region IDisposable Members
 
         /// <summary>
-        /// Disposes the operations, saved states, path, Graphics, brush, pen and wrappers. It runs
-        /// once, and errors are ignored.
+        /// Disposes the operations, saved states, path, brush, pen and wrappers; the Graphics is
+        /// the caller's and is left alone. It runs once, and errors are ignored.
         /// </summary>
         public void Dispose()
         {
@@ -7620,11 +7615,8 @@ namespace BRIMEVEL.IDRF
                     m_gfxp.Dispose();
                     m_gfxp = null;
                 }
-                if (m_gfx != null)
-                {
-                    m_gfx.Dispose();
-                    m_gfx = null;
-                }
+                // The Graphics belongs to the caller of ExecuteAll; only the reference is dropped.
+                m_gfx = null;
 
                 if (m_ipgb != null)
                 {
