@@ -2407,19 +2407,18 @@ namespace BRIMEVEL.IDRF
             }
 
             // Elements that continue from earlier pages are not in these trees and are added from
-            // the page wrappers. They may duplicate entries already found, since Contains is not
-            // checked here.
+            // the page wrappers, once each.
             for (int i = startPage; i <= endPage; i++)
             {
                 if (GetPage(i).MultiPageTable == null)
                     continue;
                 IDocumentElement elem = GetPage(i).MultiPageTable.GetElement();
-                if (elem == null || !ContainedFullyOrPartlyInBound(elem.Location, Location))
+                if (elem == null || elements.Contains(elem) || !ContainedFullyOrPartlyInBound(elem.Location, Location))
                     continue;
 
                 if (elem is TAnchor)
                     foreach (IDocumentElement elemInner in (elem as TAnchor).Elements)
-                        if (ContainedFullyOrPartlyInBound(elemInner.Location, Location))
+                        if (ContainedFullyOrPartlyInBound(elemInner.Location, Location) && !elements.Contains(elemInner))
                             elements.Add(elemInner);
 
                 elements.Add(elem);
@@ -2720,12 +2719,12 @@ namespace BRIMEVEL.IDRF
                 if (m_Pages[i].MultiPageTable == null)
                     continue;
                 IDocumentElement elem = m_Pages[i].MultiPageTable.GetElement();
-                if (elem == null || !ContainedFullyOrPartlyInBound(elem.Location, Location))
+                if (elem == null || elements.Contains(elem) || !ContainedFullyOrPartlyInBound(elem.Location, Location))
                     continue;
 
                 if (elem is TAnchor)
                     foreach (IDocumentElement elemInner in (elem as TAnchor).Elements)
-                        if (ContainedFullyOrPartlyInBound(elemInner.Location, Location))
+                        if (ContainedFullyOrPartlyInBound(elemInner.Location, Location) && !elements.Contains(elemInner))
                             elements.Add(elemInner);
 
                 elements.Add(elem);
@@ -3247,7 +3246,13 @@ namespace BRIMEVEL.IDRF
             {
                 if (Node.Parent[dim] == null)
                     if (MultiPage)
-                        return GetLastNodeByPage(Node.Element.Location.StartPage-1, d);
+                    {
+                        // Empty pages are skipped, as in the branch below and in GetNextNode.
+                        T2DNode Node1 = null;
+                        for (int i = Node.Element.Location.StartPage - 1; Node1 == null && i >= 0; i--)
+                            Node1 = GetLastNodeByPage(i, d);
+                        return Node1;
+                    }
                     else
                         return null;
                 else if (Node.Parent[dim].Right[dim] == Node)

@@ -462,20 +462,21 @@ namespace BRIMEVEL.IDRF
             if (m_prevSimilar != null || m_nextSimilar == null)
                 return;
 
-            TTable prev = this;
-            TTable next = NextSimilar;
-            int index = 1;
-            while (next != null && next != this)
+            // The chain is collected before any rename, because the links are kept by name. It is
+            // renamed from its tail, so a table put into the middle of a chain never takes a name
+            // that a later table still holds.
+            List<TTable> chain = new List<TTable> { this };
+            for (TTable next = NextSimilar; next != null && !chain.Contains(next); next = next.NextSimilar)
+                chain.Add(next);
+
+            for (int i = chain.Count - 1; i > 0; i--)
+                if (chain[i].Name != Name + SimilarNameInfix + i)
+                    chain[i].Name = Name + SimilarNameInfix + i;
+
+            for (int i = 1; i < chain.Count; i++)
             {
-                string newName = Name + SimilarNameInfix + index++;
-                if (next.Name != newName)
-                    next.Name = newName;
-
-                prev.NextSimilar = next;
-                next.PrevSimilar = prev;
-
-                prev = next;
-                next = next.NextSimilar;
+                chain[i - 1].NextSimilar = chain[i];
+                chain[i].PrevSimilar = chain[i - 1];
             }
         }
 
