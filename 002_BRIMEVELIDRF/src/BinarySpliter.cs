@@ -187,7 +187,8 @@ namespace BRIMEVEL.IDRF
 
         public byte[] GetBinaryBuffer()
         {
-            return GetBinaryStream().ToArray();
+            MemoryStream ms = GetBinaryStream();
+            return (ms != null) ? ms.ToArray() : null;
         }
 
         public MemoryStream GetBinaryStream()

@@ -1555,9 +1555,9 @@ public class IDRFBinaryProcessor
   public byte[] ReplacePageRange(TIDRF Source, byte[] Buffer, int PageStartIndex, int PageEndIndex)
   {
     byte[] ret = null;
-    for (int i = 0; i != PageStartIndex; ++i)
+    for (int i = PageStartIndex; i <= PageEndIndex; ++i)
     {
-      ret = ReplacePage(Source, Buffer, i);
+      ret = ReplacePage(Source, ret ?? Buffer, i);
       if (ret == null)
         return null;
     }
@@ -1568,7 +1568,7 @@ public class IDRFBinaryProcessor
     byte[] ret = null;
     foreach (int i in PageIndicesList)
     {
-      ret = ReplacePage(Source, Buffer, i);
+      ret = ReplacePage(Source, ret ?? Buffer, i);
       if (ret == null)
         return null;
     }
@@ -1661,6 +1661,10 @@ public class IDRFBinaryProcessor
       }
       
       ParseByteBuffer(Buffer, ref IDRF, idrf_header_length, Buffer.Length - idrf_header_length, Mode, false);
+      
+      // An early return of ParseByteBuffer leaves the queues open; their workers must still end.
+      foreach (BinaryProcessorThreadQueue queue in m_queueList)
+        queue.SignalNoMoreTasks();
       
       if (IDRF != null)
       {
@@ -2030,6 +2034,8 @@ public class IDRFBinaryProcessor
             string tLastName = ti.Name;
             IDRF.Document.AddImage(ti);
             ti.Name = tLastName;
+            if (!ContainsName(ti.Name))
+              AddWholeEntry(ti.Name, ti);
           } else {
             string tmp = m_modeText + " Parser binary processor warning: could not restore a TImage element at, skipping...";
             WriteToConsole(tmp);
@@ -2514,7 +2520,10 @@ public class IDRFBinaryProcessor
               
               return false;
             }
-            ParseByteBuffer(bufpartdec, ref IDRF, 0, bufpartdec.Length, Mode, true);
+            // Only the inflating runs side by side: the elements' constructors and the document
+            // they are added to are shared by all the queues.
+            lock (Mode.CommonLockObject)
+              ParseByteBuffer(bufpartdec, ref IDRF, 0, bufpartdec.Length, Mode, true);
             if (IDRF == null) 
             {
               string tmp = m_modeText + " Error parsing an IDRF Page at 0x" + Index.ToString("X").PadLeft(8, '0') + ", aborting...";
@@ -2760,8 +2769,8 @@ public class IDRFBinaryProcessor
             if (Mode.ShouldProcessGivenBlock(sf, st, elementType)) 
             {
               TImage ti = TImage.FromArray(Buffer, this, elementParsingOffset, elementTotalLength);
-              if (ti != null) {
-                TImage ti_2 = IDRF.Document.AddImage(ti.Picture, ti.Location);
+              TImage ti_2 = (ti != null) ? IDRF.Document.AddImage(ti.Picture, ti.Location) : null;
+              if (ti_2 != null) {
                 ti_2.ElementFlags = ti.ElementFlags;
                 ti_2.ElementFlags.Parent = ti_2;
                 ti_2.Name = ti.Name;
@@ -2844,14 +2853,19 @@ public class IDRFBinaryProcessor
             int st_ = BitConverter.ToInt32(Buffer, elementParsingOffset + 16);
             if (Mode.ShouldProcessGivenBlock(sf_, st_, elementType)) 
             {
-              TTable ct = TTable.FromArray(Buffer, this, elementParsingOffset, elementTotalLength);
+              TTable ct;
+              lock (Mode.CommonLockObject) {
+                ct = TTable.FromArray(Buffer, this, elementParsingOffset, elementTotalLength);
+              }
               if (ct != null) {
                 string tLastName_ = ct.Name;
-                TTable ct_2 = IDRF.Document.AddTable(ct);
-                ct_2.ElementFlags.Parent = ct_2;
-                ct_2.SetNameFromSerialization(tLastName_);
-                if (!ContainsName(ct_2.Name))
-                  AddWholeEntry(ct_2.Name, ct_2);
+                lock (Mode.CommonLockObject) {
+                  TTable ct_2 = IDRF.Document.AddTable(ct);
+                  ct_2.ElementFlags.Parent = ct_2;
+                  ct_2.SetNameFromSerialization(tLastName_);
+                  if (!ContainsName(ct_2.Name))
+                    AddWholeEntry(ct_2.Name, ct_2);
+                }
               } else {
                 string tmp = m_modeText + " Parser binary processor warning: could not restore a TTable element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
                 WriteToConsole(tmp);

@@ -123,9 +123,9 @@ namespace BRIMEVEL.IDRF
 
         public bool SaveToFile(string FilePath, bool OverwriteExistingFile)
         {
-            bool saved = true;
-            // If the directory does not exist nothing is written, yet true is still returned.
-            if (Directory.Exists(Path.GetDirectoryName(FilePath)))
+            // If the directory does not exist nothing is written, and false is returned.
+            bool saved = Directory.Exists(Path.GetDirectoryName(FilePath));
+            if (saved)
             {
                 if (!OverwriteExistingFile && File.Exists(FilePath))
                     return false;

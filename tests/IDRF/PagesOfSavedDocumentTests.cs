@@ -1,0 +1,248 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using BRIMEVEL.IDRF;
+using Xunit;
+
+namespace BRIMEVEL.Tests.IDRF
+{
+    /// <summary>
+    /// Job 5: working on the pages of a saved document (divided binaries, page replacement, table
+    /// deletion, single-page parsing and the page cache of a loaded document).
+    /// </summary>
+    public class PagesOfSavedDocumentTests
+    {
+        /// <summary>
+        /// Every page, then every element of its tree in reading order with its name, place and text.
+        /// </summary>
+        static List<string> Describe(TDocument doc)
+        {
+            List<string> lines = new List<string>();
+            for (int p = 0; p < doc.PagesCount; p++)
+            {
+                TPage page = doc.GetPage(p);
+                lines.Add("page " + p + " " + page.Height + "x" + page.Width);
+                for (T2DNode node = doc.GetFirstNodeByPage(p, false, Dimention.Y);
+                    node != null && node.Element.Location.StartPage == p; node = doc.GetNextNode(node, Dimention.Y))
+                {
+                    TLocation l = node.Element.Location;
+                    lines.Add(node.Element.GetType().Name + " " + node.Element.Name + " " + l.Top + "," + l.Left + ","
+                        + l.Bottom + "," + l.Right + "," + l.StartPage + "," + l.EndPage + " " + node.Element);
+                }
+            }
+            return lines;
+        }
+
+        /// <summary>
+        /// The page operations change blocks without writing a new hash, so their buffers are saved
+        /// without the integrity check (as TIDRF.NewClone does).
+        /// </summary>
+        static byte[] Saved(TIDRF idrf)
+        {
+            return new IDRFBinaryProcessor().GetBinaryBuffer(idrf,
+                BinaryProcessorFlagsEnum.PerPageProcessing | BinaryProcessorFlagsEnum.IgnoreIntegrityCheck);
+        }
+
+        static TIDRF Load(byte[] buffer)
+        {
+            TIDRF idrf = new TIDRF();
+            new IDRFBinaryProcessor().ParseBinaryIDRF(buffer, ref idrf, new BinaryProcessorDecoderMode(buffer));
+            return idrf;
+        }
+
+        static bool Packed(TDocument doc, int page)
+        {
+            return doc.GetPageWithoutRestoring(page).Tree == null;
+        }
+
+        [Fact]
+        public void ADividedBinaryHoldsEveryPageAndJoinsBackIntoTheDocument()
+        {
+            TIDRF idrf = TestDocuments.TwoPages();
+
+            DividedBinary divided = new IDRFBinaryProcessor().BuildDividedBinary(Saved(idrf));
+
+            Assert.True(divided.ContainsPage(0));
+            Assert.True(divided.ContainsPage(1));
+            Assert.False(divided.ContainsPage(2));
+            Assert.Equal(Describe(idrf.Document), Describe(Load(divided.GetBinaryBuffer()).Document));
+
+            DividedBinary notIdrf = new DividedBinary();
+            notIdrf.BuildDividedBinary(Encoding.ASCII.GetBytes(new string('x', 100)));
+            Assert.False(notIdrf.ContainsPage(0));
+            Assert.Null(notIdrf.GetBinaryBuffer());
+        }
+
+        [Fact]
+        public void ReplacePageWritesOnlyThatPageOfTheSource()
+        {
+            IDRFBinaryProcessor processor = new IDRFBinaryProcessor();
+            TIDRF idrf = TestDocuments.TwoPages();
+            byte[] saved = Saved(idrf);
+            TIDRF edited = Load(saved);
+            TestDocuments.Paragraph(edited.Document, 0, 700, 50, "NotReplaced");
+            TestDocuments.Paragraph(edited.Document, 1, 700, 50, "Replaced");
+
+            List<string> back = Describe(Load(processor.ReplacePage(edited, saved, 1)).Document);
+            Assert.Equal(Describe(idrf.Document).Concat(Describe(edited.Document).Where(line => line.EndsWith(" Replaced"))), back);
+
+            // A page past the last one is added to the end.
+            edited.Document.AddPage(800, 600, 40, 40);
+            TestDocuments.Paragraph(edited.Document, 2, 100, 50, "Third");
+            TIDRF grown = Load(processor.ReplacePage(edited, saved, 2));
+            Assert.Equal(3, grown.Document.PagesCount);
+            Assert.EndsWith(" Third", Describe(grown.Document).Last());
+
+            // Only page-based IDRF buffers are accepted.
+            Assert.Null(processor.ReplacePage(edited, processor.GetBinaryBuffer(idrf, BinaryProcessorFlagsEnum.NoneSet), 1));
+            Assert.Null(processor.ReplacePage(edited, new byte[100], 1));
+        }
+
+        [Fact]
+        public void ReplacePageRangeKeepsTheChangesOfEveryPageInTheRange()
+        {
+            IDRFBinaryProcessor processor = new IDRFBinaryProcessor();
+            byte[] saved = Saved(TestDocuments.TwoPages());
+            TIDRF edited = Load(saved);
+            TestDocuments.Paragraph(edited.Document, 0, 700, 50, "First");
+            TestDocuments.Paragraph(edited.Document, 1, 700, 50, "Second");
+
+            Assert.Equal(Describe(edited.Document), Describe(Load(processor.ReplacePageRange(edited, saved, 0, 1)).Document));
+            Assert.Equal(Describe(edited.Document), Describe(Load(processor.ReplacePageRange(edited, saved, new List<int> { 0, 1 })).Document));
+        }
+
+        [Fact]
+        public void ReplacePageDividedPutsTheEditedPageIntoTheDividedBinary()
+        {
+            IDRFBinaryProcessor processor = new IDRFBinaryProcessor();
+            byte[] saved = Saved(TestDocuments.TwoPages());
+            TIDRF edited = Load(saved);
+            TestDocuments.Paragraph(edited.Document, 1, 700, 50, "Replaced");
+            DividedBinary divided = processor.BuildDividedBinary(saved);
+
+            Assert.Same(divided, processor.ReplacePageDivided(edited, divided, 1));
+
+            TIDRF back = Load(divided.GetBinaryBuffer());
+            Assert.Equal(Describe(edited.Document).OrderBy(line => line), Describe(back.Document).OrderBy(line => line));
+            Assert.Null(processor.ReplacePageDivided(edited, divided, -1));
+            Assert.Null(processor.ReplacePageDivided(null, divided, 1));
+        }
+
+        [Fact]
+        public void DeleteTableFromBinaryBufferTakesOutOnlyThatTable()
+        {
+            IDRFBinaryProcessor processor = new IDRFBinaryProcessor();
+            TIDRF idrf = TestDocuments.TwoPages();
+            byte[] saved = Saved(idrf);
+            string table = idrf.Document.GetTable(0).Name;
+
+            TIDRF back = Load(processor.DeleteTableFromBinaryBuffer(saved, table, 1, 1));
+
+            Assert.Equal(0, back.Document.TablesCount);
+            Assert.Equal(Describe(idrf.Document).Where(line => !line.StartsWith("TTable ")), Describe(back.Document));
+            // Another name or other pages leave the buffer as it is; only page-based buffers are accepted.
+            Assert.Same(saved, processor.DeleteTableFromBinaryBuffer(saved, "NoSuchTable", 1, 1));
+            Assert.Same(saved, processor.DeleteTableFromBinaryBuffer(saved, table, 0, 0));
+            Assert.Null(processor.DeleteTableFromBinaryBuffer(processor.GetBinaryBuffer(idrf, BinaryProcessorFlagsEnum.NoneSet), table, 1, 1));
+        }
+
+        [Fact]
+        public void ParseDividedBinaryPageLoadsOnePageIntoAnEmptyDocument()
+        {
+            TIDRF idrf = TestDocuments.TwoPages();
+            DividedBinary divided = new IDRFBinaryProcessor().BuildDividedBinary(Saved(idrf));
+            IDRFBinaryProcessor reader = new IDRFBinaryProcessor();
+            TIDRF part = new TIDRF();
+
+            reader.ParseDividedBinaryRoot(divided, ref part);
+            Assert.Equal(0, part.Document.PagesCount);
+
+            reader.ParseDividedBinaryPage(divided, ref part, 1);
+            List<string> pageOne = Describe(idrf.Document).SkipWhile(line => !line.StartsWith("page 1")).ToList();
+            Assert.Equal(new[] { "page 0 800x600" }.Concat(pageOne), Describe(part.Document));
+        }
+
+        [Fact]
+        public void ReleasedPagesArePackedAndComeBackWithAllTheirElements()
+        {
+            TIDRF idrf = TestDocuments.TwoPages();
+            // An anchor over the image: the image is kept apart from the page block, and the
+            // anchor finds it again only when the image is known to the parser.
+            idrf.Document.AddAnchor(new List<IAnchorableType> { idrf.Document.GetImage(0) });
+            TDocument doc = Load(idrf.SaveToStream().ToArray()).Document;
+
+            doc.ReleaseAllPages(MutexProcessors.OVERRIDE_FORCE_FULL_RELEASE);
+
+            Assert.True(Packed(doc, 0) && Packed(doc, 1));
+            Assert.Equal(Describe(idrf.Document), Describe(doc));
+        }
+
+        [Fact]
+        public void TouchingMoreThanTwentyFivePagesPacksTheOldestAgain()
+        {
+            TIDRF idrf = new TIDRF();
+            for (int p = 0; p < 27; p++)
+            {
+                idrf.Document.AddPage(800, 600, 40, 40);
+                TestDocuments.Paragraph(idrf.Document, p, 60, 50, "Page" + p);
+            }
+            TDocument doc = Load(idrf.SaveToStream().ToArray()).Document;
+            doc.ReleaseAllPages(MutexProcessors.OVERRIDE_FORCE_FULL_RELEASE);
+
+            for (int p = 0; p < TDocument.MAX_PAGECACHE_SIZE; p++)
+                doc.GetPage(p);
+            Assert.True(Enumerable.Range(0, 25).All(p => !Packed(doc, p)) && Packed(doc, 25));
+
+            doc.GetPage(25);
+            Assert.True(Packed(doc, 0) && !Packed(doc, 25));
+
+            Assert.Equal("Page0", doc.GetParagraph(0).ToString());
+            Assert.True(!Packed(doc, 0) && Packed(doc, 1));
+        }
+
+        [Fact]
+        public void ANamedProcessorHoldsAPageUntilItReleasesIt()
+        {
+            TDocument doc = Load(TestDocuments.TwoPages().SaveToStream().ToArray()).Document;
+            doc.ReleaseAllPages(MutexProcessors.OVERRIDE_FORCE_FULL_RELEASE);
+
+            doc.MutexWait(0, MutexProcessors.ReportGenerator);
+            Assert.False(Packed(doc, 0));
+            Assert.Equal(MutexProcessors.ReportGenerator, Assert.Single(doc.GetPageWithoutRestoring(0).Processors));
+            doc.MutexRelease(0, MutexProcessors.ReportGenerator);
+            Assert.False(Packed(doc, 0));
+            Assert.Equal(MutexProcessors.TREE_CahcheProcessor, Assert.Single(doc.GetPageWithoutRestoring(0).Processors));
+
+            // With auto-decompression a page read on the way is held for the processor on top.
+            doc.SetAutoDecompression(MutexProcessors.ReportGenerator);
+            doc.GetPage(1);
+            Assert.Equal(MutexProcessors.ReportGenerator, Assert.Single(doc.GetPageWithoutRestoring(1).Processors));
+            doc.ReleaseAutoDecompression(MutexProcessors.ReportGenerator);
+            Assert.Equal(MutexProcessors.TREE_CahcheProcessor, Assert.Single(doc.GetPageWithoutRestoring(1).Processors));
+        }
+
+        [Fact]
+        public void InjectPageAndSavedIDRFWriteTheLivePagesIntoTheBinary()
+        {
+            IDRFBinaryProcessor processor = new IDRFBinaryProcessor();
+            byte[] saved = Saved(TestDocuments.TwoPages());
+            TIDRF loaded = Load(saved);
+            DividedBinary divided = processor.BuildDividedBinary(saved);
+            loaded.Document.ForceSetDividedBinary(divided);
+            TestDocuments.Paragraph(loaded.Document, 1, 700, 50, "Edited");
+            List<string> edited = Describe(loaded.Document).OrderBy(line => line).ToList();
+
+            Assert.NotEqual(edited, Describe(Load(divided.GetBinaryBuffer()).Document).OrderBy(line => line));
+            loaded.Document.InjectPage(1);
+            Assert.Equal(edited, Describe(Load(divided.GetBinaryBuffer()).Document).OrderBy(line => line));
+
+            TestDocuments.Paragraph(loaded.Document, 0, 700, 50, "EditedToo");
+            byte[] current = loaded.Document.SavedIDRF;
+            Assert.False(Packed(loaded.Document, 0) || Packed(loaded.Document, 1));
+            Assert.Equal(Describe(loaded.Document).OrderBy(line => line), Describe(IDRFBinaryProcessor.CreateFrameIDRF(current).Document).OrderBy(line => line));
+
+            // A document that was never saved or loaded has no saved binary.
+            Assert.Null(TestDocuments.TwoPages().Document.SavedIDRF);
+        }
+    }
+}
