@@ -7065,8 +7065,9 @@ namespace BRIMEVEL.IDRF
         /// <param name="OffsetY">The vertical offset.</param>
         public void ExecuteAll(Graphics gfx, float OffsetX, float OffsetY, bool isWrapper)
         {
-            // The Graphics belongs to the caller: it is kept only as the target of this run and
-            // is not disposed here. Exceptions during replay are swallowed.
+            // This TGraphics takes ownership of the Graphics it receives: a previous Graphics is
+            // disposed here, and the current one is disposed by Dispose. Exceptions during replay
+            // are swallowed.
             try
             {
                 lock (m_lock)
@@ -7077,6 +7078,11 @@ namespace BRIMEVEL.IDRF
                     {
                         m_rp.Brush.Dispose();
                         m_rp.Brush = null;
+                    }
+                    if (m_gfx != null)
+                    {
+                        m_gfx.Dispose();
+                        m_gfx = null;
                     }
 
                     m_gfx = gfx;
@@ -7570,8 +7576,8 @@ namespace BRIMEVEL.IDRF
         #region IDisposable Members
 
         /// <summary>
-        /// Disposes the operations, saved states, path, brush, pen and wrappers; the Graphics is
-        /// the caller's and is left alone. It runs once, and errors are ignored.
+        /// Disposes the operations, saved states, path, Graphics, brush, pen and wrappers. It runs
+        /// once, and errors are ignored.
         /// </summary>
         public void Dispose()
         {
@@ -7615,8 +7621,11 @@ namespace BRIMEVEL.IDRF
                     m_gfxp.Dispose();
                     m_gfxp = null;
                 }
-                // The Graphics belongs to the caller of ExecuteAll; only the reference is dropped.
-                m_gfx = null;
+                if (m_gfx != null)
+                {
+                    m_gfx.Dispose();
+                    m_gfx = null;
+                }
 
                 if (m_ipgb != null)
                 {

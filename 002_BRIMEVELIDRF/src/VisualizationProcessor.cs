@@ -411,7 +411,8 @@ namespace BRIMEVEL.IDRF
                 }
                 finally
                 {
-                    // ExecuteAll keeps the Graphics as its target; the reference is dropped here.
+                    // ExecuteAll keeps the Graphics and would dispose it on its next run; the
+                    // caller owns it, so the reference is dropped here.
                     gfx.SignalEndPhasedExecution();
                     gfx.SetScale(oldScale);
                     gfx.SetBounds(oldBounds);

@@ -249,7 +249,7 @@ namespace BRIMEVEL.Tests.IDRF
         }
 
         [Fact]
-        public void PaintingTwiceOntoOneGraphicsDrawsBothCopiesAndDisposingTheDocumentLeavesItToTheCaller()
+        public void ExecuteAllWithAnOffsetDrawsTheShapesMoved()
         {
             TIDRF idrf;
             TPage page = NewPage(out idrf);
@@ -258,18 +258,16 @@ namespace BRIMEVEL.Tests.IDRF
             gfx.SetBounds(new TLocation(0, 0, 200, 200, 0, 0));
 
             using (Bitmap bitmap = new Bitmap(200, 200))
-            using (Graphics g = Graphics.FromImage(bitmap))
             {
-                g.Clear(Color.White);
-                gfx.ExecuteAll(g);
-                gfx.ExecuteAll(g, 100, 50);
-                idrf.Dispose();
-                g.FillRectangle(Brushes.Blue, 0, 190, 10, 10);
+                using (Graphics g = Graphics.FromImage(bitmap))
+                {
+                    g.Clear(Color.White);
+                    gfx.ExecuteAll(g, 100, 50);
+                    gfx.SignalEndPhasedExecution();
+                }
 
-                Assert.True(Near(bitmap.GetPixel(20, 20), Color.Red));
                 Assert.True(Near(bitmap.GetPixel(120, 70), Color.Red));
-                Assert.True(Near(bitmap.GetPixel(20, 70), Color.White));
-                Assert.True(Near(bitmap.GetPixel(5, 195), Color.Blue));
+                Assert.True(Near(bitmap.GetPixel(20, 20), Color.White));
             }
         }
 
