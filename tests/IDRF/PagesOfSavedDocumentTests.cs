@@ -13,27 +13,6 @@ namespace BRIMEVEL.Tests.IDRF
     public class PagesOfSavedDocumentTests
     {
         /// <summary>
-        /// Every page, then every element of its tree in reading order with its name, place and text.
-        /// </summary>
-        static List<string> Describe(TDocument doc)
-        {
-            List<string> lines = new List<string>();
-            for (int p = 0; p < doc.PagesCount; p++)
-            {
-                TPage page = doc.GetPage(p);
-                lines.Add("page " + p + " " + page.Height + "x" + page.Width);
-                for (T2DNode node = doc.GetFirstNodeByPage(p, false, Dimention.Y);
-                    node != null && node.Element.Location.StartPage == p; node = doc.GetNextNode(node, Dimention.Y))
-                {
-                    TLocation l = node.Element.Location;
-                    lines.Add(node.Element.GetType().Name + " " + node.Element.Name + " " + l.Top + "," + l.Left + ","
-                        + l.Bottom + "," + l.Right + "," + l.StartPage + "," + l.EndPage + " " + node.Element);
-                }
-            }
-            return lines;
-        }
-
-        /// <summary>
         /// The page operations change blocks without writing a new hash, so their buffers are saved
         /// without the integrity check (as TIDRF.NewClone does).
         /// </summary>
@@ -65,7 +44,7 @@ namespace BRIMEVEL.Tests.IDRF
             Assert.True(divided.ContainsPage(0));
             Assert.True(divided.ContainsPage(1));
             Assert.False(divided.ContainsPage(2));
-            Assert.Equal(Describe(idrf.Document), Describe(Load(divided.GetBinaryBuffer()).Document));
+            Assert.Equal(TestDocuments.Describe(idrf.Document), TestDocuments.Describe(Load(divided.GetBinaryBuffer()).Document));
 
             DividedBinary notIdrf = new DividedBinary();
             notIdrf.BuildDividedBinary(Encoding.ASCII.GetBytes(new string('x', 100)));
@@ -83,15 +62,15 @@ namespace BRIMEVEL.Tests.IDRF
             TestDocuments.Paragraph(edited.Document, 0, 700, 50, "NotReplaced");
             TestDocuments.Paragraph(edited.Document, 1, 700, 50, "Replaced");
 
-            List<string> back = Describe(Load(processor.ReplacePage(edited, saved, 1)).Document);
-            Assert.Equal(Describe(idrf.Document).Concat(Describe(edited.Document).Where(line => line.EndsWith(" Replaced"))), back);
+            List<string> back = TestDocuments.Describe(Load(processor.ReplacePage(edited, saved, 1)).Document);
+            Assert.Equal(TestDocuments.Describe(idrf.Document).Concat(TestDocuments.Describe(edited.Document).Where(line => line.EndsWith(" Replaced"))), back);
 
             // A page past the last one is added to the end.
             edited.Document.AddPage(800, 600, 40, 40);
             TestDocuments.Paragraph(edited.Document, 2, 100, 50, "Third");
             TIDRF grown = Load(processor.ReplacePage(edited, saved, 2));
             Assert.Equal(3, grown.Document.PagesCount);
-            Assert.EndsWith(" Third", Describe(grown.Document).Last());
+            Assert.EndsWith(" Third", TestDocuments.Describe(grown.Document).Last());
 
             // Only page-based IDRF buffers are accepted.
             Assert.Null(processor.ReplacePage(edited, processor.GetBinaryBuffer(idrf, BinaryProcessorFlagsEnum.NoneSet), 1));
@@ -107,8 +86,8 @@ namespace BRIMEVEL.Tests.IDRF
             TestDocuments.Paragraph(edited.Document, 0, 700, 50, "First");
             TestDocuments.Paragraph(edited.Document, 1, 700, 50, "Second");
 
-            Assert.Equal(Describe(edited.Document), Describe(Load(processor.ReplacePageRange(edited, saved, 0, 1)).Document));
-            Assert.Equal(Describe(edited.Document), Describe(Load(processor.ReplacePageRange(edited, saved, new List<int> { 0, 1 })).Document));
+            Assert.Equal(TestDocuments.Describe(edited.Document), TestDocuments.Describe(Load(processor.ReplacePageRange(edited, saved, 0, 1)).Document));
+            Assert.Equal(TestDocuments.Describe(edited.Document), TestDocuments.Describe(Load(processor.ReplacePageRange(edited, saved, new List<int> { 0, 1 })).Document));
         }
 
         [Fact]
@@ -123,7 +102,7 @@ namespace BRIMEVEL.Tests.IDRF
             Assert.Same(divided, processor.ReplacePageDivided(edited, divided, 1));
 
             TIDRF back = Load(divided.GetBinaryBuffer());
-            Assert.Equal(Describe(edited.Document).OrderBy(line => line), Describe(back.Document).OrderBy(line => line));
+            Assert.Equal(TestDocuments.Describe(edited.Document).OrderBy(line => line), TestDocuments.Describe(back.Document).OrderBy(line => line));
             Assert.Null(processor.ReplacePageDivided(edited, divided, -1));
             Assert.Null(processor.ReplacePageDivided(null, divided, 1));
         }
@@ -139,7 +118,7 @@ namespace BRIMEVEL.Tests.IDRF
             TIDRF back = Load(processor.DeleteTableFromBinaryBuffer(saved, table, 1, 1));
 
             Assert.Equal(0, back.Document.TablesCount);
-            Assert.Equal(Describe(idrf.Document).Where(line => !line.StartsWith("TTable ")), Describe(back.Document));
+            Assert.Equal(TestDocuments.Describe(idrf.Document).Where(line => !line.StartsWith("TTable ")), TestDocuments.Describe(back.Document));
             // Another name or other pages leave the buffer as it is; only page-based buffers are accepted.
             Assert.Same(saved, processor.DeleteTableFromBinaryBuffer(saved, "NoSuchTable", 1, 1));
             Assert.Same(saved, processor.DeleteTableFromBinaryBuffer(saved, table, 0, 0));
@@ -158,8 +137,8 @@ namespace BRIMEVEL.Tests.IDRF
             Assert.Equal(0, part.Document.PagesCount);
 
             reader.ParseDividedBinaryPage(divided, ref part, 1);
-            List<string> pageOne = Describe(idrf.Document).SkipWhile(line => !line.StartsWith("page 1")).ToList();
-            Assert.Equal(new[] { "page 0 800x600" }.Concat(pageOne), Describe(part.Document));
+            List<string> pageOne = TestDocuments.Describe(idrf.Document).SkipWhile(line => !line.StartsWith("page 1")).ToList();
+            Assert.Equal(new[] { "page 0 800x600" }.Concat(pageOne), TestDocuments.Describe(part.Document));
         }
 
         [Fact]
@@ -174,7 +153,7 @@ namespace BRIMEVEL.Tests.IDRF
             doc.ReleaseAllPages(MutexProcessors.OVERRIDE_FORCE_FULL_RELEASE);
 
             Assert.True(Packed(doc, 0) && Packed(doc, 1));
-            Assert.Equal(Describe(idrf.Document), Describe(doc));
+            Assert.Equal(TestDocuments.Describe(idrf.Document), TestDocuments.Describe(doc));
         }
 
         [Fact]
@@ -230,16 +209,16 @@ namespace BRIMEVEL.Tests.IDRF
             DividedBinary divided = processor.BuildDividedBinary(saved);
             loaded.Document.ForceSetDividedBinary(divided);
             TestDocuments.Paragraph(loaded.Document, 1, 700, 50, "Edited");
-            List<string> edited = Describe(loaded.Document).OrderBy(line => line).ToList();
+            List<string> edited = TestDocuments.Describe(loaded.Document).OrderBy(line => line).ToList();
 
-            Assert.NotEqual(edited, Describe(Load(divided.GetBinaryBuffer()).Document).OrderBy(line => line));
+            Assert.NotEqual(edited, TestDocuments.Describe(Load(divided.GetBinaryBuffer()).Document).OrderBy(line => line));
             loaded.Document.InjectPage(1);
-            Assert.Equal(edited, Describe(Load(divided.GetBinaryBuffer()).Document).OrderBy(line => line));
+            Assert.Equal(edited, TestDocuments.Describe(Load(divided.GetBinaryBuffer()).Document).OrderBy(line => line));
 
             TestDocuments.Paragraph(loaded.Document, 0, 700, 50, "EditedToo");
             byte[] current = loaded.Document.SavedIDRF;
             Assert.False(Packed(loaded.Document, 0) || Packed(loaded.Document, 1));
-            Assert.Equal(Describe(loaded.Document).OrderBy(line => line), Describe(IDRFBinaryProcessor.CreateFrameIDRF(current).Document).OrderBy(line => line));
+            Assert.Equal(TestDocuments.Describe(loaded.Document).OrderBy(line => line), TestDocuments.Describe(IDRFBinaryProcessor.CreateFrameIDRF(current).Document).OrderBy(line => line));
 
             // A document that was never saved or loaded has no saved binary.
             Assert.Null(TestDocuments.TwoPages().Document.SavedIDRF);

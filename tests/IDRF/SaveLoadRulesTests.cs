@@ -15,27 +15,6 @@ namespace BRIMEVEL.Tests.IDRF
     /// </summary>
     public class SaveLoadRulesTests
     {
-        /// <summary>
-        /// Every page, then every element of its tree in reading order with its name, place and text.
-        /// </summary>
-        static List<string> Describe(TDocument doc)
-        {
-            List<string> lines = new List<string>();
-            for (int p = 0; p < doc.PagesCount; p++)
-            {
-                TPage page = doc.GetPage(p);
-                lines.Add("page " + p + " " + page.Height + "x" + page.Width);
-                for (T2DNode node = doc.GetFirstNodeByPage(p, false, Dimention.Y);
-                    node != null && node.Element.Location.StartPage == p; node = doc.GetNextNode(node, Dimention.Y))
-                {
-                    TLocation l = node.Element.Location;
-                    lines.Add(node.Element.GetType().Name + " " + node.Element.Name + " " + l.Top + "," + l.Left + ","
-                        + l.Bottom + "," + l.Right + "," + l.StartPage + "," + l.EndPage + " " + node.Element);
-                }
-            }
-            return lines;
-        }
-
         static TIDRF Load(byte[] buffer)
         {
             TIDRF idrf = new TIDRF();
@@ -93,7 +72,7 @@ namespace BRIMEVEL.Tests.IDRF
             {
                 string path = Path.Combine(folder, "doc.idrf");
                 Assert.True(idrf.SaveToFile(path, false));
-                Assert.Equal(Describe(idrf.Document), Describe(Load(File.ReadAllBytes(path)).Document));
+                Assert.Equal(TestDocuments.Describe(idrf.Document), TestDocuments.Describe(Load(File.ReadAllBytes(path)).Document));
 
                 File.WriteAllBytes(path, new byte[100000]);
                 Assert.False(idrf.SaveToFile(path, false));
@@ -101,7 +80,7 @@ namespace BRIMEVEL.Tests.IDRF
 
                 // The hash covers every byte to the end, so a load proves no tail of the longer old file is left.
                 Assert.True(idrf.SaveToFile(path, true));
-                Assert.Equal(Describe(idrf.Document), Describe(Load(File.ReadAllBytes(path)).Document));
+                Assert.Equal(TestDocuments.Describe(idrf.Document), TestDocuments.Describe(Load(File.ReadAllBytes(path)).Document));
 
                 string missing = Path.Combine(folder, "missing", "doc.idrf");
                 Assert.False(idrf.SaveToFile(missing, true));
@@ -117,18 +96,18 @@ namespace BRIMEVEL.Tests.IDRF
         public void EveryBufferLayoutLoadsBackTheSameDocument()
         {
             TIDRF idrf = TestDocuments.TwoPages();
-            List<string> expected = Describe(idrf.Document);
+            List<string> expected = TestDocuments.Describe(idrf.Document);
             IDRFBinaryProcessor processor = new IDRFBinaryProcessor();
 
             // Not per page: one deflated root block, or with forced image compression one plain block.
-            Assert.Equal(expected, Describe(Load(processor.GetBinaryBuffer(idrf, BinaryProcessorFlagsEnum.NoneSet)).Document));
-            Assert.Equal(expected, Describe(Load(processor.GetStreamBuffer(idrf, BinaryProcessorFlagsEnum.ForceTImageCompression).ToArray()).Document));
+            Assert.Equal(expected, TestDocuments.Describe(Load(processor.GetBinaryBuffer(idrf, BinaryProcessorFlagsEnum.NoneSet)).Document));
+            Assert.Equal(expected, TestDocuments.Describe(Load(processor.GetStreamBuffer(idrf, BinaryProcessorFlagsEnum.ForceTImageCompression).ToArray()).Document));
 
             MemoryStream perPage = processor.GetStreamBuffer(idrf, BinaryProcessorFlagsEnum.PerPageProcessing);
             Assert.Equal(0, perPage.Position);
             TIDRF loaded = new TIDRF();
             processor.ParseBinaryIDRF(perPage, ref loaded, new BinaryProcessorDecoderMode(perPage));
-            Assert.Equal(expected, Describe(loaded.Document));
+            Assert.Equal(expected, TestDocuments.Describe(loaded.Document));
         }
 
         [Fact]
@@ -179,7 +158,7 @@ namespace BRIMEVEL.Tests.IDRF
 
             Assert.NotNull(loaded);
             Assert.Null(loaded.Document.GetImage(image.Name));
-            Assert.Equal(Describe(idrf.Document).Where(line => !line.StartsWith("TImage ")), Describe(loaded.Document));
+            Assert.Equal(TestDocuments.Describe(idrf.Document).Where(line => !line.StartsWith("TImage ")), TestDocuments.Describe(loaded.Document));
         }
 
         [Fact]
@@ -197,7 +176,7 @@ namespace BRIMEVEL.Tests.IDRF
             Assert.Equal(idrf.Document.ParagraphsCount, frame.Document.ParagraphsCount);
             Assert.Equal(idrf.Document.TablesCount, frame.Document.TablesCount);
             Assert.Equal(idrf.Document.ImagesCount, frame.Document.ImagesCount);
-            Assert.Equal(Describe(idrf.Document), Describe(frame.Document));
+            Assert.Equal(TestDocuments.Describe(idrf.Document), TestDocuments.Describe(frame.Document));
         }
 
         [Fact]
@@ -206,18 +185,18 @@ namespace BRIMEVEL.Tests.IDRF
             TIDRF idrf = TestDocuments.TwoPages();
 
             TIDRF copy = idrf.NewClone();
-            Assert.Equal(Describe(idrf.Document), Describe(copy.Document));
+            Assert.Equal(TestDocuments.Describe(idrf.Document), TestDocuments.Describe(copy.Document));
             TestDocuments.Paragraph(copy.Document, 0, 700, 50, "OnlyInCopy");
-            Assert.DoesNotContain(Describe(idrf.Document), line => line.Contains("OnlyInCopy"));
+            Assert.DoesNotContain(TestDocuments.Describe(idrf.Document), line => line.Contains("OnlyInCopy"));
 
             // Clone is rebuilt from the loaded document's saved binary, which takes in its live pages
             // first; elements sharing a place may come back in another order.
             TIDRF loaded = Load(idrf.SaveToStream().ToArray());
             TestDocuments.Paragraph(loaded.Document, 1, 700, 50, "Edited");
             TIDRF clone = (TIDRF)loaded.Clone();
-            Assert.Equal(Describe(loaded.Document).OrderBy(line => line), Describe(clone.Document).OrderBy(line => line));
+            Assert.Equal(TestDocuments.Describe(loaded.Document).OrderBy(line => line), TestDocuments.Describe(clone.Document).OrderBy(line => line));
             TestDocuments.Paragraph(clone.Document, 0, 700, 50, "OnlyInClone");
-            Assert.DoesNotContain(Describe(loaded.Document), line => line.Contains("OnlyInClone"));
+            Assert.DoesNotContain(TestDocuments.Describe(loaded.Document), line => line.Contains("OnlyInClone"));
         }
 
         [Fact]
@@ -225,8 +204,8 @@ namespace BRIMEVEL.Tests.IDRF
         {
             TIDRF idrf = ManyPages(16);
             byte[] saved = idrf.SaveToStream().ToArray();
-            List<string> single = Describe(Load(saved).Document);
-            Assert.Equal(Describe(idrf.Document), single);
+            List<string> single = TestDocuments.Describe(Load(saved).Document);
+            Assert.Equal(TestDocuments.Describe(idrf.Document), single);
 
             // The queue threads parse the pages while the reading thread adds the tables, and all of
             // them name and add elements of the one document; a clash shows only now and then, so
@@ -235,7 +214,7 @@ namespace BRIMEVEL.Tests.IDRF
             {
                 TIDRF loaded = LoadMultiThreaded(saved);
                 Assert.NotNull(loaded);
-                Assert.Equal(single, Describe(loaded.Document));
+                Assert.Equal(single, TestDocuments.Describe(loaded.Document));
             }
         }
 

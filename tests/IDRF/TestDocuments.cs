@@ -77,5 +77,26 @@ namespace BRIMEVEL.Tests.IDRF
             new IDRFBinaryProcessor().ParseBinaryIDRF(saved, ref loaded, new BinaryProcessorDecoderMode(saved.ToArray()));
             return loaded;
         }
+
+        /// <summary>
+        /// Every page, then every element of its tree in reading order with its name, place and text.
+        /// </summary>
+        public static List<string> Describe(TDocument doc)
+        {
+            List<string> lines = new List<string>();
+            for (int p = 0; p < doc.PagesCount; p++)
+            {
+                TPage page = doc.GetPage(p);
+                lines.Add("page " + p + " " + page.Height + "x" + page.Width);
+                for (T2DNode node = doc.GetFirstNodeByPage(p, false, Dimention.Y);
+                    node != null && node.Element.Location.StartPage == p; node = doc.GetNextNode(node, Dimention.Y))
+                {
+                    TLocation l = node.Element.Location;
+                    lines.Add(node.Element.GetType().Name + " " + node.Element.Name + " " + l.Top + "," + l.Left + ","
+                        + l.Bottom + "," + l.Right + "," + l.StartPage + "," + l.EndPage + " " + node.Element);
+                }
+            }
+            return lines;
+        }
     }
 }
