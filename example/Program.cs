@@ -80,17 +80,20 @@ namespace Example
             return idrf;
         }
 
-        static FlowChartGraphicalItem Stage(string name, int left, int top)
+        static FlowChartGraphicalItem Stage(string name, int id, int left, int top)
         {
             FlowChartGraphicalItem stage = new FlowChartGraphicalItem();
-            stage.ItemName = "stage";
+            stage.ItemName = "Approver";
             stage.stagename = name;
+            stage.ExecutingStage = id;
             stage.Left = left;
             stage.Top = top;
             stage.Width = 200;
             stage.Height = 150;
             stage.Users.Add("anna");
-            stage.Actions.Add(new FlowChartAction { ActionName = "approve", ActionCaption = "Approve" });
+            FlowChartAction approve = new FlowChartAction { ActionName = "approve", ActionCaption = "Approve", ActionLinkIndex = 1, Executor = id };
+            stage.Actions.Add(approve);
+            stage.ActiveActions.Add(approve);
             return stage;
         }
 
@@ -100,7 +103,7 @@ namespace Example
             TPage page = idrf.Document.AddPage(400, 800, 0, 0);
             FlowChartGraphicsClass chart = new FlowChartGraphicsClass();
 
-            FlowChartGraphicalItem review = Stage("Review", 40, 120);
+            FlowChartGraphicalItem review = Stage("Review", 1, 40, 120);
             review.Active = true;
             FlowChartGraphicalItem split = new FlowChartGraphicalItem();
             split.ItemName = "operator";
@@ -110,16 +113,17 @@ namespace Example
             split.Top = 175;
             split.Width = 40;
             split.Height = 40;
-            FlowChartGraphicalItem archive = Stage("Archive", 480, 120);
-            review.ConectedSquares.Add(split);
-            review.Captions.Add("Approve");
-            split.ConectedSquares.Add(archive);
+            FlowChartGraphicalItem archive = Stage("Archive", 2, 480, 120);
+            // Each item lists the items whose arrows lead to it.
+            split.ConectedSquares.Add(review);
+            split.Captions.Add("Approve");
+            archive.ConectedSquares.Add(split);
 
             chart.DrawStage(page.Graphics, idrf, review, null, null);
             chart.DrawStage(page.Graphics, idrf, archive, null, null);
             chart.DrawOperator(page.Graphics, idrf, split, 40);
-            chart.DrawStageArrows(page.Graphics, idrf, review);
             chart.DrawOperatorsArrows(page.Graphics, idrf, split);
+            chart.DrawStageArrows(page.Graphics, idrf, archive);
             return idrf;
         }
 

@@ -6,7 +6,7 @@ namespace FlowChartGraphics
 
     /// <summary>
     /// A stage or an operator of a workflow chart, as FlowChartGraphicsClass draws it: its box on
-    /// the page, its texts, its files and actions, and the items its arrows lead to.
+    /// the page, its texts, its files and actions, and the items whose arrows lead to it.
     /// </summary>
     public class FlowChartGraphicalItem
     {
@@ -35,7 +35,7 @@ namespace FlowChartGraphics
 
         /// <summary>
         /// How many units of the item's right edge, counted up from its bottom, the captions of
-        /// incoming arrows already take. Each captioned arrow raises it by 17.
+        /// the arrows leaving it already take. Each captioned arrow raises it by 17.
         /// </summary>
         public int drawedarrowscount { get; set; }
 
@@ -65,7 +65,8 @@ namespace FlowChartGraphics
         public string custommessage { get; set; }
 
         /// <summary>
-        /// Caption of the arrow to each item of ConectedSquares, at the same index.
+        /// Caption of the arrow from each item of ConectedSquares, at the same index; it is
+        /// written beside that item's right edge.
         /// </summary>
         public List<string> Captions { get; set; } = new List<string>();
 
@@ -129,13 +130,13 @@ namespace FlowChartGraphics
         #region Links
 
         /// <summary>
-        /// Items this one is connected with; an arrow with the caption of the same index in
-        /// Captions is drawn to each.
+        /// Items whose arrows lead to this one: an arrow from each, in that item's colour and
+        /// with the caption of the same index in Captions, ends with its head on this item.
         /// </summary>
         public List<FlowChartGraphicalItem> ConectedSquares { get; set; } = new List<FlowChartGraphicalItem>();
 
         /// <summary>
-        /// Items this one is rejected to; each gets a "Reject" arrow.
+        /// Items that reject back to this one; a "Reject" arrow is drawn from each.
         /// </summary>
         public List<FlowChartGraphicalItem> RejectedSquares { get; set; } = new List<FlowChartGraphicalItem>();
 
@@ -159,7 +160,7 @@ namespace FlowChartGraphics
         public bool Active { get; set; }
 
         /// <summary>
-        /// True when the stage has already been edited; an "edit" arrow to it is then not drawn
+        /// True when the stage has already been edited; an "edit" arrow from it is then not drawn
         /// as active.
         /// </summary>
         public bool Edited { get; set; }

@@ -149,7 +149,7 @@ namespace BRIMEVEL.IDRF
                 if (index != HashValue.Length) return null;
                 //Unpack if hashes match
                 TDictionaryHolder tdh = ParseByteBuffer(Buffer, HashPosition, Buffer.Length - HashPosition);
-                int duration = Environment.TickCount - start;
+                m_duration = Environment.TickCount - start;
                 return tdh;
             }
             catch (Exception)

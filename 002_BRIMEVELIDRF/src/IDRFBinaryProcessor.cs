@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Collections.Generic;
+using System.Linq;
 using System.Security.Principal;
 using System.Threading;
 using System.IO;
@@ -1165,7 +1166,8 @@ public class IDRFBinaryProcessor
 
           {
             MemoryStream ms = new MemoryStream();
-            List<IDocumentElement> curPageTree = Source.Document[PageIndex].FlattenTree(Dimention.X);
+            // Keywords go after the paragraphs that hold their key words, as GetStreamBuffer writes them.
+            List<IDocumentElement> curPageTree = Source.Document[PageIndex].FlattenTree(Dimention.X).OrderBy(e => e is TKeyword).ToList();
             {
               MemoryStream nonBodyStream = new MemoryStream();
               foreach (IDocumentElement curElement in curPageTree) 
@@ -1331,33 +1333,16 @@ public class IDRFBinaryProcessor
                     tempStreamCompressed.WriteTo(ms);
                   }
                   
-                  // Skip the tables that start on the replaced page
-                  while (ctr + doc_element_length <= ByteBuffer.Length - 4) 
+                  // Copy the blocks that follow, skipping every table that starts on the replaced page
+                  for (int pos = ctr + doc_element_length; pos < ByteBuffer.Length; )
                   {
-                    if (BitConverter.ToInt32(ByteBuffer, ctr + doc_element_length) 
-                      == EXT_COMPRESSED_TABLE)
-                    {
-                      int targetedPageLow = 
-                        BitConverter.ToInt32(ByteBuffer, ctr + doc_element_length + 12);
-                      int targetedPageHigh =
-                        BitConverter.ToInt32(ByteBuffer, ctr + doc_element_length + 16);
-                      
-                      if (targetedPageLow == PageIndex)
-                      {
-                        int ll = BitConverter.ToInt32(ByteBuffer, ctr + doc_element_length + 4);
-                        int _ll = BitConverter.ToInt32(ByteBuffer, ctr + doc_element_length + 8);
-                        int skippedLength = 20 + ll + _ll;
-                        if (!IsElementLengthValid(skippedLength, ctr + doc_element_length, ByteBuffer.Length))
-                          return null;
-                        doc_element_length += skippedLength;
-                        continue;
-                      } else
-                        break;
-                    } else
-                      break;
+                    int blockLength = 20 + BitConverter.ToInt32(ByteBuffer, pos + 4) + BitConverter.ToInt32(ByteBuffer, pos + 8);
+                    if (!IsElementLengthValid(blockLength, pos, ByteBuffer.Length))
+                      return null;
+                    if (BitConverter.ToInt32(ByteBuffer, pos) != EXT_COMPRESSED_TABLE || BitConverter.ToInt32(ByteBuffer, pos + 12) != PageIndex)
+                      ms.Write(ByteBuffer, pos, blockLength);
+                    pos += blockLength;
                   }
-                  
-                  ms.Write(ByteBuffer, ctr + doc_element_length, ByteBuffer.Length - (ctr + doc_element_length));
                   
                   foreach (TTable tab in curCollection.Tables) 
                   {

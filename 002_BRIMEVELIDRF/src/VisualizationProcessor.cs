@@ -387,8 +387,10 @@ namespace BRIMEVEL.IDRF
         }
 
         /// <summary>
-        /// Replays the page's TGraphics at the zoom, shifted to the page's place on the container,
-        /// limited to the painted part of the page.
+        /// Replays the page's TGraphics at the zoom, shifted to the page's place on the container.
+        /// The clip to the painted part of the page holds only until the first fill or stroke:
+        /// TGraphics replaces the clip with its own clipping region for each, so a shape may reach
+        /// past the painted part.
         /// </summary>
         private void PaintGraphics(Graphics g, PaintedPage pp, TLocation region, float sf)
         {

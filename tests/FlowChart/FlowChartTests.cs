@@ -183,22 +183,22 @@ namespace BRIMEVEL.Tests.FlowChart
         }
 
         [Fact]
-        public void StageArrowsCaptionTheTargetStackUpAndAreRedOnlyTowardsActiveStages()
+        public void StageArrowsCaptionTheirSourceStackUpAndAreRedOnlyFromActiveStages()
         {
             TIDRF idrf = OnePage();
-            FlowChartGraphicalItem from = Stage(50, 50, "Document", "From");
+            FlowChartGraphicalItem target = Stage(50, 50, "Document", "Target");
             FlowChartGraphicalItem active = Stage(450, 150, "Approver", "Active");
             active.Active = true;
             FlowChartGraphicalItem edited = Stage(450, 400, "Document", "Edited");
             edited.Active = true;
             edited.Edited = true;
-            from.ConectedSquares.AddRange(new[] { active, edited });
-            from.Captions.AddRange(new[] { "Approve", "Edit" });
-            from.RejectedSquares.Add(active);
+            target.ConectedSquares.AddRange(new[] { active, edited });
+            target.Captions.AddRange(new[] { "Approve", "Edit" });
+            target.RejectedSquares.Add(active);
 
-            new FlowChartGraphicsClass().DrawStageArrows(idrf.Document.GetPage(0).Graphics, idrf, from);
+            new FlowChartGraphicsClass().DrawStageArrows(idrf.Document.GetPage(0).Graphics, idrf, target);
 
-            // Captions stand right of the target, 17 above each other from its bottom.
+            // Each listed stage is an arrow's source: its captions stand at its right, 17 above each other from its bottom.
             Assert.Equal(new[] { 217f, 640f }, new[] { Word(idrf, "Approve").Location.Top, Word(idrf, "Approve").Location.Left });
             Assert.Equal(new[] { 203f, 640f }, new[] { Word(idrf, "Reject").Location.Top, Word(idrf, "Reject").Location.Left });
             Assert.Equal(467f, Word(idrf, "Bearbeiten").Location.Top);

@@ -78,6 +78,24 @@ namespace BRIMEVEL.Tests.IDRF
         }
 
         [Fact]
+        public void ReplacePageDropsTheOldTablesOfThePageWhereverTheyStand()
+        {
+            IDRFBinaryProcessor processor = new IDRFBinaryProcessor();
+            TIDRF idrf = TestDocuments.TwoPages();
+            idrf.Document.AddPage(800, 600, 40, 40);
+            idrf.Document.AddTable(TestDocuments.Loc(50, 40, 200, 400, 2),
+                new List<TLocation> { TestDocuments.Loc(50, 40, 200, 400, 2) }, new List<TLocation> { TestDocuments.Loc(50, 40, 200, 400, 2) });
+            byte[] saved = Saved(idrf);
+            TIDRF edited = Load(saved);
+            TestDocuments.Paragraph(edited.Document, 1, 700, 50, "Replaced");
+
+            TIDRF back = Load(processor.ReplacePage(edited, saved, 1));
+
+            Assert.Equal(2, back.Document.TablesCount);
+            Assert.Equal(TestDocuments.Describe(edited.Document), TestDocuments.Describe(back.Document));
+        }
+
+        [Fact]
         public void ReplacePageRangeKeepsTheChangesOfEveryPageInTheRange()
         {
             IDRFBinaryProcessor processor = new IDRFBinaryProcessor();
@@ -105,6 +123,26 @@ namespace BRIMEVEL.Tests.IDRF
             Assert.Equal(TestDocuments.Describe(edited.Document).OrderBy(line => line), TestDocuments.Describe(back.Document).OrderBy(line => line));
             Assert.Null(processor.ReplacePageDivided(edited, divided, -1));
             Assert.Null(processor.ReplacePageDivided(null, divided, 1));
+        }
+
+        [Fact]
+        public void AKeywordOfAReplacedDividedPageKeepsItsKeys()
+        {
+            IDRFBinaryProcessor processor = new IDRFBinaryProcessor();
+            TIDRF idrf = TestDocuments.TwoPages();
+            idrf.Document.AddPage(800, 600, 40, 40);
+            TParagraph signed = TestDocuments.Paragraph(idrf.Document, 2, 60, 50, "Signed:", "R.Nowak");
+            idrf.Document.AddKeyword(new List<TWord> { signed.Words[0] }, new List<TWord> { signed.Words[1] });
+            idrf.Document.AddTable(TestDocuments.Loc(50, 300, 200, 500, 2),
+                new List<TLocation> { TestDocuments.Loc(50, 300, 200, 500, 2) }, new List<TLocation> { TestDocuments.Loc(50, 300, 200, 500, 2) });
+            byte[] saved = Saved(idrf);
+            DividedBinary divided = processor.BuildDividedBinary(saved);
+
+            processor.ReplacePageDivided(Load(saved), divided, 2);
+
+            TKeyword keyword = Load(divided.GetBinaryBuffer()).Document.GetKeyword(1);
+            Assert.Equal("Signed:", Assert.Single(keyword.Keys).Text);
+            Assert.Equal("R.Nowak", Assert.Single(keyword.Values).Text);
         }
 
         [Fact]
