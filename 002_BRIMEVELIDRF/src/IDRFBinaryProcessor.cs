@@ -485,6 +485,22 @@ public class IDRFBinaryProcessor
     m_links[RequiredObjectName].Add(new LinkEnrollmentInfo(Requester, Identifier));
   }
 
+  /// <summary>
+  /// Returns the object restored under RequiredObjectName; when it isn't restored yet, registers
+  /// the link (see AddLinkToEnroll) and returns null. Check and registration share one lock, so
+  /// another reader cannot restore the object in between.
+  /// </summary>
+  internal ISaveable GetReferenceOrEnroll(string RequiredObjectName, string Requester, int Identifier)
+  {
+    lock (Mode.CommonLockObject)
+    {
+      if (ContainsInitializedEntry(RequiredObjectName, Mode))
+        return GetReference(RequiredObjectName);
+      AddLinkToEnroll(RequiredObjectName, Requester, Identifier);
+      return null;
+    }
+  }
+
   // <-- Delayed scheduling for first pass functions block end
   // ============================================================
   

@@ -569,17 +569,9 @@ namespace BRIMEVEL.IDRF
                             if ((dataSizeInner = BitConverter.ToInt32(Buffer, dataPos + sizeof(int))) != 0)
                             {
                                 string str = Encoding.Unicode.GetString(Buffer, dataPos + 2 * sizeof(int), dataSizeInner);
-                                lock (BinRes.Mode.CommonLockObject)
-                                {
-                                    if (BinRes.ContainsInitializedEntry(str, BinRes.Mode))
-                                    {
-                                        IAnchorableType l_elem = BinRes.GetReference(str) as IAnchorableType;
-                                        if (l_elem != null)
-                                            l_elements.Add(l_elem);
-                                    }
-                                    else
-                                        BinRes.AddLinkToEnroll(str, l_name, innerItem);
-                                }
+                                IAnchorableType l_elem = BinRes.GetReferenceOrEnroll(str, l_name, innerItem) as IAnchorableType;
+                                if (l_elem != null)
+                                    l_elements.Add(l_elem);
                             }
                             break;
 
@@ -587,17 +579,9 @@ namespace BRIMEVEL.IDRF
                             if ((dataSizeInner = BitConverter.ToInt32(Buffer, dataPos + sizeof(int))) != 0)
                             {
                                 string str = Encoding.Unicode.GetString(Buffer, dataPos + 2 * sizeof(int), dataSizeInner);
-                                lock (BinRes.Mode.CommonLockObject)
-                                {
-                                    if (BinRes.ContainsInitializedEntry(str, BinRes.Mode))
-                                    {
-                                        IReconstructableType l_elem = BinRes.GetReference(str) as IReconstructableType;
-                                        if (l_elem != null)
-                                            l_attachedElements.Add(l_elem);
-                                    }
-                                    else
-                                        BinRes.AddLinkToEnroll(str, l_name, innerItem);
-                                }
+                                IReconstructableType l_elem = BinRes.GetReferenceOrEnroll(str, l_name, innerItem) as IReconstructableType;
+                                if (l_elem != null)
+                                    l_attachedElements.Add(l_elem);
                             }
                             break;
 
@@ -609,13 +593,7 @@ namespace BRIMEVEL.IDRF
                                 if (str == "TSentinel")
                                     l_prevSib = new TSentinel();
                                 else
-                                    lock (BinRes.Mode.CommonLockObject)
-                                    {
-                                        if (BinRes.ContainsInitializedEntry(str, BinRes.Mode))
-                                            l_prevSib = BinRes.GetReference(str) as IDocumentElement;
-                                        else
-                                            BinRes.AddLinkToEnroll(str, l_name, innerItem);
-                                    }
+                                    l_prevSib = BinRes.GetReferenceOrEnroll(str, l_name, innerItem) as IDocumentElement;
                             }
                             break;
 
@@ -626,13 +604,7 @@ namespace BRIMEVEL.IDRF
                                 if (str == "TSentinel")
                                     l_nextSib = new TSentinel();
                                 else
-                                    lock (BinRes.Mode.CommonLockObject)
-                                    {
-                                        if (BinRes.ContainsInitializedEntry(str, BinRes.Mode))
-                                            l_nextSib = BinRes.GetReference(str) as IDocumentElement;
-                                        else
-                                            BinRes.AddLinkToEnroll(str, l_name, innerItem);
-                                    }
+                                    l_nextSib = BinRes.GetReferenceOrEnroll(str, l_name, innerItem) as IDocumentElement;
                             }
                             break;
 
@@ -640,13 +612,7 @@ namespace BRIMEVEL.IDRF
                             if ((dataSizeInner = BitConverter.ToInt32(Buffer, dataPos + sizeof(int))) != 0)
                             {
                                 string l_parentName = Encoding.Unicode.GetString(Buffer, dataPos + 2 * sizeof(int), dataSizeInner);
-                                lock (BinRes.Mode.CommonLockObject)
-                                {
-                                    if (BinRes.ContainsInitializedEntry(l_parentName, BinRes.Mode))
-                                        l_parent = BinRes.GetReference(l_parentName) as IDocumentElement;
-                                    else
-                                        BinRes.AddLinkToEnroll(l_parentName, l_name, innerItem);
-                                }
+                                l_parent = BinRes.GetReferenceOrEnroll(l_parentName, l_name, innerItem) as IDocumentElement;
                             }
                             break;
 

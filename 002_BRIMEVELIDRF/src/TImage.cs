@@ -516,13 +516,7 @@ namespace BRIMEVEL.IDRF
                         if ((dataSizeInner = BitConverter.ToInt32(Buffer, dataPos + sizeof(int))) != 0)
                         {
                             string str = Encoding.Unicode.GetString(Buffer, dataPos + 2 * sizeof(int), dataSizeInner);
-                            lock (BinRes.Mode.CommonLockObject)
-                            {
-                                if (BinRes.ContainsInitializedEntry(str, BinRes.Mode))
-                                    l_upperAnchor = BinRes.GetReference(str) as TAnchor;
-                                else
-                                    BinRes.AddLinkToEnroll(str, l_name, innerItem);
-                            }
+                            l_upperAnchor = BinRes.GetReferenceOrEnroll(str, l_name, innerItem) as TAnchor;
                         }
                         break;
 
@@ -530,13 +524,7 @@ namespace BRIMEVEL.IDRF
                         if ((dataSizeInner = BitConverter.ToInt32(Buffer, dataPos + sizeof(int))) != 0)
                         {
                             string str = Encoding.Unicode.GetString(Buffer, dataPos + 2 * sizeof(int), dataSizeInner);
-                            lock (BinRes.Mode.CommonLockObject)
-                            {
-                                if (BinRes.ContainsInitializedEntry(str, BinRes.Mode))
-                                    l_lowerAnchor = BinRes.GetReference(str) as TAnchor;
-                                else
-                                    BinRes.AddLinkToEnroll(str, l_name, innerItem);
-                            }
+                            l_lowerAnchor = BinRes.GetReferenceOrEnroll(str, l_name, innerItem) as TAnchor;
                         }
                         break;
 
@@ -549,13 +537,7 @@ namespace BRIMEVEL.IDRF
                             if (str == "TSentinel")
                                 l_prevSib = new TSentinel();
                             else
-                                lock (BinRes.Mode.CommonLockObject)
-                                {
-                                    if (BinRes.ContainsInitializedEntry(str, BinRes.Mode))
-                                        l_prevSib = BinRes.GetReference(str) as IDocumentElement;
-                                    else
-                                        BinRes.AddLinkToEnroll(str, l_name, innerItem);
-                                }
+                                l_prevSib = BinRes.GetReferenceOrEnroll(str, l_name, innerItem) as IDocumentElement;
                         }
                         break;
 
@@ -566,13 +548,7 @@ namespace BRIMEVEL.IDRF
                             if (str == "TSentinel")
                                 l_nextSib = new TSentinel();
                             else
-                                lock (BinRes.Mode.CommonLockObject)
-                                {
-                                    if (BinRes.ContainsInitializedEntry(str, BinRes.Mode))
-                                        l_nextSib = BinRes.GetReference(str) as IDocumentElement;
-                                    else
-                                        BinRes.AddLinkToEnroll(str, l_name, innerItem);
-                                }
+                                l_nextSib = BinRes.GetReferenceOrEnroll(str, l_name, innerItem) as IDocumentElement;
                         }
                         break;
 
@@ -580,13 +556,7 @@ namespace BRIMEVEL.IDRF
                         if ((dataSizeInner = BitConverter.ToInt32(Buffer, dataPos + sizeof(int))) != 0)
                         {
                             string str = Encoding.Unicode.GetString(Buffer, dataPos + 2 * sizeof(int), dataSizeInner);
-                            lock (BinRes.Mode.CommonLockObject)
-                            {
-                                if (BinRes.ContainsInitializedEntry(str, BinRes.Mode))
-                                    l_parent = BinRes.GetReference(str) as IDocumentElement;
-                                else
-                                    BinRes.AddLinkToEnroll(str, l_name, innerItem);
-                            }
+                            l_parent = BinRes.GetReferenceOrEnroll(str, l_name, innerItem) as IDocumentElement;
                         }
                         break;
 

@@ -426,13 +426,7 @@ namespace BRIMEVEL.IDRF
                             if ((dataSizeInner = BitConverter.ToInt32(Buffer, dataPos + sizeof(int))) != 0)
                             {
                                 string l_parentName = Encoding.Unicode.GetString(Buffer, dataPos + 2 * sizeof(int), dataSizeInner);
-                                lock (BinRes.Mode.CommonLockObject)
-                                {
-                                    if (BinRes.ContainsInitializedEntry(l_parentName, BinRes.Mode))
-                                        l_parent = BinRes.GetReference(l_parentName) as IDocumentElement;
-                                    else
-                                        BinRes.AddLinkToEnroll(l_parentName, l_name, innerItem);
-                                }
+                                l_parent = BinRes.GetReferenceOrEnroll(l_parentName, l_name, innerItem) as IDocumentElement;
                             }
                             break;
 

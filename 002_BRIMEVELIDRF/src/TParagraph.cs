@@ -505,13 +505,7 @@ namespace BRIMEVEL.IDRF
                             str = Encoding.Unicode.GetString(Buffer, dataPos + 2 * sizeof(int), dataSizeInner);
                             // The parent may not be restored yet; then a pending link naming this
                             // paragraph and the tag is registered so BinRes can connect it later.
-                            lock (BinRes.Mode.CommonLockObject)
-                            {
-                                if (BinRes.ContainsInitializedEntry(str, BinRes.Mode))
-                                    l_parent = BinRes.GetReference(str) as IDocumentElement;
-                                else
-                                    BinRes.AddLinkToEnroll(str, l_name, innerItem);
-                            }
+                            l_parent = BinRes.GetReferenceOrEnroll(str, l_name, innerItem) as IDocumentElement;
                             break;
 
                         default:

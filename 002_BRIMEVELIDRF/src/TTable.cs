@@ -809,13 +809,7 @@ namespace BRIMEVEL.IDRF
                         if ((dataSizeInner = BitConverter.ToInt32(Buffer, dataPos + sizeof(int))) != 0)
                         {
                             string str = Encoding.Unicode.GetString(Buffer, dataPos + 2 * sizeof(int), dataSizeInner);
-                            lock (BinRes.Mode.CommonLockObject)
-                            {
-                                if (BinRes.ContainsInitializedEntry(str, BinRes.Mode))
-                                    l_upperAnchor = BinRes.GetReference(str) as TAnchor;
-                                else
-                                    BinRes.AddLinkToEnroll(str, l_name, innerItem);
-                            }
+                            l_upperAnchor = BinRes.GetReferenceOrEnroll(str, l_name, innerItem) as TAnchor;
                         }
                         break;
 
@@ -823,13 +817,7 @@ namespace BRIMEVEL.IDRF
                         if ((dataSizeInner = BitConverter.ToInt32(Buffer, dataPos + sizeof(int))) != 0)
                         {
                             string str = Encoding.Unicode.GetString(Buffer, dataPos + 2 * sizeof(int), dataSizeInner);
-                            lock (BinRes.Mode.CommonLockObject)
-                            {
-                                if (BinRes.ContainsInitializedEntry(str, BinRes.Mode))
-                                    l_lowerAnchor = BinRes.GetReference(str) as TAnchor;
-                                else
-                                    BinRes.AddLinkToEnroll(str, l_name, innerItem);
-                            }
+                            l_lowerAnchor = BinRes.GetReferenceOrEnroll(str, l_name, innerItem) as TAnchor;
                         }
                         break;
 
@@ -842,13 +830,7 @@ namespace BRIMEVEL.IDRF
                             if (str == "TSentinel")
                                 l_prevSib = new TSentinel();
                             else
-                                lock (BinRes.Mode.CommonLockObject)
-                                {
-                                    if (BinRes.ContainsInitializedEntry(str, BinRes.Mode))
-                                        l_prevSib = BinRes.GetReference(str) as IDocumentElement;
-                                    else
-                                        BinRes.AddLinkToEnroll(str, l_name, innerItem);
-                                }
+                                l_prevSib = BinRes.GetReferenceOrEnroll(str, l_name, innerItem) as IDocumentElement;
                         }
                         break;
 
@@ -859,13 +841,7 @@ namespace BRIMEVEL.IDRF
                             if (str == "TSentinel")
                                 l_nextSib = new TSentinel();
                             else
-                                lock (BinRes.Mode.CommonLockObject)
-                                {
-                                    if (BinRes.ContainsInitializedEntry(str, BinRes.Mode))
-                                        l_nextSib = BinRes.GetReference(str) as IDocumentElement;
-                                    else
-                                        BinRes.AddLinkToEnroll(str, l_name, innerItem);
-                                }
+                                l_nextSib = BinRes.GetReferenceOrEnroll(str, l_name, innerItem) as IDocumentElement;
                         }
                         break;
 
@@ -873,13 +849,7 @@ namespace BRIMEVEL.IDRF
                         if ((dataSizeInner = BitConverter.ToInt32(Buffer, dataPos + sizeof(int))) != 0)
                         {
                             string l_parentName = Encoding.Unicode.GetString(Buffer, dataPos + 2 * sizeof(int), dataSizeInner);
-                            lock (BinRes.Mode.CommonLockObject)
-                            {
-                                if (BinRes.ContainsInitializedEntry(l_parentName, BinRes.Mode))
-                                    l_parent = BinRes.GetReference(l_parentName) as IDocumentElement;
-                                else
-                                    BinRes.AddLinkToEnroll(l_parentName, l_name, innerItem);
-                            }
+                            l_parent = BinRes.GetReferenceOrEnroll(l_parentName, l_name, innerItem) as IDocumentElement;
                         }
                         break;
 

@@ -518,13 +518,7 @@ namespace BRIMEVEL.IDRF
                                 if (str == "TSentinel" && (innerItem == TagPrevSiblingName || innerItem == TagNextSiblingName))
                                     l_linked = new TSentinel();
                                 else
-                                    lock (BinRes.Mode.CommonLockObject)
-                                    {
-                                        if (BinRes.ContainsInitializedEntry(str, BinRes.Mode))
-                                            l_linked = BinRes.GetReference(str) as IDocumentElement;
-                                        else
-                                            BinRes.AddLinkToEnroll(str, l_name, innerItem);
-                                    }
+                                    l_linked = BinRes.GetReferenceOrEnroll(str, l_name, innerItem) as IDocumentElement;
                             }
                             break;
 
