@@ -37,33 +37,11 @@ namespace BRIMEVEL.IDRF
 
     /// <summary>
     /// Back to front row finding: as RowEvent1, but the handler (see
-    /// RowsBuilder.On_Row_AppearBackToFront1) walks upward and inserts rows at the front.
+    /// RowsBuilder.On_Row_AppearBackToFront1) walks upward from e.YBegin and inserts the row it
+    /// finds at the front of e.Rows.
     /// </summary>
-    public class RowEvent2
+    public class RowEvent2 : RowEvent1
     {
-        /// <summary>
-        /// Finds a row upward from e.YBegin within e.XBegin..e.XEnd, inserts it into e.Rows and
-        /// returns the node to continue from.
-        /// </summary>
-        public delegate T2DNode RowEventHandler(Object Sender, RowEventArgs e, TIntervalQueue Queue);
-
-        /// <summary>
-        /// The row finder.
-        /// </summary>
-        public event RowEventHandler REvent;
-
-        /// <summary>
-        /// Raises REvent with a fresh queue; returns the node the handler returns, or null when no
-        /// handler is set.
-        /// </summary>
-        public T2DNode Activate(List<TRowLocation> Rows, T2DNode YBegin, float XBegin, float XEnd, bool IncludeImageInRow, bool IncludeAngleParagraphs)
-        {
-            RowEventHandler handler = REvent;
-            if (handler == null)
-                return null;
-
-            return handler(this, new RowEventArgs(Rows, YBegin, XBegin, XEnd, IncludeImageInRow, IncludeAngleParagraphs), new TIntervalQueue());
-        }
     }
 
     /// <summary>
