@@ -143,11 +143,12 @@ internal class PathGradientBrushContainerAlt : Brush, IDisposable
 				{
 					if (m_blend.Factors.Length == m_blend.Positions.Length)
 					{
-						PGB.Blend = new Blend();
-						PGB.Blend.Factors = new float[m_blend.Factors.Length];
-						PGB.Blend.Positions = new float[m_blend.Positions.Length];
-						Array.Copy(m_blend.Factors, PGB.Blend.Factors, m_blend.Factors.Length);
-						Array.Copy(m_blend.Positions, PGB.Blend.Positions, m_blend.Positions.Length);
+						Blend blend = new Blend();
+						blend.Factors = new float[m_blend.Factors.Length];
+						blend.Positions = new float[m_blend.Positions.Length];
+						Array.Copy(m_blend.Factors, blend.Factors, m_blend.Factors.Length);
+						Array.Copy(m_blend.Positions, blend.Positions, m_blend.Positions.Length);
+						PGB.Blend = blend;
 					}
 				}
 			}
@@ -160,12 +161,15 @@ internal class PathGradientBrushContainerAlt : Brush, IDisposable
 			{
 				if ((m_interpolationColors.Colors != null) && (m_interpolationColors.Positions != null))
 				{
-					if (m_interpolationColors.Colors.Length == m_interpolationColors.Positions.Length)
+					// A brush without preset colours reports a one-colour blend, which GDI+ refuses to set.
+					if (m_interpolationColors.Colors.Length == m_interpolationColors.Positions.Length && m_interpolationColors.Colors.Length > 1)
 					{
-						PGB.InterpolationColors.Colors = new Color[m_interpolationColors.Colors.Length];
-						PGB.InterpolationColors.Positions = new float[m_interpolationColors.Positions.Length];
-						Array.Copy(m_interpolationColors.Colors, PGB.InterpolationColors.Colors, m_interpolationColors.Colors.Length);
-						Array.Copy(m_interpolationColors.Positions, PGB.InterpolationColors.Positions, m_interpolationColors.Positions.Length);
+						ColorBlend colorBlend = new ColorBlend();
+						colorBlend.Colors = new Color[m_interpolationColors.Colors.Length];
+						colorBlend.Positions = new float[m_interpolationColors.Positions.Length];
+						Array.Copy(m_interpolationColors.Colors, colorBlend.Colors, m_interpolationColors.Colors.Length);
+						Array.Copy(m_interpolationColors.Positions, colorBlend.Positions, m_interpolationColors.Positions.Length);
+						PGB.InterpolationColors = colorBlend;
 					}
 				}
 			}
@@ -372,6 +376,9 @@ class GraphicalPostProcessor
 				else
 				if (openingX == ASLS.X)
 					VL.Add(dwc);
+
+				openingX = ASLS.X;
+				openingY = ASLS.Y;
 			}
 			else if (igo is TGraphics.CloseStrokePath || igo is TGraphics.StrokePath || igo is TGraphics.FillPathEvenOdd || igo is TGraphics.FillPathNonZero)
 			{
@@ -451,7 +458,7 @@ class GraphicalPostProcessor
 				else if (rw < 3.0f)
 				{
 					if (AR.Height < 0.0F)
-						VL.Add(new DrawerCoordinates(origX + rw, origY, origX + rw, origY + h));
+						VL.Add(new DrawerCoordinates(origX + rw, origY - h, origX + rw, origY));
 					else
 						VL.Add(new DrawerCoordinates(origX + rw, origY - h, origX + rw, origY));
 					VL[VL.Count - 1].Normalize();

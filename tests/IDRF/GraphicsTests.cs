@@ -155,6 +155,19 @@ namespace BRIMEVEL.Tests.IDRF
             FilledRectangle(page, Color.Green, 10, 10, 100, 20);
             Add(page, new TGraphics.DismissBrush(g));
             FilledRectangle(page, Color.Green, 10, 50, 100, 20);
+            // A path gradient keeps its blend: factors of 0 give the surround colour throughout.
+            using (GraphicsPath path = new GraphicsPath())
+            {
+                path.AddRectangle(new RectangleF(10, 90, 100, 20));
+                using (PathGradientBrush radial = new PathGradientBrush(path))
+                {
+                    radial.CenterColor = Color.Red;
+                    radial.SurroundColors = new[] { Color.Blue };
+                    radial.Blend = new Blend { Factors = new float[] { 0, 0 }, Positions = new float[] { 0, 1 } };
+                    Add(page, new TGraphics.PushBrush(g, new TInternalBrush(radial, TInternalBrush.InternalBrushMode.Default)));
+                }
+            }
+            FilledRectangle(page, Color.Green, 10, 90, 100, 20);
 
             using (Bitmap bitmap = PaintLoaded(idrf))
             {
@@ -163,6 +176,7 @@ namespace BRIMEVEL.Tests.IDRF
                 Color middle = bitmap.GetPixel(60, 20);
                 Assert.True(middle.R > 60 && middle.B > 60, middle.ToString());
                 Assert.True(Near(bitmap.GetPixel(60, 60), Color.Green), bitmap.GetPixel(60, 60).ToString());
+                Assert.True(Near(bitmap.GetPixel(60, 100), Color.Blue), bitmap.GetPixel(60, 100).ToString());
             }
         }
 
