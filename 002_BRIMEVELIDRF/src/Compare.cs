@@ -17,15 +17,15 @@ namespace BRIMEVEL.IDRF
         }
 
         /// <summary>
-        /// Never returns 0, even for an element against itself, so sort routines that expect a
-        /// consistent ordering for equal keys may behave unpredictably.
+        /// Orders by Left and returns 0 when the Left values are equal.
         /// </summary>
         public static int CompareByX(IDocumentElement w1, IDocumentElement w2)
         {
             if (w1.Location.Left < w2.Location.Left)
                 return -1;
-            else
+            if (w1.Location.Left > w2.Location.Left)
                 return 1;
+            return 0;
         }
 
         public static int CompareByY(IDocumentElement w1, IDocumentElement w2)
@@ -36,11 +36,12 @@ namespace BRIMEVEL.IDRF
                 return -1;
             if (w1.Location.StartPage > w2.Location.StartPage)
                 return 1;
-            // Same page and same Top always give 1, so ties are not symmetric.
+            // Same page and same Top give 0.
             if (w1.Location.Top < w2.Location.Top)
                 return -1;
-            else
+            if (w1.Location.Top > w2.Location.Top)
                 return 1;
+            return 0;
         }
 
         public static float CompareY(TYCoordinate obj1, TYCoordinate obj2)
@@ -83,8 +84,9 @@ namespace BRIMEVEL.IDRF
                 return 1;
             if (w1.Location.Left < w2.Location.Left)
                 return -1;
-            else
+            if (w1.Location.Left > w2.Location.Left)
                 return 1;
+            return 0;
         }
 
         /// <summary>
