@@ -34,7 +34,7 @@ namespace BRIMEVEL.IDRF
 				if (locObj1.StartPage == locObj2.StartPage)
 				{
 					aComp = (int)(locObj1.Top - locObj2.Top);
-					if (aComp == 0) aComp = (int)(locObj1.Right - locObj2.Left);
+					if (aComp == 0) aComp = (int)(locObj1.Left - locObj2.Left);
 				}
 				if (locObj1.StartPage < locObj2.StartPage) { aComp = -1; }
 				if (locObj1.StartPage > locObj2.StartPage) { aComp = 1; }
@@ -54,7 +54,7 @@ namespace BRIMEVEL.IDRF
                 if (locObj1.StartPage == locObj2.StartPage)
                 {
                     aComp = (int)(locObj1.Top - locObj2.Top);
-                    if (aComp == 0) aComp = (int)(locObj1.Right - locObj2.Left);
+                    if (aComp == 0) aComp = (int)(locObj1.Left - locObj2.Left);
                 }
                 if (locObj1.StartPage < locObj2.StartPage) { aComp = -1; }
                 if (locObj1.StartPage > locObj2.StartPage) { aComp = 1; }
