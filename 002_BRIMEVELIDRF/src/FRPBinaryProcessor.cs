@@ -310,6 +310,7 @@ namespace BRIMEVEL.IDRF
 
         #endregion RestorationMessages
 
+        [ThreadStatic]
         static int m_runningOffset = 0;
 
         internal static void SetRunningOffset(int Offset)
