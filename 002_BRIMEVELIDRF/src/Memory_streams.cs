@@ -30,9 +30,12 @@ namespace BRIMEVEL.IDRF
 			if (Length > 4)
 			{
 				byte[] signature = new Byte[4];
-				// Reading starts at the current Position and moves it forward, so the check
-				// depends on where the stream is and changes it.
+				// Reading starts at the beginning of the stream, and the Position is
+				// restored afterwards.
+				long position = Position;
+				Position = 0;
 				Read(signature, 0, 4);
+				Position = position;
 				if ((signature[0] == 0x89) && (signature[1] == 0x50) && (signature[2] == 0x4E) && (signature[3] == 0x47))
 					return true;
 			}
