@@ -201,9 +201,12 @@ namespace BRIMEVEL.IDRF
 
                 // The End null check stops the upward walk at the first node instead of passing
                 // null to GetPrevNode.
+                T2DNode TopNode = End;
                 while (Queue.YIncompleteQueue.Count > 0 && End != null)
                 {
                     End = m_idrf.Document.GetPrevNode(End, Dimention.Y);
+                    if (End != null)
+                        TopNode = End;
                     Queue = this.GetQueueYRangeBackToFront1(e.IncludeImageInRow, e.IncludeAngleParagraphs, Queue, e.YBegin, End, e.XBegin, e.XEnd, 
                         out FlagAttribute, out FlagRows);
                 }
@@ -212,7 +215,7 @@ namespace BRIMEVEL.IDRF
                 T2DNode PrevNode = m_idrf.Document.GetPrevNode(e.YBegin, Dimention.Y);
                 TYCoordinate YYEnd = new TYCoordinate(PrevNode.Value(Dimention.Y), PrevNode.Element.Location.StartPage);
 
-                TYCoordinate YBegin = new TYCoordinate(End.Value(Dimention.Y), End.Element.Location.StartPage); ;
+                TYCoordinate YBegin = new TYCoordinate(TopNode.Value(Dimention.Y), TopNode.Element.Location.StartPage); ;
                 row.YBegin = YBegin;
                 // e.YBegin was already dereferenced above, so this branch cannot be reached with a
                 // null value and the row always ends at YBegin.
