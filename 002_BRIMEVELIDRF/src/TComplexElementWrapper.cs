@@ -20,9 +20,14 @@ namespace BRIMEVEL.IDRF
 			get
 			{
 				if (m_elem == null) return null;
-				// An element with no TreeNode is looked up again in the document by name, and the
-				// result replaces the cached one.
-				if (m_elem.TreeNode == null) m_elem = m_document.GetIDocumentElement(m_elem.Name);
+				// An element with no TreeNode is looked up again in the document by name, and a
+				// found result replaces the cached one.
+				if (m_elem.TreeNode == null)
+				{
+					IDocumentElement found = m_document.GetIDocumentElement(m_elem.Name);
+					if (found == null) return null;
+					m_elem = found;
+				}
 				return m_elem;
 			}
 			set
@@ -36,7 +41,12 @@ namespace BRIMEVEL.IDRF
 			get
 			{
 				if (m_elem == null) return null;
-				if (m_elem.TreeNode == null) m_elem = m_document.GetIDocumentElement(m_elem.Name);
+				if (m_elem.TreeNode == null)
+				{
+					IDocumentElement found = m_document.GetIDocumentElement(m_elem.Name);
+					if (found == null) return null;
+					m_elem = found;
+				}
 				return m_elem as IMultirunElement;
 			}
 			set
