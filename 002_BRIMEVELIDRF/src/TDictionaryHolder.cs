@@ -787,7 +787,8 @@ namespace BRIMEVEL.IDRF
                     int tmppercent = Convert.ToInt32(Math.Floor(GetTagWeight(tmp2) * 100 / tmp));
                     if (tmppercent == 0)
                         continue;
-                    percent += tmppercent;
+                    if (!tmp2.ElementFlags.IsDeleted)
+                        percent += tmppercent;
                     tfrp.AddTag(tmp2, tmp2.ElementFlags.IsDeleted ? 0 : tmppercent);
                 }
 
@@ -801,6 +802,7 @@ namespace BRIMEVEL.IDRF
                     int rest = 100 - percent;
                     List<TTagPrimitive> ttpl = tfrp.GetTagPrimitives();
                     ttpl.Sort(delegate(TTagPrimitive a, TTagPrimitive b) { return a.Importance - b.Importance; });
+                    ttpl = ttpl.FindAll(delegate(TTagPrimitive t) { return t.Importance != 0; });
                     if (rest <= ttpl.Count)
                         for (int i = 0; rest > 0; i++, rest--)
                             ++ttpl[i].Importance;
@@ -841,9 +843,9 @@ namespace BRIMEVEL.IDRF
                 TMetaTag tmp2 = idrf.Document.GetMetaTag(i, Dimention.Y);
                 if (tmp2.ElementFlags.IsDeleted && IgnoreDeleted)
                     continue;
-                // Unlike BuildFRP, this does not check for a zero total. Every non-deleted weight
-                // is then 0, so 0 / 0 gives NaN, which makes Convert.ToInt32 throw.
-                int tmppercent = Convert.ToInt32(GetTagWeight(tmp2) * 100 / tmp);
+                // Unlike BuildFRP, a zero total does not end the build. Every non-deleted weight
+                // is then 0, so each tag gets a share of 0.
+                int tmppercent = tmp == 0 ? 0 : Convert.ToInt32(GetTagWeight(tmp2) * 100 / tmp);
                 tfrp.AddTag(tmp2, tmp2.ElementFlags.IsDeleted ? 0 : tmppercent);
             }
 

@@ -74,6 +74,9 @@ namespace BRIMEVEL.Tests.IDRF
             Assert.Same(loaded.GetUXMLDictionaryForFileType(12), frp.LocalUXMLDictionary);
             Assert.Same(frp, loaded.MatchBestFRP(invoice, out ratio));
             Assert.Equal(1f, ratio);
+
+            // Words that weigh nothing give a dummy pattern of zero shares.
+            Assert.Equal("Invoice Number=0", Tags(holder.BuildDummyFRP(Tagged(0, "Invoice Number"), false)));
         }
 
         [Fact]
