@@ -3670,10 +3670,11 @@ namespace BRIMEVEL.IDRF
 
         public IDocumentElement GetPrevElementForAnchors(Type type, float Coordinate, int PageIndex, Dimention d)
         {
-            // PageIndex may equal PagesCount and still pass this guard.
+            // PageIndex may equal PagesCount and still pass this guard; the search then starts
+            // from the bottom of the last page.
             if (PageIndex < 0 || PageIndex > PagesCount)
                 return null;
-            int StartPage = PageIndex;
+            int StartPage = Math.Min(PageIndex, PagesCount - 1);
             // Pages with no element of the type are skipped backwards. On an earlier page the
             // search starts from its bottom (Int32.MaxValue).
             while (StartPage >= 0 && m_Pages[StartPage].ElementCounts.GetCount(type) == 0)
@@ -4730,11 +4731,17 @@ namespace BRIMEVEL.IDRF
                         {
                             // The page isn't loaded...
                             SetAutoDecompression(MutexProcessors.P000);
-                            RestorePage(Index); // Restore the page, because the page is some processors are gonna use it.
-                            // RemoveFromAutoDecompressionQueue pops only when P000 is still on
-                            // top. Using ReleaseAutoDecompression here would instead serialize
-                            // every page.
-                            RemoveFromAutoDecompressionQueue(MutexProcessors.P000);
+                            try
+                            {
+                                RestorePage(Index); // Restore the page, because the page is some processors are gonna use it.
+                            }
+                            finally
+                            {
+                                // RemoveFromAutoDecompressionQueue pops only when P000 is still on
+                                // top. Using ReleaseAutoDecompression here would instead serialize
+                                // every page.
+                                RemoveFromAutoDecompressionQueue(MutexProcessors.P000);
+                            }
                             // The lock is recorded only after the restore has succeeded. If
                             // RestorePage throws, the page keeps no processor entry and stays
                             // unrestored.
@@ -4760,6 +4767,7 @@ namespace BRIMEVEL.IDRF
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex.Message);
+                        throw;
                     }
                 }
                 finally { m_Pages[Index].Mutex.ReleaseMutex(); }
@@ -5440,6 +5448,7 @@ namespace BRIMEVEL.IDRF
                 {
                     // On failure the flag is forced back to true rather than to its saved value.
                     DictionarysEnable = true;
+                    m_Pages[PageIndex].Tree = null;
                     throw ex;
                 }
 
@@ -5503,6 +5512,7 @@ namespace BRIMEVEL.IDRF
                     block = new TLocation(loc.Top, loc.Left, loc.Bottom, loc.Right, loc.StartPage, loc.EndPage);
                 }
             }
+            blocks.Add(block);
 
             for (int i = 0; i < blocks.Count - 1; i++)
                 if (blocks[i].EndPage == blocks[i + 1].StartPage && blocks[i].Bottom + 2 > blocks[i + 1].Top)
@@ -6496,20 +6506,22 @@ namespace BRIMEVEL.IDRF
                     if (Type.IsInstanceOfType(elem))
                         return elem;
 
-            // When the node walk finds nothing, earlier pages are scanned from their first node.
+            // When the node walk finds nothing, earlier pages are scanned backwards from their last node.
             // Pages without that type are skipped by their counts.
             int page = Element.OldNodeBegin.PageIndex - 1;
             while (page >= 0)
             {
                 if (GetPage(page).ElementCounts.GetCount(Type) > 0)
                 {
-                    for (node = OldGetFirstNodeByPage(page); node != null; node = OldGetNextNode(node, false))
-                        foreach (IDocumentElement elem in node.Begin)
-                            if (Type.IsInstanceOfType(elem))
-                                return elem;
+                    for (node = OldGetLastNodeByPage(page); node != null; node = OldGetPrevNode(node, false))
+                    {
+                        elems = node.Begin;
+                        for (int i = elems.Count - 1; i >= 0; i--)
+                            if (Type.IsInstanceOfType(elems[i]))
+                                return elems[i];
+                    }
                 }
-                else
-                    page--;
+                page--;
             }
             return null;
         }
@@ -6545,8 +6557,7 @@ namespace BRIMEVEL.IDRF
                             if (Type.IsInstanceOfType(elem))
                                 return elem;
                 }
-                else
-                    page++;
+                page++;
             }
             return null;
         }
@@ -6679,7 +6690,7 @@ namespace BRIMEVEL.IDRF
             if (PageIndex < 0 || PageIndex > PagesCount)
                 return null;
 
-            int StartPage = PageIndex;
+            int StartPage = Math.Min(PageIndex, PagesCount - 1);
             // Same page-skip and start coordinate rules as GetPrevElementForAnchors, applied to
             // the position-based nodes.
             while (StartPage >= 0 && GetPage(StartPage).ElementCounts.GetCount(Type) == 0)
