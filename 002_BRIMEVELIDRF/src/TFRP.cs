@@ -414,8 +414,14 @@ namespace BRIMEVEL.IDRF
                 BinaryFormatter bf = new BinaryFormatter();
                 TUXMLDictionary localUxmld = m_uxmld;
                 m_uxmld = null;
-                bf.Serialize(ms, this);
-                m_uxmld = localUxmld;
+                try
+                {
+                    bf.Serialize(ms, this);
+                }
+                finally
+                {
+                    m_uxmld = localUxmld;
+                }
 
                 byte[] sha2key = null;
 
@@ -735,8 +741,8 @@ namespace BRIMEVEL.IDRF
                             EmptyElement = true;
                             break;
                         case 67174400:
-                            if ((InnerDataSize = BitConverter.ToInt32(Buffer, RunningOffset + 4)) != 0)
-                                TagName = System.Text.Encoding.Unicode.GetString(Buffer, RunningOffset + 8, InnerDataSize);
+                            InnerDataSize = BitConverter.ToInt32(Buffer, RunningOffset + 4);
+                            TagName = System.Text.Encoding.Unicode.GetString(Buffer, RunningOffset + 8, InnerDataSize);
                             break;
                         case 67239936:
                             if ((InnerDataSize = BitConverter.ToInt32(Buffer, RunningOffset + 4)) != 0)
