@@ -83,8 +83,7 @@ namespace BRIMEVEL.IDRF
         #region ICloneable Members
         public object Clone()
         {
-            // Copies every field but IsMandatory; the copy is always mandatory, whatever this
-            // instance holds.
+            // Copies every field, IsMandatory included, from this instance.
             TGenericReconstructionHints o_reconstructionHints = new TGenericReconstructionHints();
 
             // TTolerance is a struct, so this copy shares nothing with the source.
@@ -92,7 +91,7 @@ namespace BRIMEVEL.IDRF
             o_reconstructionHints.CreationMethod = this.CreationMethod;
             o_reconstructionHints.CreationBoundaries = new TCreationBoundaries(this.CreationBoundaries.Left,
                 this.CreationBoundaries.Top, this.CreationBoundaries.Right, this.CreationBoundaries.Bottom);
-            o_reconstructionHints.IsMandatory = true;
+            o_reconstructionHints.IsMandatory = this.IsMandatory;
             // Throws NullReferenceException when Version was set to null, although ToArray accepts
             // a null version.
             o_reconstructionHints.m_version = this.m_version.Clone() as Version;

@@ -366,6 +366,7 @@ namespace BRIMEVEL.Tests.IDRF
             hints.CreationMethod = TKeywordCreationMethod.Vertical;
             hints.CreationBoundaries = new TCreationBoundaries(5, 6, 7, 8);
             TGenericReconstructionHints clone = hints.Clone() as TGenericReconstructionHints;
+            Assert.False(clone.IsMandatory);
             AssertTolerance(1, 2, 3, 4, 5, clone.Tolerance);
             Assert.Equal(TKeywordCreationMethod.Vertical, clone.CreationMethod);
             AssertBoundaries(5, 6, 7, 8, clone.CreationBoundaries);
