@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using BRIMEVEL.General;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using BRIMEVEL.COMMON.BinaryFormat;
 namespace BRIMEVEL.IDRF
 {
@@ -598,9 +599,9 @@ namespace BRIMEVEL.IDRF
 			{
 				scaleYBytes = new byte[0];
 			}
-			// The scale factor is stored as text formatted with the current culture. FromArray
+			// The scale factor is stored as text formatted with the invariant culture. FromArray
 			// falls back to 1 when that text cannot be parsed.
-			byte[] scaleFactorBytes = System.Text.Encoding.Unicode.GetBytes(this.m_sf.ToString());
+			byte[] scaleFactorBytes = System.Text.Encoding.Unicode.GetBytes(this.m_sf.ToString(CultureInfo.InvariantCulture));
 			byte[] nameBytes = System.Text.Encoding.Unicode.GetBytes(this.m_name);
 			byte[] angleBytes = BitConverter.GetBytes(this.m_angle);
 			byte[] cellIndexBytes = BitConverter.GetBytes(this.m_cellIndex);
@@ -1076,7 +1077,7 @@ namespace BRIMEVEL.IDRF
 					graph.ScaleX = scaleX;
 					graph.ScaleY = scaleY;
 					float scaleFactor;
-					graph.GraphScaleFactor = (float.TryParse(scaleFactorText, out scaleFactor) ? scaleFactor : 1f);
+					graph.GraphScaleFactor = ((float.TryParse(scaleFactorText, NumberStyles.Float, CultureInfo.InvariantCulture, out scaleFactor) || float.TryParse(scaleFactorText, NumberStyles.Float, CultureInfo.CurrentCulture, out scaleFactor)) ? scaleFactor : 1f);
 					// Set while TreeNode is still null, so the name is not registered with the
 					// document or propagated to siblings.
 					graph.Name = name;
