@@ -113,8 +113,10 @@ namespace BRIMEVEL.IDRF
             else if (B is TextureBrush)
             {
                 TextureBrush text = B as TextureBrush;
-                // The copy shares the source's Image object rather than duplicating the bitmap.
-                TextureBrush ret = new TextureBrush(text.Image);
+                // Image hands out a copy of the brush's bitmap, which the new brush copies again.
+                TextureBrush ret;
+                using (Image image = text.Image)
+                    ret = new TextureBrush(image);
                 // The matrix is rebuilt from its six elements so the copy does not share the
                 // source's Matrix.
                 if (text.Transform != null && text.Transform.Elements != null) ret.Transform = new Matrix(text.Transform.Elements[0], text.Transform.Elements[1], text.Transform.Elements[2], text.Transform.Elements[3], text.Transform.Elements[4], text.Transform.Elements[5]);
@@ -658,9 +660,12 @@ namespace BRIMEVEL.IDRF
             // An image and a wrap mode are both required; the transform is optional.
             if (img != null && wrp != null)
             {
-                TextureBrush tb = new TextureBrush(img, wrp.Value);
-                if (trans.Count == 6) tb.Transform = new Matrix(trans[0], trans[1], trans[2], trans[3], trans[4], trans[5]);
-                return new TInternalBrush(tb,ibm.Value);
+                using (img)
+                using (TextureBrush tb = new TextureBrush(img, wrp.Value))
+                {
+                    if (trans.Count == 6) tb.Transform = new Matrix(trans[0], trans[1], trans[2], trans[3], trans[4], trans[5]);
+                    return new TInternalBrush(tb,ibm.Value);
+                }
             }
             else return null;
         }        
@@ -777,6 +782,7 @@ namespace BRIMEVEL.IDRF
             {
                 LinearGradientBrush lin = new LinearGradientBrush(rc.Value, colr[0], colr[1], 0.0f);
                 lin.WrapMode = mode.Value;
+                lin.GammaCorrection = cor.Value;
                 if (trans.Count == 6) lin.Transform = new Matrix(trans[0], trans[1], trans[2], trans[3], trans[4], trans[5]);
                 // A blend is applied only when there is at least one factor and the factor and
                 // position counts match.
