@@ -1369,8 +1369,9 @@ namespace BRIMEVEL.IDRF
 
                 _out.CreationMethod = _CreationHintsMethod.Value;
                 _out.CreationBoundaries = new TCreationBoundaries(_CreationHintsBoundariesLeft.Value, _CreationHintsBoundariesTop.Value, _CreationHintsBoundariesRight.Value, _CreationHintsBoundariesBottom.Value);
-                // This may be null when the buffer held no modifications element.
-                _out.Modifications = _HintsModifications;
+                // When the buffer held no modifications element, the default instance is kept.
+                if (_HintsModifications != null)
+                    _out.Modifications = _HintsModifications;
 
                 if(_SearchSimilarMaxDistance.HasValue)
                     _out.SimilarMaxDistance = _SearchSimilarMaxDistance.Value;
