@@ -237,16 +237,15 @@ namespace BRIMEVEL.IDRF
                                 // A name element opens a new list, and later value elements go to
                                 // it. If the same name appears twice in the buffer, Dictionary.Add
                                 // throws ArgumentException.
-                                if (tsize != 0)
-                                    dict.Add(lastname = Encoding.Unicode.GetString(Buffer, entry + 8, tsize), new List<string>());
+                                dict.Add(lastname = Encoding.Unicode.GetString(Buffer, entry + 8, tsize), new List<string>());
                                 break;
 
                             case 0x03020201:
                                 // Value elements seen before any name element are not stored.
+                                if ((tsize = ReadElementSize(Buffer, entry, ContentStart)) < 0)
+                                    return null;
                                 if (lastname != null)
                                 {
-                                    if ((tsize = ReadElementSize(Buffer, entry, ContentStart)) < 0)
-                                        return null;
                                     if (tsize != 0)
                                         dict[lastname].Add(Encoding.Unicode.GetString(Buffer, entry + 8, tsize));
                                 }
