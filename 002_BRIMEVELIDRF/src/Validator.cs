@@ -153,6 +153,7 @@ namespace BRIMEVEL.IDRF
             valReader.ValidationType = ValidationType.Schema;
             // A schema read problem goes to XSDOpenEventHandler, which throws, so validation never
             // starts against a broken schema.
+            m_xsd.Position = 0;
             valReader.Schemas.Add(XmlSchema.Read(m_xsd, XSDOpenEventHandler));
             valReader.ValidationEventHandler += new ValidationEventHandler(XMLValidationEventHandler);
             XmlDocument xmlDoc = new XmlDocument();

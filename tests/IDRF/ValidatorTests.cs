@@ -26,6 +26,10 @@ namespace BRIMEVEL.Tests.IDRF
 
             Assert.True(validator.ValidateXML(), string.Join("|", validator.Results));
             Assert.Equal(0, validator.TotalCount);
+
+            // The loaded schema serves the next XML too.
+            validator.LoadXML(Encoding.UTF8.GetBytes(Fitting));
+            Assert.True(validator.ValidateXML(), string.Join("|", validator.Results));
         }
 
         [Fact]
