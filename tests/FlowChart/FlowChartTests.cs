@@ -10,7 +10,7 @@ using Xunit;
 namespace BRIMEVEL.Tests.FlowChart
 {
     /// <summary>
-    /// Job 12: workflow charts drawn onto page 0 of an IDRF document by FlowChartGraphicsClass.
+    /// Workflow charts drawn onto page 0 of an IDRF document by FlowChartGraphicsClass.
     /// </summary>
     public class FlowChartTests
     {

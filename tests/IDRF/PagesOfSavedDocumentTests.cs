@@ -7,7 +7,7 @@ using Xunit;
 namespace BRIMEVEL.Tests.IDRF
 {
     /// <summary>
-    /// Job 5: working on the pages of a saved document (divided binaries, page replacement, table
+    /// Working on the pages of a saved document (divided binaries, page replacement, table
     /// deletion, single-page parsing and the page cache of a loaded document).
     /// </summary>
     public class PagesOfSavedDocumentTests

@@ -10,7 +10,7 @@ using Xunit;
 namespace BRIMEVEL.Tests.IDRF
 {
     /// <summary>
-    /// Job 4: saving and loading a document (files, streams, buffer layouts, the integrity hash,
+    /// Saving and loading a document (files, streams, buffer layouts, the integrity hash,
     /// frames, clones and multi-threaded parsing).
     /// </summary>
     public class SaveLoadRulesTests
