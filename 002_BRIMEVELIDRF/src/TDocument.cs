@@ -1006,12 +1006,12 @@ namespace BRIMEVEL.IDRF
                 }
                 else if (m_tables.ContainsKey(Element.Name))
                 {
-                    string tbl = TTable.IndexingNamePrefix;
+                    string prefix = TTable.IndexingNamePrefix;
                     // The fresh suffix starts at Count + 1 here, while GetNewName starts at Count,
                     // so the two can suggest different names for the same state.
                     int count = m_tables.Count + 1;
-                    while (m_tables.ContainsKey(tbl + count)) count++;
-                    Element.Name = tbl + count;
+                    while (m_tables.ContainsKey(prefix + count)) count++;
+                    Element.Name = prefix + count;
                 }
             }
         }
@@ -1028,10 +1028,10 @@ namespace BRIMEVEL.IDRF
                 }
                 else if (m_anchors.ContainsKey(Element.Name))
                 {
-                    string tbl = TAnchor.IndexingNamePrefix;
+                    string prefix = TAnchor.IndexingNamePrefix;
                     int count = m_anchors.Count + 1;
-                    while (m_anchors.ContainsKey(tbl + count)) count++;
-                    Element.Name = tbl + count;
+                    while (m_anchors.ContainsKey(prefix + count)) count++;
+                    Element.Name = prefix + count;
                 }
 
                 if (Element.Elements.Count > 0)
@@ -1064,10 +1064,10 @@ namespace BRIMEVEL.IDRF
                 }
                 else if (m_metaTags.ContainsKey(Element.Name))
                 {
-                    string tbl = TMetaTag.IndexingNamePrefix;
+                    string prefix = TMetaTag.IndexingNamePrefix;
                     int count = m_metaTags.Count + 1;
-                    while (m_metaTags.ContainsKey(tbl + count)) count++;
-                    Element.Name = tbl + count;
+                    while (m_metaTags.ContainsKey(prefix + count)) count++;
+                    Element.Name = prefix + count;
                 }
             }
         }
@@ -1084,10 +1084,10 @@ namespace BRIMEVEL.IDRF
                 }
                 else if (m_keywords.ContainsKey(Element.Name))
                 {
-                    string tbl = TKeyword.IndexingNamePrefix;
+                    string prefix = TKeyword.IndexingNamePrefix;
                     int count = m_keywords.Count + 1;
-                    while (m_keywords.ContainsKey(tbl + count)) count++;
-                    Element.Name = tbl + count;
+                    while (m_keywords.ContainsKey(prefix + count)) count++;
+                    Element.Name = prefix + count;
                 }
 
                 if (Element.Keys.Count > 0)
@@ -1121,10 +1121,10 @@ namespace BRIMEVEL.IDRF
                 }
                 else if (m_textBoxs.ContainsKey(Element.Name))
                 {
-                    string tbl = TTextBox.IndexingNamePrefix;
+                    string prefix = TTextBox.IndexingNamePrefix;
                     int count = m_textBoxs.Count + 1;
-                    while (m_textBoxs.ContainsKey(tbl + count)) count++;
-                    Element.Name = tbl + count;
+                    while (m_textBoxs.ContainsKey(prefix + count)) count++;
+                    Element.Name = prefix + count;
                 }
             }
         }
@@ -1134,19 +1134,17 @@ namespace BRIMEVEL.IDRF
             if (m_dictionarysEnable)
             {
                 int pos;
-                // Graphs use the literal prefix "TGraph_" here and in GetPrefixName. The two must
-                // stay identical, or removed graph names are never reused.
-                if ((pos = FindInRemovedNamesList("TGraph_")) != -1)
+                if ((pos = FindInRemovedNamesList(TGraph.IndexingNamePrefix)) != -1)
                 {
                     Element.Name = m_removedNames[pos];
                     m_removedNames.RemoveAt(pos);
                 }
                 else if (m_graphs.ContainsKey(Element.Name))
                 {
-                    string tbl = "TGraph_";
+                    string prefix = TGraph.IndexingNamePrefix;
                     int count = m_graphs.Count + 1;
-                    while (m_graphs.ContainsKey(tbl + count)) count++;
-                    Element.Name = tbl + count;
+                    while (m_graphs.ContainsKey(prefix + count)) count++;
+                    Element.Name = prefix + count;
                 }
             }
         }
@@ -1163,10 +1161,10 @@ namespace BRIMEVEL.IDRF
                 }
                 else if (m_images.ContainsKey(Element.Name))
                 {
-                    string tbl = TImage.IndexingNamePrefix;
+                    string prefix = TImage.IndexingNamePrefix;
                     int count = m_images.Count + 1;
-                    while (m_images.ContainsKey(tbl + count)) count++;
-                    Element.Name = tbl + count;
+                    while (m_images.ContainsKey(prefix + count)) count++;
+                    Element.Name = prefix + count;
                 }
             }
         }
@@ -1547,9 +1545,9 @@ namespace BRIMEVEL.IDRF
             return RemoveIDocumentElement(Paragraph);
         }
 
-        private bool RemoveTextBox(TTextBox Skw)
+        private bool RemoveTextBox(TTextBox textBox)
         {
-            return RemoveIDocumentElement(Skw);
+            return RemoveIDocumentElement(textBox);
         }
 
         private bool RemoveKeyword(TKeyword Keyword)
@@ -2210,7 +2208,7 @@ namespace BRIMEVEL.IDRF
             T2DNode InitNode = GetFirstNodeByPage(pageIndex, d);
             if (InitNode == null)
                 return null;
-            IDocumentElement Element = (IDocumentElement)(InitNode.Element);
+            IDocumentElement Element = InitNode.Element;
             if (Element.GetType() != type)
                 Element = GetNextByType(Element, type, d);
 
@@ -2286,8 +2284,7 @@ namespace BRIMEVEL.IDRF
                 TmpNode != null && TmpNode.Element.Location.StartPage == PageIndex;
                 TmpNode = GetNextNode(TmpNode, false, Dimention.Y))
             {
-                IDocumentElement elm = TmpNode.Element;
-                ElementsList.Add(elm);
+                ElementsList.Add(TmpNode.Element);
             }
             return ElementsList;
         }
@@ -3847,8 +3844,7 @@ namespace BRIMEVEL.IDRF
             if (FirstNode == null)
                 return null;
 
-            TYCoordinate FirstCo = new TYCoordinate(FirstNode.Value(d), FirstNode.Element.Location.StartPage);
-            return FirstCo;
+            return new TYCoordinate(FirstNode.Value(d), FirstNode.Element.Location.StartPage);
         }
 
         public TWord GetNextWord(TWord wrd, Dimention d)
@@ -4431,10 +4427,10 @@ namespace BRIMEVEL.IDRF
         public T2DNode FindBeginNode(float Coordinate, int PageIndex, Dimention d)
         {
             bool p = false;
-            ITree MetaTable = this[PageIndex]; //this selects the correct tree from tree2d hierarchy...
+            ITree pageTree = this[PageIndex]; //this selects the correct tree from tree2d hierarchy...
             // FindNode reports through p whether the value matched exactly. Without a match, the
             // result is nudged forward toward the first node at or after Coordinate.
-            T2DNode node = FindNode(MetaTable.Root(d), Coordinate, out p, d);
+            T2DNode node = FindNode(pageTree.Root(d), Coordinate, out p, d);
             if (node == null)
                 return null;
             if (!p && node != null)
@@ -4480,8 +4476,8 @@ namespace BRIMEVEL.IDRF
             // A page index past the end is clamped to the last page.
             if (PageIndex >= m_Pages.Count)
                 PageIndex = m_Pages.Count - 1;
-            ITree MetaTable = this[PageIndex];
-            T2DNode node = FindNode(MetaTable.Root(d), Coordinate, out p, d);
+            ITree pageTree = this[PageIndex];
+            T2DNode node = FindNode(pageTree.Root(d), Coordinate, out p, d);
             if (node == null)
                 return null;
 
@@ -4711,15 +4707,15 @@ namespace BRIMEVEL.IDRF
                                 // distinct page compresses the least recently touched one.
                                 if (PageCacheList.Count >= TDocument.MAX_PAGECACHE_SIZE)
                                 {
-                                    int frist = PageCacheList.Dequeue();
+                                    int first = PageCacheList.Dequeue();
 
                                     // The evicted page is released under its first remaining
-                                    // processor, or under processor value 1 when it has none.
-                                    // Value 1 is below 1000, so MutexRelease takes its
+                                    // processor, or as an unprotected access when it has none.
+                                    // UNPROTECTED_ACCESS is below 1000, so MutexRelease takes its
                                     // clear-and-serialize branch.
-                                    MutexRelease(frist,
-                                        m_Pages[frist].Processors.Count > 0 ? m_Pages[frist].Processors[0] :
-                                        (MutexProcessors)1);
+                                    MutexRelease(first,
+                                        m_Pages[first].Processors.Count > 0 ? m_Pages[first].Processors[0] :
+                                        MutexProcessors.UNPROTECTED_ACCESS);
                                 }
 
                                 // Add the current page
@@ -4752,11 +4748,11 @@ namespace BRIMEVEL.IDRF
                                 // If the cache is full
                                 if (PageCacheList.Count >= TDocument.MAX_PAGECACHE_SIZE)
                                 {
-                                    int frist = PageCacheList.Dequeue();
+                                    int first = PageCacheList.Dequeue();
 
-                                    MutexRelease(frist,
-                                        m_Pages[frist].Processors.Count > 0 ? m_Pages[frist].Processors[0] :
-                                        (MutexProcessors)1);
+                                    MutexRelease(first,
+                                        m_Pages[first].Processors.Count > 0 ? m_Pages[first].Processors[0] :
+                                        MutexProcessors.UNPROTECTED_ACCESS);
                                 }
                                 // Add the current page
                                 if (!(PageCacheList.Contains(Index)))
@@ -5022,13 +5018,13 @@ namespace BRIMEVEL.IDRF
                         if (img.Location.StartPage == wa.PageIndex)
                             img.TreeNode = null;
 
-                    foreach (TAnchor ancor in m_anchors.Values)
+                    foreach (TAnchor anchor in m_anchors.Values)
                     {
                         // Anchor and meta tag member lists are also dropped document-wide, for the
                         // same reason as keywords. They come back only through a restore.
-                        ancor.Elements = null;
-                        if (ancor.Location.StartPage == wa.PageIndex)
-                            ancor.TreeNode = null;
+                        anchor.Elements = null;
+                        if (anchor.Location.StartPage == wa.PageIndex)
+                            anchor.TreeNode = null;
                     }
 
                     foreach (TMetaTag meta in m_metaTags.Values)
@@ -5166,7 +5162,7 @@ namespace BRIMEVEL.IDRF
             if (Element.GetType() == typeof(TKeyword))
                 return TKeyword.IndexingNamePrefix;
             if (Element.GetType() == typeof(TGraph))
-                return "TGraph_";
+                return TGraph.IndexingNamePrefix;
             if (Element.GetType() == typeof(TImage))
                 return TImage.IndexingNamePrefix;
             if (Element.GetType() == typeof(TTextBox))
