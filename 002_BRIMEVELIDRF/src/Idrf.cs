@@ -351,9 +351,9 @@ namespace BRIMEVEL.IDRF
         public void Dispose()
         {
             // Guards against repeated calls; after the first, all references are null.
-            if (!m_IsDispsing)
+            if (!m_IsDisposing)
             {
-                m_IsDispsing = true;
+                m_IsDisposing = true;
                 m_state = null;
                 if (m_document != null)
                 {
@@ -369,7 +369,7 @@ namespace BRIMEVEL.IDRF
             }
         }
 
-        private bool m_IsDispsing;
+        private bool m_IsDisposing;
 
         #endregion
     }

@@ -638,12 +638,12 @@ namespace BRIMEVEL.IDRF
 			return element.Location.StartPage == element.Location.EndPage ? element.Location.Bottom : Single.MaxValue;
 		}
 
-		private Boolean m_IsDispsing = false;
+		private Boolean m_IsDisposing = false;
 		public void Dispose()
 		{
-			if (!m_IsDispsing)
+			if (!m_IsDisposing)
 			{
-				m_IsDispsing = true;
+				m_IsDisposing = true;
 				m_Element = null;
 				m_NodeColor = null;
 				m_MaxHighValue = null;

@@ -212,12 +212,12 @@ namespace BRIMEVEL.IDRF
 		}
 
 
-		private Boolean m_IsDispsing = false;
+		private Boolean m_IsDisposing = false;
 		public void Dispose()
 		{
-			if (!m_IsDispsing)
+			if (!m_IsDisposing)
 			{
-				m_IsDispsing = true;
+				m_IsDisposing = true;
 				if (m_RootX != null)
 				{
 					m_RootX.Dispose();

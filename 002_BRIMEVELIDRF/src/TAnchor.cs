@@ -48,7 +48,7 @@ namespace BRIMEVEL.IDRF
         private TElementWrapper m_nextSibling;                // the next/previous TAnchor at the same hierarchic level.
         private T2DNode m_TreeNode;                           // the tree node holding this anchor.
 
-        private bool m_IsDispsing = false;
+        private bool m_IsDisposing = false;
 
         #endregion
 
@@ -698,9 +698,9 @@ namespace BRIMEVEL.IDRF
         public void Dispose()
         {
             // Repeated calls do nothing; after disposal every reference is null.
-            if (!m_IsDispsing)
+            if (!m_IsDisposing)
             {
-                m_IsDispsing = true;
+                m_IsDisposing = true;
 
                 m_parentElement = null;
                 m_location = null;

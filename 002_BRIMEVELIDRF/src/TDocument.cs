@@ -120,7 +120,7 @@ namespace BRIMEVEL.IDRF
         /// <summary>
         /// signals the Dispose status
         /// </summary>
-        private bool m_IsDispsing;
+        private bool m_IsDisposing;
 
         private Dictionary<string, TTable> m_tables;
         private Dictionary<string, TKeyword> m_keywords;
@@ -5240,10 +5240,10 @@ namespace BRIMEVEL.IDRF
         {
             // Dispose runs once. It disposes the pages, then drops references without waiting on
             // or closing the mutexes.
-            if (m_IsDispsing)
+            if (m_IsDisposing)
                 return;
 
-            m_IsDispsing = true;
+            m_IsDisposing = true;
             m_idrfRoot = null;
             m_removedNames = null;
             m_Visualizator = null;

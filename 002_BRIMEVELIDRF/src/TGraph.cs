@@ -49,7 +49,7 @@ namespace BRIMEVEL.IDRF
 
 		private TGenericReconstructionHints m_ReconstructionHints;
 
-		private bool m_IsDispsing;
+		private bool m_IsDisposing;
 
 		public const string IndexingNamePrefix = "TGraph_";
 
@@ -1144,9 +1144,9 @@ namespace BRIMEVEL.IDRF
 		/// </summary>
 		public void Dispose()
 		{
-			if (!this.m_IsDispsing)
+			if (!this.m_IsDisposing)
 			{
-				this.m_IsDispsing = true;
+				this.m_IsDisposing = true;
 				this.m_parentElement = null;
 				this.m_location = null;
 				this.m_parent = null;

@@ -6597,7 +6597,7 @@ namespace BRIMEVEL.IDRF
         /// </summary>
         int m_GraphicalOperationsAdded = 0;
 
-        bool m_IsDispsing = false;
+        bool m_IsDisposing = false;
         List<IGraphicalOperation> m_gfxops;
 
         RectangleF m_bounds;
@@ -7581,11 +7581,11 @@ namespace BRIMEVEL.IDRF
         /// </summary>
         public void Dispose()
         {
-            if (m_IsDispsing) return;
+            if (m_IsDisposing) return;
 
             try
             {
-                m_IsDispsing = true;
+                m_IsDisposing = true;
 
                 if (m_gfxops != null)
                 {

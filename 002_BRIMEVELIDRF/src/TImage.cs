@@ -51,7 +51,7 @@ namespace BRIMEVEL.IDRF
         private bool m_isManuallyCreated;
         private TGenericReconstructionHints m_ReconstructionHints;
 
-        private bool m_IsDispsing = false;
+        private bool m_IsDisposing = false;
 
         #endregion
 
@@ -616,9 +616,9 @@ namespace BRIMEVEL.IDRF
 
         public void Dispose()
         {
-            if (!m_IsDispsing)
+            if (!m_IsDisposing)
             {
-                m_IsDispsing = true;
+                m_IsDisposing = true;
 
                 m_parentElement = null;
                 m_location = null;

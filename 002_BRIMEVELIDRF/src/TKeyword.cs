@@ -70,7 +70,7 @@ namespace BRIMEVEL.IDRF
         private TKeywordReconstructionHints m_ReconstructionHints;      // used when restoration happens on a TKeyword from its own RunningPath.
         private int m_KeyPosition; // fake member for on-disk use
 
-        private bool m_IsDispsing = false;
+        private bool m_IsDisposing = false;
 
         #endregion
 
@@ -1143,9 +1143,9 @@ namespace BRIMEVEL.IDRF
         {
             // Repeated calls do nothing; after disposal every reference is null and the keyword
             // must not be used.
-            if (!m_IsDispsing)
+            if (!m_IsDisposing)
             {
-                m_IsDispsing = true;
+                m_IsDisposing = true;
 
                 m_parentElement = null;
 

@@ -35,7 +35,7 @@ namespace BRIMEVEL.IDRF
         private bool m_multirun;            // true when the document comes from a multirun.
         private string m_sourceFormat;      // the format of the source the document was built from.
 
-        private bool m_IsDispsing = false;
+        private bool m_IsDisposing = false;
 
         #endregion
 
@@ -107,9 +107,9 @@ namespace BRIMEVEL.IDRF
 
         public void Dispose()
         {
-            if (!m_IsDispsing)
+            if (!m_IsDisposing)
             {
-                m_IsDispsing = true;
+                m_IsDisposing = true;
                 if (m_fields != null)
                 {
                     m_fields.Clear();

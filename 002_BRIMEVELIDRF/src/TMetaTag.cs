@@ -39,7 +39,7 @@ namespace BRIMEVEL.IDRF
         private float m_angle;                                // angle of inclination of the tag (skew).
         private T2DNode m_TreeNode;                           // the tree node holding this meta tag.
 
-        private bool m_IsDispsing = false;
+        private bool m_IsDisposing = false;
 
         #endregion
 
@@ -477,9 +477,9 @@ namespace BRIMEVEL.IDRF
         public void Dispose()
         {
             // Repeated calls do nothing; after disposal every reference is null.
-            if (!m_IsDispsing)
+            if (!m_IsDisposing)
             {
-                m_IsDispsing = true;
+                m_IsDisposing = true;
 
                 m_parentElement = null;
                 m_location = null;

@@ -541,9 +541,9 @@ namespace BRIMEVEL.IDRF
         public void Dispose()
         {
             // The flag makes a second Dispose call do nothing.
-            if (!m_IsDispsing)
+            if (!m_IsDisposing)
             {
-                m_IsDispsing = true;
+                m_IsDisposing = true;
                 if (m_Tree != null)
                 {
                     m_Tree.Dispose();
@@ -574,6 +574,6 @@ namespace BRIMEVEL.IDRF
                 }
             }
         }
-        private bool m_IsDispsing;
+        private bool m_IsDisposing;
     }
 }

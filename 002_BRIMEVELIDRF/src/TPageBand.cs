@@ -32,7 +32,7 @@ namespace BRIMEVEL.IDRF
         private float m_angle;
         private T2DNode m_TreeNode;
 
-        private bool m_IsDispsing = false;
+        private bool m_IsDisposing = false;
 
         #endregion
 
@@ -246,9 +246,9 @@ namespace BRIMEVEL.IDRF
 
         public void Dispose()
         {
-            if (!m_IsDispsing)
+            if (!m_IsDisposing)
             {
-                m_IsDispsing = true;
+                m_IsDisposing = true;
 
                 m_parentElement = null;
                 m_location = null;

@@ -45,7 +45,7 @@ namespace BRIMEVEL.IDRF
         private int m_cellIndex;                              // the index of the forms form cell inside the byte array.
         private T2DNode m_TreeNode;                           // the node holding this paragraph in its page tree.
 
-        private bool m_IsDispsing = false;
+        private bool m_IsDisposing = false;
 
         #endregion
 
@@ -545,9 +545,9 @@ namespace BRIMEVEL.IDRF
             // Repeated calls do nothing; after disposal every reference is null and the paragraph
             // must not be used. The words are not disposed: keywords and anchors may still hold
             // them.
-            if (!m_IsDispsing)
+            if (!m_IsDisposing)
             {
-                m_IsDispsing = true;
+                m_IsDisposing = true;
 
                 m_parentElement = null;
 

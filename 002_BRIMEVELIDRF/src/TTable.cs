@@ -73,7 +73,7 @@ namespace BRIMEVEL.IDRF
         private TTableReconstructionHints m_BuildReconstructionHints; // the hints the table was built with.
         private TTableReconstructionHints m_ReconstructionHints;      // the hints currently in use.
 
-        private bool m_IsDispsing = false;
+        private bool m_IsDisposing = false;
 
         #endregion
 
@@ -974,9 +974,9 @@ namespace BRIMEVEL.IDRF
         {
             // Repeated calls do nothing; after disposal every reference is null and the table
             // must not be used.
-            if (!m_IsDispsing)
+            if (!m_IsDisposing)
             {
-                m_IsDispsing = true;
+                m_IsDisposing = true;
 
                 m_parentElement = null;
 

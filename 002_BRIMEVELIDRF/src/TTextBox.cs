@@ -51,7 +51,7 @@ namespace BRIMEVEL.IDRF
         private TGenericReconstructionHints m_BuildReconstructionHints; // the hints as built, the ones saved.
         private TGenericReconstructionHints m_ReconstructionHints;      // the hints in use.
 
-        private bool m_IsDispsing = false;
+        private bool m_IsDisposing = false;
 
         #endregion
 
@@ -616,9 +616,9 @@ namespace BRIMEVEL.IDRF
         public void Dispose()
         {
             // Repeated calls do nothing; after disposal every reference is null.
-            if (!m_IsDispsing)
+            if (!m_IsDisposing)
             {
-                m_IsDispsing = true;
+                m_IsDisposing = true;
 
                 m_parentElement = null;
                 m_location = null;

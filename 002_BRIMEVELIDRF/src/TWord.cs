@@ -516,12 +516,12 @@ namespace BRIMEVEL.IDRF
         /// This guard makes a second Dispose call do nothing. Dispose only drops references and
         /// frees nothing else.
         /// </summary>
-        private bool m_IsDispsing = false;
+        private bool m_IsDisposing = false;
         public void Dispose()
         {
-            if (!m_IsDispsing)
+            if (!m_IsDisposing)
             {
-                m_IsDispsing = true;
+                m_IsDisposing = true;
 
                 this.m_parentElement = null;
                 this.m_parentParagraph = null;

@@ -41,7 +41,7 @@ namespace BRIMEVEL.IDRF
             private PainterType m_type;
             private bool m_paintHF;
             private TLocation m_region;
-            private bool m_IsDispsing = false;
+            private bool m_IsDisposing = false;
 
             #endregion
 
@@ -135,9 +135,9 @@ namespace BRIMEVEL.IDRF
             /// </summary>
             public void Dispose()
             {
-                if (!m_IsDispsing)
+                if (!m_IsDisposing)
                 {
-                    m_IsDispsing = true;
+                    m_IsDisposing = true;
                     m_graphics = null;
                     m_region = null;
                 }
