@@ -213,8 +213,8 @@ namespace FlowChartGraphics
             /// <param name="y"></param>
             /// <param name="x2"></param>
             /// <param name="y2"></param>
-            /// <param name="hight"></param>
-            private void DrawArrow1(TGraphics tgfx, TIDRF m_IDRF, float x, float y, float x2, float y2, float hight, float CaptionWidth, Color ArrowColor)
+            /// <param name="height"></param>
+            private void DrawArrow1(TGraphics tgfx, TIDRF m_IDRF, float x, float y, float x2, float y2, float height, float CaptionWidth, Color ArrowColor)
             {
                 TPage pg = m_IDRF.Document.GetPage(0);
                 float width = 0;
@@ -302,8 +302,8 @@ namespace FlowChartGraphics
             /// <param name="y"></param>
             /// <param name="x2"></param>
             /// <param name="y2"></param>
-            /// <param name="hight"></param>
-            private void DrawActiveArrow1(TGraphics tgfx, TIDRF m_IDRF, float x, float y, float x2, float y2, float hight, float CaptionWidth)
+            /// <param name="height"></param>
+            private void DrawActiveArrow1(TGraphics tgfx, TIDRF m_IDRF, float x, float y, float x2, float y2, float height, float CaptionWidth)
             {
                 TPage pg = m_IDRF.Document.GetPage(0);
                 float width = 0;
@@ -503,8 +503,7 @@ namespace FlowChartGraphics
                             sb1.Append("\r\n").Append(tm.TextFromDictionary("FlowChartGraphics.FlowChartGraphicsClass", "StageHistory", "Stage History").ToString() + " |  \r\n\r\n");
                             foreach (string st in wfi.FilesHistory)
                             {
-                                string hist = st;
-                                sb1.Append(hist + "\r\n");
+                                sb1.Append(st + "\r\n");
                             }
                         }
                         // The name is set only when AddAnchor returned an anchor. The word and
@@ -637,7 +636,7 @@ namespace FlowChartGraphics
 
                                     lstWords = new List<TWord>();
                                     lstWords.Add(wD);
-                                    wD.FontSize = (int)font_size;
+                                    wD.FontSize = font_size;
                                     wD.FontColour = Color.DarkRed;
                                     wD.FontName = font_name2;
                                     List<IAnchorableType> lsRV = new List<IAnchorableType>();
@@ -666,8 +665,7 @@ namespace FlowChartGraphics
                                 sb.Append(tm.TextFromDictionary("FlowChartGraphics.FlowChartGraphicsClass", "DocumentHistory", "Document History") + "\r\n" + "\r\n");
                                 foreach (string st in wfi.FilesList[cntr].FileHistory)
                                 {
-                                    string hist = st;
-                                    sb.Append(hist + "\r\n");
+                                    sb.Append(st + "\r\n");
                                 }
 
                                 if (NameAnchor2 != null)
@@ -716,7 +714,7 @@ namespace FlowChartGraphics
 
                                     lstWords = new List<TWord>();
                                     lstWords.Add(wD);
-                                    wD.FontSize = (int)font_size;
+                                    wD.FontSize = font_size;
                                     wD.FontColour = Color.DarkRed;
                                     wD.FontName = font_name2;
                                     List<IAnchorableType> lsRV = new List<IAnchorableType>();
@@ -748,7 +746,7 @@ namespace FlowChartGraphics
 
                                     lstWords = new List<TWord>();
                                     lstWords.Add(wD);
-                                    wD.FontSize = (int)font_size;
+                                    wD.FontSize = font_size;
                                     wD.FontColour = Color.DarkRed;
                                     wD.FontName = font_name;
                                     List<IAnchorableType> lsRV = new List<IAnchorableType>();
@@ -994,13 +992,13 @@ namespace FlowChartGraphics
                                 capt = string.IsNullOrEmpty(wfa.ActionCaption) ? capt : wfa.ActionCaption;
                                 rct1 = MeasureStringInPixels(g, capt, framefont);
                                 string name2 = "";
-                                string testword = "";
+                                string full_caption = "";
                                 // Captions over 120 units are shortened to the tail that fits in
-                                // 90 units. testword keeps the full text for the anchor, and it
+                                // 90 units. full_caption keeps the full text for the anchor, and it
                                 // stays "" when no shortening happened.
                                 if (rct1.Width > 120)
                                 {
-                                    testword = capt;
+                                    full_caption = capt;
                                     name2 = "...";
                                     char[] chars = capt.ToCharArray();
                                     List<char> tchars = new List<char>();
@@ -1049,18 +1047,18 @@ namespace FlowChartGraphics
                     
                     
                                             NameAnchor.Name = "revision:" + wfa.ActionName + ":" + wfa.ActionIndex.ToString()
-                                                + ":" + wfa.Executor + ":" + str + ":" + testword;
+                                                + ":" + wfa.Executor + ":" + str + ":" + full_caption;
                                         }
                                         else
                                         {
                                             NameAnchor.Name = "action:" + wfa.ActionName + ":" + wfa.ActionIndex.ToString()
-                                                + ":" + wfa.Executor + ":" + str + ":" + testword + ":";
+                                                + ":" + wfa.Executor + ":" + str + ":" + full_caption + ":";
                     
                                         }
                                 }
 
 
-                                wD.FontSize = (int)font_size;
+                                wD.FontSize = font_size;
                                 wD.FontName = font_name;
                                 wD.FontColour = observer ? Color.Gray : Color.Blue;
                                 i += 15;
@@ -1184,7 +1182,7 @@ namespace FlowChartGraphics
 
 
 
-                                        wD.FontSize = (int)font_size;
+                                        wD.FontSize = font_size;
                                         wD.FontName = font_name;
                                         wD.FontColour = observer ? Color.Gray : Color.Blue;
                                         i += 15;
@@ -1245,7 +1243,7 @@ namespace FlowChartGraphics
 
 
 
-                int close_cornor_ofset = 0;
+                int close_corner_offset = 0;
 
                 string action_string = wfi.Actionstring;
 
@@ -1323,8 +1321,8 @@ namespace FlowChartGraphics
                 // the dashes start at Left + 2, 10, ..., 170, which makes 22 dashes with the last
                 // one ending at Left + 174.
                 DashLine(tgfx, m_IDRF, wfi.Left + thrust, wfi.Top + 45, wfi.Left + wfi.Width - thrust, false);
-                if (close_cornor_ofset > 0)
-                    DashLine(tgfx, m_IDRF, wfi.Left + thrust, wfi.Top + close_cornor_ofset, wfi.Left + wfi.Width - thrust, false);
+                if (close_corner_offset > 0)
+                    DashLine(tgfx, m_IDRF, wfi.Left + thrust, wfi.Top + close_corner_offset, wfi.Left + wfi.Width - thrust, false);
 
 
             }
@@ -1348,8 +1346,7 @@ namespace FlowChartGraphics
 
                     foreach (string st in wfi.Users)
                     {
-                        string hist = st;
-                        sb.Append(hist + "\r\n");
+                        sb.Append(st + "\r\n");
                     }
                     sb.Append("\r\n");
 
@@ -1360,8 +1357,7 @@ namespace FlowChartGraphics
 
                     foreach (string st in wfi.Sites)
                     {
-                        string hist = st;
-                        sb.Append(hist + "\r\n");
+                        sb.Append(st + "\r\n");
                     }
                     sb.Append("\r\n");
 
@@ -1372,8 +1368,7 @@ namespace FlowChartGraphics
 
                     foreach (string st in wfi.Roles)
                     {
-                        string hist = st;
-                        sb.Append(hist + "\r\n");
+                        sb.Append(st + "\r\n");
                     }
                     sb.Append("\r\n");
 
@@ -1384,8 +1379,7 @@ namespace FlowChartGraphics
 
                     foreach (string st in wfi.Teams)
                     {
-                        string hist = st;
-                        sb.Append(hist + "\r\n");
+                        sb.Append(st + "\r\n");
                     }
                     sb.Append("\r\n");
                 }
@@ -1566,7 +1560,7 @@ namespace FlowChartGraphics
                         else
                         {
                             CalculatePoints(wfi, fgi, ref x1, ref y1, ref x2, ref y2);
-                            DrawArrow1(tgfx, m_IDRF, x1, y1, x2, y2, 0, (ow > 0 ? ow + 10 : 0), ColorArrrows(tgfx, m_IDRF, fgi));
+                            DrawArrow1(tgfx, m_IDRF, x1, y1, x2, y2, 0, (ow > 0 ? ow + 10 : 0), ColorArrows(tgfx, m_IDRF, fgi));
 
                         }
                         // ow is reset here, so an uncaptioned target never inherits the previous
@@ -1658,7 +1652,7 @@ namespace FlowChartGraphics
                         else
                         {
                             CalculatePoints(wfi, fgi, ref x1, ref y1, ref x2, ref y2);
-                            DrawArrow1(tgfx, m_IDRF, x1, y1, x2, y2, 0, (ow > 0 ? ow + 10 : 0), ColorArrrows(tgfx, m_IDRF, fgi));
+                            DrawArrow1(tgfx, m_IDRF, x1, y1, x2, y2, 0, (ow > 0 ? ow + 10 : 0), ColorArrows(tgfx, m_IDRF, fgi));
 
                         }
                     }
@@ -1784,7 +1778,7 @@ namespace FlowChartGraphics
             /// channel. Example: Document (219, 229, 241) becomes (119, 129, 241). Administrator,
             /// Observer and unknown names get DimGray.
             /// </summary>
-            private Color ColorArrrows(TGraphics tgfx, TIDRF m_IDRF, FlowChartGraphicalItem ar)
+            private Color ColorArrows(TGraphics tgfx, TIDRF m_IDRF, FlowChartGraphicalItem ar)
             {
                 Color arrowcolor = Color.DimGray;
                 int darker = 100;
@@ -1853,10 +1847,9 @@ namespace FlowChartGraphics
 
 
                 int width1 = 0;
-                string action_string = wfi.Actionstring;
                 // Operator kinds match case-sensitively, and an unknown Actionstring draws
                 // nothing.
-                switch (action_string)
+                switch (wfi.Actionstring)
                 {
                     case "Join": DrawJoinOperator(tgfx, m_IDRF,wfi.Left, wfi.Top, width); break;
                     case "And": DrawAndOperator(tgfx, m_IDRF,wfi.Left, wfi.Top, width); break;
@@ -2223,34 +2216,34 @@ namespace FlowChartGraphics
                 // All label metrics are given for an operator 106.5333 wide and scaled linearly,
                 // then truncated to int. Example: width 40 gives font 9, caption width 30 (22 for
                 // OR), inset 5 (9 for OR) and a top offset of 11.
-                int err_font_size = (int)(24 / ((float)106.5333 / (float)width));
+                int label_font_size = (int)(24 / ((float)106.5333 / width));
 
                 Font name_font;
                 try
                 {
-                    name_font = new Font(new FontFamily("Arial Black"), (float)err_font_size);
+                    name_font = new Font(new FontFamily("Arial Black"), (float)label_font_size);
                 }
                 catch
                 {
-                    name_font = new Font(new FontFamily(FontFamily.GenericSansSerif.Name), (float)err_font_size);
+                    name_font = new Font(new FontFamily(FontFamily.GenericSansSerif.Name), (float)label_font_size);
                 }
 
 
 
                 RectangleF rct1 = MeasureStringInPixels(g, name.ToUpper(), name_font);
 
-                int caption_w = name == "Or" ? (int)(60 / ((float)106.5333 / (float)width)) : (int)(80 / ((float)106.5333 / (float)width));
+                int caption_w = name == "Or" ? (int)(60 / ((float)106.5333 / width)) : (int)(80 / ((float)106.5333 / width));
                 int caption_h = Convert.ToInt32(rct1.Height);
-                int thrust = name == "Or" ? (int)(25 / ((float)106.5333 / (float)width)) : (int)(15 / ((float)106.5333 / (float)width));
+                int thrust = name == "Or" ? (int)(25 / ((float)106.5333 / width)) : (int)(15 / ((float)106.5333 / width));
 
-                TLocation locationD = new TLocation(Top + (int)(30 / ((float)106.5333 / (float)width)), Left + thrust, Top + (int)(30 / ((float)106.5333 / (float)width)) + caption_h, Left + thrust + caption_w, 0, 0);
+                TLocation locationD = new TLocation(Top + (int)(30 / ((float)106.5333 / width)), Left + thrust, Top + (int)(30 / ((float)106.5333 / width)) + caption_h, Left + thrust + caption_w, 0, 0);
                 // The name is drawn in upper case, in white Arial Black, over the disc.
                 TWord wD = m_IDRF.Document.AddWord(locationD, name.ToUpper());
 
                 List<TWord> lstWords = new List<TWord>();
                 lstWords.Add(wD);
                 m_IDRF.Document.AddParagraph(lstWords);
-                wD.FontSize = err_font_size;
+                wD.FontSize = label_font_size;
                 wD.FontName = "Arial Black";
                 wD.FontColour = Color.White;
             }
