@@ -208,10 +208,10 @@ namespace BRIMEVEL.Tests.IDRF
 
             for (int p = 0; p < TDocument.MAX_PAGECACHE_SIZE; p++)
                 doc.GetPage(p);
-            Assert.True(Enumerable.Range(0, 25).All(p => !Packed(doc, p)) && Packed(doc, 25));
+            Assert.True(Enumerable.Range(0, TDocument.MAX_PAGECACHE_SIZE).All(p => !Packed(doc, p)) && Packed(doc, TDocument.MAX_PAGECACHE_SIZE));
 
-            doc.GetPage(25);
-            Assert.True(Packed(doc, 0) && !Packed(doc, 25));
+            doc.GetPage(TDocument.MAX_PAGECACHE_SIZE);
+            Assert.True(Packed(doc, 0) && !Packed(doc, TDocument.MAX_PAGECACHE_SIZE));
 
             Assert.Equal("Page0", doc.GetParagraph(0).ToString());
             Assert.True(!Packed(doc, 0) && Packed(doc, 1));
