@@ -17,7 +17,7 @@ namespace BRIMEVEL.IDRF
         public CustomColor()
         {
             // Only the parameterless constructor registers the translation texts.
-            IntaliseTran();
+            InitialiseTranslations();
             m_colorName = AnyColor;
         }
 
@@ -184,7 +184,7 @@ namespace BRIMEVEL.IDRF
         /// </summary>
         private TmBaseData tm = TmBaseData.Instance();
         private TmDicComponent tmDicComponentCustomColor = new TmDicComponent();
-        private void IntaliseTran()
+        private void InitialiseTranslations()
         {
             // for tranaslation
             this.tmDicComponentCustomColor.MultiLangTexts = new string[] {

@@ -112,8 +112,8 @@ namespace BRIMEVEL.IDRF
                 slIndex += (Offset + DateTicks.Length);
                 Offset = slIndex + headerLength;
                 Buffer.BlockCopy(ProductInfo, 0, Data, Offset, ProductInfo.Length);
-                SHA2Cw SHA2ABackup = new SHA2Cw(SHA2CwHashVariant.Variant256);
-                byte[] HashValue = SHA2ABackup.ComputeHash(Data, headerSize, Data.Length - headerSize);
+                SHA2Cw sha256 = new SHA2Cw(SHA2CwHashVariant.Variant256);
+                byte[] HashValue = sha256.ComputeHash(Data, headerSize, Data.Length - headerSize);
                 Buffer.BlockCopy(HashValue, 0, Data, slIndex, HashValue.Length);
                 m_duration = Environment.TickCount - start;
                 return Data;

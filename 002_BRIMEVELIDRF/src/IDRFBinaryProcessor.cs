@@ -1248,7 +1248,7 @@ public class IDRFBinaryProcessor
       return null;
     
     int targPage = -1;
-    int isPageBodyStart = -1;
+    int pageBodyStart = -1;
     int TargetPage = -1;
     bool needParent = true;
 
@@ -1457,7 +1457,7 @@ public class IDRFBinaryProcessor
             }
             break;
           case EXT_COMPRESSED_ELEMENT:
-            isPageBodyStart = ctr + doc_element_length;
+            pageBodyStart = ctr + doc_element_length;
             break;
           default:
             break;
@@ -2641,21 +2641,21 @@ public class IDRFBinaryProcessor
           
             if (BitConverter.ToInt32(Buffer, elementParsingOffset + 20) == EXT_CP_NONBODY) 
             {
-              int tmp1 = BitConverter.ToInt32(Buffer, elementParsingOffset + 12);
-              int tmp2 = BitConverter.ToInt32(Buffer, elementParsingOffset + 16);
+              int blockStartPage = BitConverter.ToInt32(Buffer, elementParsingOffset + 12);
+              int blockEndPage = BitConverter.ToInt32(Buffer, elementParsingOffset + 16);
               
               if (Mode.MultiThreaded && Mode.ThreadsCapacity != 1)
               {
-                if (tmp1 == tmp2 && Mode.ThreadsCapacity != 0) 
+                if (blockStartPage == blockEndPage && Mode.ThreadsCapacity != 0) 
                 {
                   BinaryProcessorBlockParameters tmpParams = 
                     new BinaryProcessorBlockParameters(Buffer, IDRF, 
                       Start, Count, elementParsingOffset, elementType, Mode);
-                  m_queueList[tmp1 % Mode.ThreadsCapacity].EnqueueTask(
+                  m_queueList[blockStartPage % Mode.ThreadsCapacity].EnqueueTask(
                     tmpParams);
                 }
               } else
-                if (Mode.ShouldProcessGivenBlock(tmp1, tmp2, elementType)) 
+                if (Mode.ShouldProcessGivenBlock(blockStartPage, blockEndPage, elementType)) 
                 {
                   int cmpLength = BitConverter.ToInt32(Buffer, elementParsingOffset + 20 + sizeof(int));
                   int dataStart = elementParsingOffset + 20 + sizeof(int) * 2;

@@ -498,7 +498,7 @@ namespace BRIMEVEL.IDRF
             if (DataLength < 0) return null;
             // The declared data length is clamped to what the window holds, so a header claiming
             // more bytes than were passed in cannot make the loop read past Start + Count.
-            int Rescued = Start + 20 + Math.Min(DataLength, Count - 20);
+            int DataEnd = Start + 20 + Math.Min(DataLength, Count - 20);
 
             bool? TB_Allowed = null;
             bool? T_Allowed = null;
@@ -511,23 +511,23 @@ namespace BRIMEVEL.IDRF
             float? Coeff = null;
 
             int i = Start + 20;
-            while (i < Rescued)
+            while (i < DataEnd)
             {
                 int Length = 0;
                 // Each element needs a 4-byte tag and, unless the tag is zero, a 4-byte length, so
                 // a partial element at the end ends parsing quietly instead of overrunning the
                 // buffer.
-                if (i > Rescued - 4) break;
+                if (i > DataEnd - 4) break;
                 int INAME = BitConverter.ToInt32(Buffer, i);
                 bool Break = false;
 
                 if (INAME != 0)
                 {
-                    if (i > Rescued - 8) break;
+                    if (i > DataEnd - 8) break;
                     int ElementLength = BitConverter.ToInt32(Buffer, i + 4);
                     // A negative length or one reaching past the clamped end stops parsing; the
                     // fields found so far are kept and judged by the completeness check below.
-                    if (ElementLength < 0 || ElementLength > Rescued - i - 8) break;
+                    if (ElementLength < 0 || ElementLength > DataEnd - i - 8) break;
                 }
 
                 switch (INAME)

@@ -766,30 +766,30 @@ namespace BRIMEVEL.IDRF
                 tfrp.Generation = m_gencounter;
 
                 //Build the FRD
-                float tmp = 0;
+                float totalWeight = 0;
                 //count the win pts
                 for (int i = 0; i != idrf.Document.MetaTagsCount; i++)
                 {
-                    TMetaTag tmp2 = idrf.Document.GetMetaTag(i, Dimention.Y);
-                    tmp += tmp2.ElementFlags.IsDeleted ? 0 : GetTagWeight(tmp2);
+                    TMetaTag metaTag = idrf.Document.GetMetaTag(i, Dimention.Y);
+                    totalWeight += metaTag.ElementFlags.IsDeleted ? 0 : GetTagWeight(metaTag);
                 }
                 // With no non-deleted weight, the empty pattern is returned and no division by
                 // zero happens.
-                if (tmp == 0)
+                if (totalWeight == 0)
                     return tfrp;
                 int percent = 0;
                 for (int i = 0; i != idrf.Document.MetaTagsCount; i++)
                 {
-                    TMetaTag tmp2 = idrf.Document.GetMetaTag(i, Dimention.Y);
+                    TMetaTag metaTag = idrf.Document.GetMetaTag(i, Dimention.Y);
                     // Each tag's share is floored to whole percent of the total weight. Shares
                     // that come out as 0 are left out, and deleted tags are added with importance
                     // 0.
-                    int tmppercent = Convert.ToInt32(Math.Floor(GetTagWeight(tmp2) * 100 / tmp));
+                    int tmppercent = Convert.ToInt32(Math.Floor(GetTagWeight(metaTag) * 100 / totalWeight));
                     if (tmppercent == 0)
                         continue;
-                    if (!tmp2.ElementFlags.IsDeleted)
+                    if (!metaTag.ElementFlags.IsDeleted)
                         percent += tmppercent;
-                    tfrp.AddTag(tmp2, tmp2.ElementFlags.IsDeleted ? 0 : tmppercent);
+                    tfrp.AddTag(metaTag, metaTag.ElementFlags.IsDeleted ? 0 : tmppercent);
                 }
 
                 //Check whether the sum of the weights is equal to 100%, if not normalize it
@@ -832,21 +832,21 @@ namespace BRIMEVEL.IDRF
             TFRP tfrp = new TFRP();
 
             //count the win pts
-            float tmp = 0;
+            float totalWeight = 0;
             for (int i = 0; i != idrf.Document.MetaTagsCount; i++)
             {
-                TMetaTag tmp2 = idrf.Document.GetMetaTag(i, Dimention.Y);
-                tmp += tmp2.ElementFlags.IsDeleted ? 0 : GetTagWeight(tmp2);
+                TMetaTag metaTag = idrf.Document.GetMetaTag(i, Dimention.Y);
+                totalWeight += metaTag.ElementFlags.IsDeleted ? 0 : GetTagWeight(metaTag);
             }
             for (int i = 0; i != idrf.Document.MetaTagsCount; i++)
             {
-                TMetaTag tmp2 = idrf.Document.GetMetaTag(i, Dimention.Y);
-                if (tmp2.ElementFlags.IsDeleted && IgnoreDeleted)
+                TMetaTag metaTag = idrf.Document.GetMetaTag(i, Dimention.Y);
+                if (metaTag.ElementFlags.IsDeleted && IgnoreDeleted)
                     continue;
                 // Unlike BuildFRP, a zero total does not end the build. Every non-deleted weight
                 // is then 0, so each tag gets a share of 0.
-                int tmppercent = tmp == 0 ? 0 : Convert.ToInt32(GetTagWeight(tmp2) * 100 / tmp);
-                tfrp.AddTag(tmp2, tmp2.ElementFlags.IsDeleted ? 0 : tmppercent);
+                int tmppercent = totalWeight == 0 ? 0 : Convert.ToInt32(GetTagWeight(metaTag) * 100 / totalWeight);
+                tfrp.AddTag(metaTag, metaTag.ElementFlags.IsDeleted ? 0 : tmppercent);
             }
 
             return tfrp;

@@ -5201,7 +5201,7 @@ namespace BRIMEVEL.IDRF
 
                 int mainLen = Start + 20 + BitConverter.ToInt32(Buffer, Start + 4);
 
-                float? alhpa = null;
+                float? alpha = null;
 
                 int loopRunningOffset = Start + 20;
 
@@ -5224,7 +5224,7 @@ namespace BRIMEVEL.IDRF
                         case typeFillPathNonZero_Alpha:
                             {
                                 if ((len = BitConverter.ToInt32(Buffer, loopRunningOffset + 4)) != 0)
-                                    alhpa = BitConverter.ToSingle(Buffer, loopRunningOffset + 8);
+                                    alpha = BitConverter.ToSingle(Buffer, loopRunningOffset + 8);
                                 break;
                             }
                         default:
@@ -5240,7 +5240,7 @@ namespace BRIMEVEL.IDRF
 
                 // A missing or empty alpha element gives a fill that uses the colour's own alpha.
                 FillPathNonZero ret = new FillPathNonZero(parent);
-                ret.m_fillAlpha = alhpa;
+                ret.m_fillAlpha = alpha;
                 return ret;
 
             }
@@ -5552,7 +5552,7 @@ namespace BRIMEVEL.IDRF
 
                 int mainLen = Start + 20 + BitConverter.ToInt32(Buffer, Start + 4);
 
-                float? alhpa = null;
+                float? alpha = null;
 
                 int loopRunningOffset = Start + 20;
 
@@ -5575,7 +5575,7 @@ namespace BRIMEVEL.IDRF
                         case typeFillPathEvenOdd_Alpha:
                             {
                                 if ((len = BitConverter.ToInt32(Buffer, loopRunningOffset + 4)) != 0)
-                                    alhpa = BitConverter.ToSingle(Buffer, loopRunningOffset + 8);
+                                    alpha = BitConverter.ToSingle(Buffer, loopRunningOffset + 8);
                                 break;
                             }
                         default:
@@ -5590,7 +5590,7 @@ namespace BRIMEVEL.IDRF
                 }
 
                 FillPathEvenOdd ret = new FillPathEvenOdd(parent);
-                ret.m_fillAlpha = alhpa;
+                ret.m_fillAlpha = alpha;
                 return ret;
             }
 
@@ -5854,7 +5854,7 @@ namespace BRIMEVEL.IDRF
 
                 int mainLen = Start + 20 + BitConverter.ToInt32(Buffer, Start + 4);
 
-                float? alhpa = null;
+                float? alpha = null;
 
                 int loopRunningOffset = Start + 20;
 
@@ -5877,7 +5877,7 @@ namespace BRIMEVEL.IDRF
                         case typeStrokePath_Alpha:
                             {
                                 if ((len = BitConverter.ToInt32(Buffer, loopRunningOffset + 4)) != 0)
-                                    alhpa = BitConverter.ToSingle(Buffer, loopRunningOffset + 8);
+                                    alpha = BitConverter.ToSingle(Buffer, loopRunningOffset + 8);
                                 break;
                             }
                         default:
@@ -5892,7 +5892,7 @@ namespace BRIMEVEL.IDRF
                 }
 
                 StrokePath ret = new StrokePath(parent);
-                ret.m_strokeAlpha = alhpa;
+                ret.m_strokeAlpha = alpha;
                 return ret;
 
             }
@@ -6773,20 +6773,20 @@ namespace BRIMEVEL.IDRF
                     if (Wrappers.Count == 0 || (LastWrapperOp != null && LastWrapperOp.GroupType == EnumOperationGroupType.Path))
                         Wrappers.Add(new Wrapper(this, Wrappers.Count));
 
-                    Wrapper MyOwnWrapperDudeLol = Wrappers[Wrappers.Count - 1];
+                    Wrapper lastWrapper = Wrappers[Wrappers.Count - 1];
 
 
-                    gOp.SetWrappingParent(MyOwnWrapperDudeLol);
+                    gOp.SetWrappingParent(lastWrapper);
 
                     // Only geometric and Path operations are kept in the wrapper. Parameter
                     // operations are applied once, and their effect is captured in the state
                     // snapshot below.
                     if (gOp.GroupType == EnumOperationGroupType.GeomtricalGraphicalElemts || gOp.GroupType == EnumOperationGroupType.Path)
                     {
-                        MyOwnWrapperDudeLol.GraphicalOperations.Add(gOp);
+                        lastWrapper.GraphicalOperations.Add(gOp);
 
-                        MyOwnWrapperDudeLol.AlwaysRender |= gOp is SetClippingPathNonZero;
-                        MyOwnWrapperDudeLol.GfxStateManip |= (gOp is PushGraphicsStack) || (gOp is PopGraphicsStack);
+                        lastWrapper.AlwaysRender |= gOp is SetClippingPathNonZero;
+                        lastWrapper.GfxStateManip |= (gOp is PushGraphicsStack) || (gOp is PopGraphicsStack);
                     }
 
 
@@ -7424,7 +7424,7 @@ namespace BRIMEVEL.IDRF
                 ManuallyReplaceGraphicsPath _mrgp;
                 PushGraphicsStack _pgsp;
                 PopGraphicsStack _pgsp2;
-                EndNoStroke _ensrwrghtp;
+                EndNoStroke _ensp;
                 CloseStrokePath _cspp2;
                 ChangeMiterLimit _cml;
                 SetClippingPathNonZero _cpnz;
@@ -7518,8 +7518,8 @@ namespace BRIMEVEL.IDRF
                                         rslt.AddOperatorToList(_cspp2);
                                     break;
                                 case typeEndNoStroke:
-                                    if ((_ensrwrghtp = EndNoStroke.FromArray(Buffer, BinRes, loopRunningOffset + 8, len)) != null)
-                                        rslt.AddOperatorToList(_ensrwrghtp);
+                                    if ((_ensp = EndNoStroke.FromArray(Buffer, BinRes, loopRunningOffset + 8, len)) != null)
+                                        rslt.AddOperatorToList(_ensp);
                                     break;
                                 case typeManuallyReplaceGraphicsPath:
                                     if ((_mrgp = ManuallyReplaceGraphicsPath.FromArray(Buffer, BinRes, loopRunningOffset + 8, len)) != null)

@@ -255,41 +255,41 @@ namespace BRIMEVEL.IDRF
             else
                 totalSize = wr.GetExpectedBufferLength(new byte[][] { bGraphics, bHeader, bFooter, bHeight, bWidth, bIndex, bpWordsCount, bpParagraphsCount, bpTablesCount, bpMetaTagsCount, bpGraphsCount, bpTextBoxCount, bpAnchorsCount, bpKeyWordsCount, bpImagesCount });
 
-            byte[] Word = wr.AllocateMemory(totalSize, 0);
+            byte[] pageRecord = wr.AllocateMemory(totalSize, 0);
 
             wr.SetRunningOffset(0);
             // The record header takes the first 20 bytes; the page index is written into it twice
             // and again as the mfPageIndex field.
-            wr.WriteHeader(Word, (int)EFieldMarkers.mtPage, totalSize, 0, m_index, m_index);
+            wr.WriteHeader(pageRecord, (int)EFieldMarkers.mtPage, totalSize, 0, m_index, m_index);
             wr.SetRunningOffset(20);
             // Height and width are written with the float markers (mfPageHeight2, mfPageWidth2)
             // that FromArray reads with ToSingle.
-            wr.WriteDataElement(bHeight, Word, (int)EFieldMarkers.mfPageHeight2);
-            wr.WriteDataElement(bWidth, Word, (int)EFieldMarkers.mfPageWidth2);
-            wr.WriteDataElement(bHeader, Word, (int)EFieldMarkers.mtPageHeader);
-            wr.WriteDataElement(bFooter, Word, (int)EFieldMarkers.mtPageFooter);
-            wr.WriteDataElement(bGraphics, Word, (int)EFieldMarkers.mtPageGfx);
-            wr.WriteDataElement(bIndex, Word, (int)EFieldMarkers.mfPageIndex);
+            wr.WriteDataElement(bHeight, pageRecord, (int)EFieldMarkers.mfPageHeight2);
+            wr.WriteDataElement(bWidth, pageRecord, (int)EFieldMarkers.mfPageWidth2);
+            wr.WriteDataElement(bHeader, pageRecord, (int)EFieldMarkers.mtPageHeader);
+            wr.WriteDataElement(bFooter, pageRecord, (int)EFieldMarkers.mtPageFooter);
+            wr.WriteDataElement(bGraphics, pageRecord, (int)EFieldMarkers.mtPageGfx);
+            wr.WriteDataElement(bIndex, pageRecord, (int)EFieldMarkers.mfPageIndex);
 
             // The counter fields are written only when the parent document has a page at this
             // index; the reader skips them as unknown markers.
             if (flgDosyscounts)
             {
 
-                wr.WriteDataElement(bpWordsCount, Word, (int)EFieldMarkers.mfWordscount);
-                wr.WriteDataElement(bpParagraphsCount, Word, (int)EFieldMarkers.mfParagraphscount);
-                wr.WriteDataElement(bpTablesCount, Word, (int)EFieldMarkers.mfTablecount);
-                wr.WriteDataElement(bpMetaTagsCount, Word, (int)EFieldMarkers.mfMetaTagscount);
-                wr.WriteDataElement(bpGraphsCount, Word, (int)EFieldMarkers.mfGraphscount);
-                wr.WriteDataElement(bpTextBoxCount, Word, (int)EFieldMarkers.mfTextBoxcount);
-                wr.WriteDataElement(bpAnchorsCount, Word, (int)EFieldMarkers.mfAnchorcount);
-                wr.WriteDataElement(bpKeyWordsCount, Word, (int)EFieldMarkers.mfKeywordscount);
-                wr.WriteDataElement(bpImagesCount, Word, (int)EFieldMarkers.mfImagescount);
+                wr.WriteDataElement(bpWordsCount, pageRecord, (int)EFieldMarkers.mfWordscount);
+                wr.WriteDataElement(bpParagraphsCount, pageRecord, (int)EFieldMarkers.mfParagraphscount);
+                wr.WriteDataElement(bpTablesCount, pageRecord, (int)EFieldMarkers.mfTablecount);
+                wr.WriteDataElement(bpMetaTagsCount, pageRecord, (int)EFieldMarkers.mfMetaTagscount);
+                wr.WriteDataElement(bpGraphsCount, pageRecord, (int)EFieldMarkers.mfGraphscount);
+                wr.WriteDataElement(bpTextBoxCount, pageRecord, (int)EFieldMarkers.mfTextBoxcount);
+                wr.WriteDataElement(bpAnchorsCount, pageRecord, (int)EFieldMarkers.mfAnchorcount);
+                wr.WriteDataElement(bpKeyWordsCount, pageRecord, (int)EFieldMarkers.mfKeywordscount);
+                wr.WriteDataElement(bpImagesCount, pageRecord, (int)EFieldMarkers.mfImagescount);
 
             }
 
 
-            return Word;
+            return pageRecord;
         }
 
         /// <summary>
@@ -340,32 +340,32 @@ namespace BRIMEVEL.IDRF
             else
                 totalSize = wr.GetExpectedBufferLength(new byte[][] { bpHeight, bpWidth, bpWordsCount, bpParagraphsCount, bpTablesCount, bpMetaTagsCount, bpGraphsCount, bpTextBoxCount, bpAnchorsCount, bpKeyWordsCount, bpImagesCount, bHeader, bFooter });
 
-            byte[] Word = wr.AllocateMemory(totalSize, 0);
+            byte[] pageRecord = wr.AllocateMemory(totalSize, 0);
 
             wr.SetRunningOffset(0);
-            wr.WriteHeader(Word, (int)EFieldMarkers.mtPageSize, totalSize, 0, m_index, m_index);
+            wr.WriteHeader(pageRecord, (int)EFieldMarkers.mtPageSize, totalSize, 0, m_index, m_index);
             wr.SetRunningOffset(20);
             // The size is written as floats under the float markers, as ToArray writes it.
-            wr.WriteDataElement(bpHeight, Word, (int)EFieldMarkers.mfPageHeight2);
-            wr.WriteDataElement(bpWidth, Word, (int)EFieldMarkers.mfPageWidth2);
+            wr.WriteDataElement(bpHeight, pageRecord, (int)EFieldMarkers.mfPageHeight2);
+            wr.WriteDataElement(bpWidth, pageRecord, (int)EFieldMarkers.mfPageWidth2);
 
             if (flg)
             {
 
-                wr.WriteDataElement(bpWordsCount, Word, (int)EFieldMarkers.mfWordscount);
-                wr.WriteDataElement(bpParagraphsCount, Word, (int)EFieldMarkers.mfParagraphscount);
-                wr.WriteDataElement(bpTablesCount, Word, (int)EFieldMarkers.mfTablecount);
-                wr.WriteDataElement(bpMetaTagsCount, Word, (int)EFieldMarkers.mfMetaTagscount);
-                wr.WriteDataElement(bpGraphsCount, Word, (int)EFieldMarkers.mfGraphscount);
-                wr.WriteDataElement(bpTextBoxCount, Word, (int)EFieldMarkers.mfTextBoxcount);
-                wr.WriteDataElement(bpAnchorsCount, Word, (int)EFieldMarkers.mfAnchorcount);
-                wr.WriteDataElement(bpKeyWordsCount, Word, (int)EFieldMarkers.mfKeywordscount);
-                wr.WriteDataElement(bpImagesCount, Word, (int)EFieldMarkers.mfImagescount);
-                wr.WriteDataElement(bHeader, Word, (int)EFieldMarkers.mtPageHeader);
-                wr.WriteDataElement(bFooter, Word, (int)EFieldMarkers.mtPageFooter);
+                wr.WriteDataElement(bpWordsCount, pageRecord, (int)EFieldMarkers.mfWordscount);
+                wr.WriteDataElement(bpParagraphsCount, pageRecord, (int)EFieldMarkers.mfParagraphscount);
+                wr.WriteDataElement(bpTablesCount, pageRecord, (int)EFieldMarkers.mfTablecount);
+                wr.WriteDataElement(bpMetaTagsCount, pageRecord, (int)EFieldMarkers.mfMetaTagscount);
+                wr.WriteDataElement(bpGraphsCount, pageRecord, (int)EFieldMarkers.mfGraphscount);
+                wr.WriteDataElement(bpTextBoxCount, pageRecord, (int)EFieldMarkers.mfTextBoxcount);
+                wr.WriteDataElement(bpAnchorsCount, pageRecord, (int)EFieldMarkers.mfAnchorcount);
+                wr.WriteDataElement(bpKeyWordsCount, pageRecord, (int)EFieldMarkers.mfKeywordscount);
+                wr.WriteDataElement(bpImagesCount, pageRecord, (int)EFieldMarkers.mfImagescount);
+                wr.WriteDataElement(bHeader, pageRecord, (int)EFieldMarkers.mtPageHeader);
+                wr.WriteDataElement(bFooter, pageRecord, (int)EFieldMarkers.mtPageFooter);
 
             }
-            return Word;
+            return pageRecord;
         }
 
 

@@ -733,13 +733,13 @@ namespace BRIMEVEL.IDRF
                     _DataSize += _StringData.Length + 8;
                 }
 
-            List<byte[]> _FiltreredSubStrings = new List<byte[]>();
+            List<byte[]> _FilteredSubStrings = new List<byte[]>();
             if (m_FilteredSubStrings != null)
             {
                 foreach (string _String in m_FilteredSubStrings)
                 {
                     byte[] _StringData = Encoding.Unicode.GetBytes(_String);
-                    _FiltreredSubStrings.Add(_StringData);
+                    _FilteredSubStrings.Add(_StringData);
                     _DataSize += _StringData.Length + 8;
                 }
             }
@@ -826,7 +826,7 @@ namespace BRIMEVEL.IDRF
             foreach (byte[] _String in _IgnorableSubStrings)
                 _writer.WriteDataElement(_String, _out, ElementWriter.TByteArrayIgnorableSubstring);
 
-            foreach (byte[] _String in _FiltreredSubStrings)
+            foreach (byte[] _String in _FilteredSubStrings)
                 _writer.WriteDataElement(_String, _out, ElementWriter.TByteArrayFilteredSubstring);
 
             //----------------------------------
@@ -957,7 +957,7 @@ namespace BRIMEVEL.IDRF
             // stored value. Absent optional fields keep the constructor defaults.
             float? _MaxRowDistanceCoeff = null;
             List<string> _IgnorableSubStrings = new List<string>();
-            List<string> _FiltreredSubStrings = new List<string>();
+            List<string> _FilteredSubStrings = new List<string>();
             int? _MinrowsCount = null;
             int? _MaxMergeRowsCount = null;
             int? _MaxMergeWorstRowsCount = null;
@@ -1040,7 +1040,7 @@ namespace BRIMEVEL.IDRF
 
                     case ElementWriter.TByteArrayFilteredSubstring:
                         if ((_nb_bytes = BitConverter.ToInt32(Buffer, _index + 4)) != 0)
-                            _FiltreredSubStrings.Add(Encoding.Unicode.GetString(Buffer, _index + 8, _nb_bytes));
+                            _FilteredSubStrings.Add(Encoding.Unicode.GetString(Buffer, _index + 8, _nb_bytes));
                         break;
 
                     case ElementWriter.TintMinRowsCount:
@@ -1316,17 +1316,17 @@ namespace BRIMEVEL.IDRF
 
             //---------------
 
-            int _SheamFalseCursor = _contentend;
+            int _trailingCursor = _contentend;
 
             // The trailing region is only walked, never stored. A malformed element here stops the
             // walk but does not make the result null.
-            while (_SheamFalseCursor < _loopend)
+            while (_trailingCursor < _loopend)
             {
-                if (ReadElementSize(Buffer, _SheamFalseCursor, _loopend) < 0)
+                if (ReadElementSize(Buffer, _trailingCursor, _loopend) < 0)
                     break;
 
                 int _nb_bytes = 0;
-                int _OpKey = BitConverter.ToInt32(Buffer, _SheamFalseCursor);
+                int _OpKey = BitConverter.ToInt32(Buffer, _trailingCursor);
                 bool _Break = false;
                 switch (_OpKey)
                 {
@@ -1335,14 +1335,14 @@ namespace BRIMEVEL.IDRF
                         break;
 
                     default:
-                        _nb_bytes = BitConverter.ToInt32(Buffer, _SheamFalseCursor + 4);
+                        _nb_bytes = BitConverter.ToInt32(Buffer, _trailingCursor + 4);
                         break;
                 }
 
                 if (_Break)
                     break;
 
-                _SheamFalseCursor += _nb_bytes + 8;
+                _trailingCursor += _nb_bytes + 8;
             }
 
             //-----------
@@ -1352,7 +1352,7 @@ namespace BRIMEVEL.IDRF
                 TTableReconstructionHints _out = new TTableReconstructionHints();
                 _out.MaxRowDistanceCoeff = _MaxRowDistanceCoeff.Value;
                 _out.IgnorableSubStrings = _IgnorableSubStrings.ToArray();
-                _out.FilteredSubStrings = _FiltreredSubStrings.ToArray();
+                _out.FilteredSubStrings = _FilteredSubStrings.ToArray();
                 
                 _out.MinRowsCount = _MinrowsCount.Value;
                 _out.MaxMergeAlignedRowsCount = _MaxMergeRowsCount.Value;
