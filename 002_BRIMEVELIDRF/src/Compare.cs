@@ -11,9 +11,7 @@ namespace BRIMEVEL.IDRF
 
         public static float CompareX(float x, float y)
         {
-            float xCompareResult = 0;
-            xCompareResult = x - y;
-            return xCompareResult;
+            return x - y;
         }
 
         /// <summary>

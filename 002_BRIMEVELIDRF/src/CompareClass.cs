@@ -16,9 +16,7 @@ namespace BRIMEVEL.IDRF
 		{
 			public int Compare(TParagraph x, TParagraph y)
 			{
-				int aComp = 0;
-				aComp = (int)(x.Location.Left - y.Location.Left);
-				return aComp;
+				return (int)(x.Location.Left - y.Location.Left);
 			}
 		}
 		public class CompareTopLeftCoordinates : IComparer<TParagraph>
@@ -68,9 +66,7 @@ namespace BRIMEVEL.IDRF
         {
             public int Compare(TWord x, TWord y)
             {
-                int aComp = 0;
-                aComp = (int)(x.Location.Right - y.Location.Right);
-                return aComp;
+                return (int)(x.Location.Right - y.Location.Right);
             }
         }
         #endregion
@@ -110,8 +106,7 @@ namespace BRIMEVEL.IDRF
 
 		public static int CompareX(int obj1, int obj2)
 		{
-			int iCompResult = obj1 - obj2;
-			return iCompResult;
+			return obj1 - obj2;
 		}
 
 		/// <summary>

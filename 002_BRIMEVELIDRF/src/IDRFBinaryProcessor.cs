@@ -1282,7 +1282,7 @@ public class IDRFBinaryProcessor
             {
               int low = BitConverter.ToInt32(ByteBuffer, ctr + 12);
               int high = BitConverter.ToInt32(ByteBuffer, ctr + 16);
-              targPage = (int) low;
+              targPage = low;
               if (low == high && low == PageIndex)
               {
                 int cmpLength = BitConverter.ToInt32(ByteBuffer, ctr + 20 + sizeof(int));
@@ -1472,7 +1472,7 @@ public class IDRFBinaryProcessor
       return null;
     }
 
-    if (PageIndex > (int) targPage)
+    if (PageIndex > targPage)
     {
       TElementsCollection curCollection = Source.Document.GetElementsCollectionForPage(PageIndex);
       
@@ -1733,16 +1733,14 @@ public class IDRFBinaryProcessor
               bool unusedWasRestored = false;
               IDRF.BinaryRandomID = TIDRF.FromArray(array_root, ref IDRF, ref unusedWasRestored, this, ctrRoot, elementTotalLength);
               if (unusedWasRestored) {
-                string tmp = m_modeText + " Parser binary processor error: an attempt to merge two different documents into the same IDRF object was detected. This situation is not permitted, aborting...";
-                WriteToConsole(tmp);
+                WriteToConsole(m_modeText + " Parser binary processor error: an attempt to merge two different documents into the same IDRF object was detected. This situation is not permitted, aborting...");
               }
               RunningRestored = IDRF;
               break;
             case EXT_DOCUMENT_BODY: // TDC
               if (!IDRF.BinaryRandomID.HasValue && m_idrfBodyWasInitialized) {
                 if (TDocument.FromArray(array_root, this, ctrRoot, elementTotalLength, true) == null) {
-                  string tmp = m_modeText + " Parser binary processor error: could not restore a the TDocument element at 0x" + ctrRoot.ToString("X").PadLeft(8, '0') + ". This situation is not permitted, aborting...";
-                  WriteToConsole(tmp);
+                  WriteToConsole(m_modeText + " Parser binary processor error: could not restore a the TDocument element at 0x" + ctrRoot.ToString("X").PadLeft(8, '0') + ". This situation is not permitted, aborting...");
                   IDRF = null;
                   return;
                 }
@@ -1822,8 +1820,7 @@ public class IDRFBinaryProcessor
             TPage curBarePage = TPage.FromArray(src_container.ToArray(), this);
             if (curBarePage == null) 
             {
-              string tmp = m_modeText + " Parser binary processor error: could not restore a TPage element. This situation is not permitted, aborting...";
-              WriteToConsole(tmp);
+              WriteToConsole(m_modeText + " Parser binary processor error: could not restore a TPage element. This situation is not permitted, aborting...");
               IDRF = null;
               return;
             }
@@ -1901,8 +1898,7 @@ public class IDRFBinaryProcessor
                   if (!ContainsName(cw.Name))
                     AddWholeEntry(cw.Name, cw);
                 } else {
-                  string tmp = m_modeText + " Parser binary processor warning: could not restore a TWord element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
-                  WriteToConsole(tmp);
+                  WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TWord element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...");
                 }
                 break;
               case EXT_PARAGRAPH:
@@ -1920,12 +1916,10 @@ public class IDRFBinaryProcessor
                     if (!ContainsName(cp.Name))
                       AddWholeEntry(cp.Name, cp);
                   } else {
-                    string tmp = m_modeText + " Parser binary processor warning: could not restore a TParagraph element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
-                    WriteToConsole(tmp);
+                    WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TParagraph element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...");
                   }
                 } else {
-                  string tmp = m_modeText + " Parser binary processor warning: could not restore a TParagraph element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
-                  WriteToConsole(tmp);
+                  WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TParagraph element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...");
                 }
                 break;
               case EXT_KEYWORD:
@@ -1939,8 +1933,7 @@ public class IDRFBinaryProcessor
                   if (!ContainsName(keyword.Name))
                     AddWholeEntry(keyword.Name, keyword);
                 }  else {
-                  string tmp = m_modeText + " Parser binary processor warning: could not restore a TKeyword element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
-                  WriteToConsole(tmp);
+                  WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TKeyword element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...");
                 }
                 break;
               case EXT_METATAG:
@@ -1952,8 +1945,7 @@ public class IDRFBinaryProcessor
                   if (!ContainsName(metatag1.Name))
                     AddWholeEntry(metatag1.Name, metatag1);
                 } else {
-                  string tmp = m_modeText + " Parser binary processor warning: could not restore a TMetatag element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
-                  WriteToConsole(tmp);
+                  WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TMetatag element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...");
                 }
                 break;
               case EXT_GRAPH:
@@ -1965,8 +1957,7 @@ public class IDRFBinaryProcessor
                   if (!ContainsName(graph.Name))
                     AddWholeEntry(graph.Name, graph);
                 } else {
-                  string tmp = m_modeText + " Parser binary processor warning: could not restore a TGraph element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
-                  WriteToConsole(tmp);
+                  WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TGraph element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...");
                 }
                 break;
               case EXT_TEXTBOX:
@@ -1978,8 +1969,7 @@ public class IDRFBinaryProcessor
                   if (!ContainsName(textbox.Name))
                     AddWholeEntry(textbox.Name, textbox);
                 } else {
-                  string tmp = m_modeText + " Parser binary processor warning: could not restore a TTextbox element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
-                  WriteToConsole(tmp);
+                  WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TTextbox element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...");
                 }
                 break;
               case EXT_ANCHOR:
@@ -1989,8 +1979,7 @@ public class IDRFBinaryProcessor
                   if (!ContainsName(anchor.Name))
                     AddWholeEntry(anchor.Name, anchor);
                 } else {
-                  string tmp = m_modeText + " Parser binary processor warning: could not restore a TAnchor element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
-                  WriteToConsole(tmp);
+                  WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TAnchor element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...");
                 }
                 break;
               default:
@@ -2038,8 +2027,7 @@ public class IDRFBinaryProcessor
             if (!ContainsName(ti.Name))
               AddWholeEntry(ti.Name, ti);
           } else {
-            string tmp = m_modeText + " Parser binary processor warning: could not restore a TImage element at, skipping...";
-            WriteToConsole(tmp);
+            WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TImage element at, skipping...");
           }
         } else if (curBodyType == EXT_TEXTBOX) {
           // Textbox
@@ -2049,8 +2037,7 @@ public class IDRFBinaryProcessor
             IDRF.Document.AddTextBox(ttbx);
             ttbx.Name = tLastName;
           } else {
-            string tmp = m_modeText + " Parser binary processor warning: could not restore a TImage element at, skipping...";
-            WriteToConsole(tmp);
+            WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TImage element at, skipping...");
           }
         } else if (curBodyType == EXT_METATAG) {
           TMetaTag metatag = TMetaTag.FromArray(data_body, this, 0, data_body.Length);
@@ -2059,8 +2046,7 @@ public class IDRFBinaryProcessor
             IDRF.Document.AddMetaTag(metatag);
             metatag.Name = tLastName;
           } else {
-            string tmp = m_modeText + " Parser binary processor warning: could not restore a TImage element at, skipping...";
-            WriteToConsole(tmp);
+            WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TImage element at, skipping...");
           }
         } else if (curBodyType == EXT_KEYWORD) {
           TKeyword tkw = TKeyword.FromArray(data_body, this, 0, data_body.Length);
@@ -2069,8 +2055,7 @@ public class IDRFBinaryProcessor
             IDRF.Document.AddKeyword(tkw);
             tkw.Name = tLastName;
           } else {
-            string tmp = m_modeText + " Parser binary processor warning: could not restore a TImage element at, skipping...";
-            WriteToConsole(tmp);
+            WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TImage element at, skipping...");
           }
         } else if (curBodyType == EXT_GRAPH) {
           TGraph tg = TGraph.FromArray(data_body, this, 0, data_body.Length);
@@ -2079,8 +2064,7 @@ public class IDRFBinaryProcessor
             IDRF.Document.AddGraph(tg);
             tg.Name = tLastName;
           } else {
-            string tmp = m_modeText + " Parser binary processor warning: could not restore a TImage element at, skipping...";
-            WriteToConsole(tmp);
+            WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TImage element at, skipping...");
           }
         } else if (curBodyType == EXT_ANCHOR) {
           TAnchor ta = TAnchor.FromArray(data_body, this, 0, data_body.Length);
@@ -2089,8 +2073,7 @@ public class IDRFBinaryProcessor
             IDRF.Document.AddAnchor(ta);
             ta.Name = tLastName;
           } else {
-            string tmp = m_modeText + " Parser binary processor warning: could not restore a TImage element at, skipping...";
-            WriteToConsole(tmp);
+            WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TImage element at, skipping...");
           }
         } else {
           IDRF = null;
@@ -2123,8 +2106,7 @@ public class IDRFBinaryProcessor
               if (!ContainsName(ct_2.Name))
                 AddWholeEntry(ct_2.Name, ct_2);
             } else {
-              string tmp = m_modeText + " Parser binary processor warning: could not restore a TTable element, skipping...";
-              WriteToConsole(tmp);
+              WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TTable element, skipping...");
             }
           }
         }
@@ -2140,8 +2122,7 @@ public class IDRFBinaryProcessor
       {
         if (!ContainsInitializedEntry(rl.Key, Mode)) 
         {
-          string tmp = m_modeText + " Parser resolver warning: could not re-link the element \"" + rl.Key + "\" as it does not appear to be associated with the document - possibly being an orphaned element, skipping...";
-          WriteToConsole(tmp);
+          WriteToConsole(m_modeText + " Parser resolver warning: could not re-link the element \"" + rl.Key + "\" as it does not appear to be associated with the document - possibly being an orphaned element, skipping...");
           continue; 
         }
         ISaveable requiredElement = GetReference(rl.Key);
@@ -2150,8 +2131,7 @@ public class IDRFBinaryProcessor
           ISaveable requestedElement = m_rt[requesterInfo.Requester];
           if (requestedElement == null) 
           {
-            string tmp = m_modeText + " Parser resolver error: could not fetch the element \"" + requesterInfo.Requester + "\" as it does not appear to be associated with the document. Orphaned elements are not permitted to reference other document objects, aborting...";
-            WriteToConsole(tmp);
+            WriteToConsole(m_modeText + " Parser resolver error: could not fetch the element \"" + requesterInfo.Requester + "\" as it does not appear to be associated with the document. Orphaned elements are not permitted to reference other document objects, aborting...");
             IDRF = null;
             return;
           }
@@ -2369,14 +2349,12 @@ public class IDRFBinaryProcessor
                 break;
             }
           } else if (requestedElement != null) {
-            string tmp = m_modeText + " Parser resolver warning: the referencing element is of an unknown type, skipping...";
-            WriteToConsole(tmp);
+            WriteToConsole(m_modeText + " Parser resolver warning: the referencing element is of an unknown type, skipping...");
           }
           if (suppressMessage) {
-            string tmp = m_modeText + " Parser resolver warning: the associated field within the referencing value (0x" 
+            WriteToConsole(m_modeText + " Parser resolver warning: the associated field within the referencing value (0x" 
               + requesterInfo.Identifier.ToString("X").PadLeft(8, '0') 
-              + ") was not recognized, skipping...";
-            WriteToConsole(tmp);
+              + ") was not recognized, skipping...");
           }
         }
       }
@@ -2527,8 +2505,7 @@ public class IDRFBinaryProcessor
               ParseByteBuffer(bufpartdec, ref IDRF, 0, bufpartdec.Length, Mode, true);
             if (IDRF == null) 
             {
-              string tmp = m_modeText + " Error parsing an IDRF Page at 0x" + Index.ToString("X").PadLeft(8, '0') + ", aborting...";
-              WriteToConsole(tmp);
+              WriteToConsole(m_modeText + " Error parsing an IDRF Page at 0x" + Index.ToString("X").PadLeft(8, '0') + ", aborting...");
               lock (m_multiThreadErrorStatusLockObject)
                 if (!m_multiThreadedError.HasValue) m_multiThreadedError = tpage;             
               return false;
@@ -2626,8 +2603,7 @@ public class IDRFBinaryProcessor
               
               if (IDRF == null) 
               {
-                string tmp = m_modeText + " Parser binary processor error: could not decompress the compressed IDRF document stream at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ". This situation is not permitted, aborting...";
-                WriteToConsole(tmp);
+                WriteToConsole(m_modeText + " Parser binary processor error: could not decompress the compressed IDRF document stream at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ". This situation is not permitted, aborting...");
                 return;
               }
             }
@@ -2693,8 +2669,7 @@ public class IDRFBinaryProcessor
                   
                   if (IDRF == null) 
                   {
-                    string tmp = m_modeText + " Parser binary processor error: could not decompress a compressed IDRF page stream at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ". This situation is not permitted, aborting...";
-                    WriteToConsole(tmp);
+                    WriteToConsole(m_modeText + " Parser binary processor error: could not decompress a compressed IDRF page stream at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ". This situation is not permitted, aborting...");
                     return;
                   }
                 }
@@ -2707,20 +2682,17 @@ public class IDRFBinaryProcessor
             m_idrfBodyWasInitialized = m_random_id != null || !Mode.FlagsPerPageProcessing;
             if (IDRF.BinaryRandomID == null && !m_idrfBodyWasInitialized && Mode.FlagsPerPageProcessing) 
             {
-              string tmp = m_modeText + " Parser binary processor error: could not restore a the TIDRF contaienr element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ". This situation is not permitted, aborting...";
-              WriteToConsole(tmp);
+              WriteToConsole(m_modeText + " Parser binary processor error: could not restore a the TIDRF contaienr element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ". This situation is not permitted, aborting...");
               IDRF = null;
               return;
             } else if (wasRestored) {
-              string tmp = m_modeText + " Parser binary processor error: an attempt to merge two different documents into the same IDRF object was detected. This situation is not permitted, aborting...";
-              WriteToConsole(tmp);
+              WriteToConsole(m_modeText + " Parser binary processor error: an attempt to merge two different documents into the same IDRF object was detected. This situation is not permitted, aborting...");
             }
             break;
           case EXT_DOCUMENT_BODY:
             if (IDRF.BinaryRandomID == null && m_idrfBodyWasInitialized) {
               if (TDocument.FromArray(Buffer, this, elementParsingOffset, elementTotalLength, true) == null) {
-                string tmp = m_modeText + " Parser binary processor error: could not restore a the TDocument element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ". This situation is not permitted, aborting...";
-                WriteToConsole(tmp);
+                WriteToConsole(m_modeText + " Parser binary processor error: could not restore a the TDocument element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ". This situation is not permitted, aborting...");
                 IDRF = null;
                 return;
               }
@@ -2751,8 +2723,7 @@ public class IDRFBinaryProcessor
                   AddWholeEntry(cw.Name, cw);
               }
             } else {
-              string tmp = m_modeText + " Parser binary processor warning: could not restore a TWord element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
-              WriteToConsole(tmp);
+              WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TWord element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...");
             }
             break;
           case EXT_IMAGE:
@@ -2784,8 +2755,7 @@ public class IDRFBinaryProcessor
                 if (!ContainsName(ti_2.Name))
                   AddWholeEntry(ti_2.Name, ti_2);
               } else {
-                string tmp = m_modeText + " Parser binary processor warning: could not restore a TImage element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
-                WriteToConsole(tmp);
+                WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TImage element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...");
               }
             }
             break;
@@ -2816,8 +2786,7 @@ public class IDRFBinaryProcessor
                 }
               }
             } else {
-              string tmp = m_modeText + " Parser binary processor warning: could not restore a TParagraph element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
-              WriteToConsole(tmp);
+              WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TParagraph element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...");
             }
             break;
           case EXT_KEYWORD:
@@ -2840,8 +2809,7 @@ public class IDRFBinaryProcessor
                   AddWholeEntry(keyword.Name, keyword);
               }
             } else {
-              string tmp = m_modeText + " Parser binary processor warning: could not restore a TKeyword element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
-              WriteToConsole(tmp);
+              WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TKeyword element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...");
             }
             break;
           case EXT_TABLE:
@@ -2868,8 +2836,7 @@ public class IDRFBinaryProcessor
                     AddWholeEntry(ct_2.Name, ct_2);
                 }
               } else {
-                string tmp = m_modeText + " Parser binary processor warning: could not restore a TTable element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
-                WriteToConsole(tmp);
+                WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TTable element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...");
               }
             }
             break;
@@ -2892,8 +2859,7 @@ public class IDRFBinaryProcessor
                   AddWholeEntry(metatag_2.Name, metatag_2);
               }
             } else {
-              string tmp = m_modeText + " Parser binary processor warning: could not restore a TMetatag element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
-              WriteToConsole(tmp);
+              WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TMetatag element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...");
             }
             break;
           case EXT_GRAPH:
@@ -2914,8 +2880,7 @@ public class IDRFBinaryProcessor
                   AddWholeEntry(graph.Name, graph);
               }
             } else {
-              string tmp = m_modeText + " Parser binary processor warning: could not restore a TGraph element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
-              WriteToConsole(tmp);
+              WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TGraph element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...");
             }
             break;
           case EXT_TEXTBOX:
@@ -2936,8 +2901,7 @@ public class IDRFBinaryProcessor
                   AddWholeEntry(textbox.Name, textbox);
               }
             } else {
-              string tmp = m_modeText + " Parser binary processor warning: could not restore a TTextbox element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
-              WriteToConsole(tmp);
+              WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TTextbox element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...");
             }
             break;
           case EXT_ANCHOR:
@@ -2949,8 +2913,7 @@ public class IDRFBinaryProcessor
                   AddWholeEntry(anchor.Name, anchor);
               }
             } else {
-              string tmp = m_modeText + " Parser binary processor warning: could not restore a TAnchor element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...";
-              WriteToConsole(tmp);
+              WriteToConsole(m_modeText + " Parser binary processor warning: could not restore a TAnchor element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ", skipping...");
             }
             break;
           case EXT_BARE_PAGE:
@@ -2991,8 +2954,7 @@ public class IDRFBinaryProcessor
                 tmpPage.Graphics = page.Graphics;
               }
             } else {
-              string tmp = m_modeText + " Parser binary processor error: could not restore a TPage element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ". This situation is not permitted, aborting...";
-              WriteToConsole(tmp);
+              WriteToConsole(m_modeText + " Parser binary processor error: could not restore a TPage element at 0x" + elementParsingOffset.ToString("X").PadLeft(8, '0') + ". This situation is not permitted, aborting...");
               IDRF = null;
               return;
             }
@@ -3036,8 +2998,7 @@ public class IDRFBinaryProcessor
         {
           if (!ContainsInitializedEntry(rl.Key, Mode)) 
           {
-            string tmp = m_modeText + " Parser resolver warning: could not re-link the element \"" + rl.Key + "\" as it does not appear to be associated with the document - possibly being an orphaned element, skipping...";
-            WriteToConsole(tmp);
+            WriteToConsole(m_modeText + " Parser resolver warning: could not re-link the element \"" + rl.Key + "\" as it does not appear to be associated with the document - possibly being an orphaned element, skipping...");
             continue; 
           }
           ISaveable requiredElement = GetReference(rl.Key);
@@ -3046,8 +3007,7 @@ public class IDRFBinaryProcessor
             ISaveable requestedElement = m_rt[requesterInfo.Requester];
             if (requestedElement == null) 
             {
-              string tmp = m_modeText + " Parser resolver error: could not fetch the element \"" + requesterInfo.Requester + "\" as it does not appear to be associated with the document. Orphaned elements are not permitted to reference other document objects, aborting...";
-              WriteToConsole(tmp);
+              WriteToConsole(m_modeText + " Parser resolver error: could not fetch the element \"" + requesterInfo.Requester + "\" as it does not appear to be associated with the document. Orphaned elements are not permitted to reference other document objects, aborting...");
               IDRF = null;
               return;
             }
@@ -3265,14 +3225,12 @@ public class IDRFBinaryProcessor
                   break;
               }
             } else if (requestedElement != null) {
-              string tmp = m_modeText + " Parser resolver warning: the referencing element is of an unknown type, skipping...";
-              WriteToConsole(tmp);
+              WriteToConsole(m_modeText + " Parser resolver warning: the referencing element is of an unknown type, skipping...");
             }
             if (suppressMessage) {
-              string tmp = m_modeText + " Parser resolver warning: the associated field within the referencing value (0x" 
+              WriteToConsole(m_modeText + " Parser resolver warning: the associated field within the referencing value (0x" 
                 + requesterInfo.Identifier.ToString("X").PadLeft(8, '0') 
-                + ") was not recognized, skipping...";
-              WriteToConsole(tmp);
+                + ") was not recognized, skipping...");
             }
           }
         }
@@ -3315,9 +3273,7 @@ public class IDRFBinaryProcessor
   
   internal bool RemoveReference(string Name)
   {
-    bool retval = true;
-    retval = m_rt.Remove(Name);
-    return retval;
+    return m_rt.Remove(Name);
   }
 
   internal void ClearRestorationTable() 
@@ -3361,9 +3317,7 @@ public class IDRFBinaryProcessor
   
   internal bool ContainsName(string Name)
   {
-    bool retval = true;
-    retval = m_rt.ContainsKey(Name);
-    return retval;
+    return m_rt.ContainsKey(Name);
   }
   
   internal bool ContainsInitializedEntry(string Name, BinaryProcessorDecoderMode Mode)

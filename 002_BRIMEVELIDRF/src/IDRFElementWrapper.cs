@@ -468,21 +468,21 @@ namespace BRIMEVEL.IDRF
 			if (Location.StartPage == Location.EndPage)
 			{
 				Top = Math.Max(topLeft.Top, PrevBottomC);
-				H = Math.Min(bottomRight.Bottom, (PrevBottomC + (float)page.Height * sf)) - Top;
+				H = Math.Min(bottomRight.Bottom, (PrevBottomC + page.Height * sf)) - Top;
 			}
 			else
 			{
 				// Middle pages of a multi-page element fill the whole page height. Only the start
 				// and end pages are clipped to the element's own top and bottom.
 				Top = ((page.Index == Location.StartPage) ? Math.Max(topLeft.Top, PrevBottomC) : PrevBottomC);
-				H = ((page.Index == Location.EndPage) ? Math.Min(bottomRight.Bottom, (PrevBottomC + (float)page.Height * sf)) : (PrevBottomC + (float)page.Height * sf)) - Top;
+				H = ((page.Index == Location.EndPage) ? Math.Min(bottomRight.Bottom, (PrevBottomC + page.Height * sf)) : (PrevBottomC + page.Height * sf)) - Top;
 			}
 			// Clip to the visible container height and to the scaled page width, so the rectangle
 			// never extends past either.
 			if ((Top + H) > ContainerHeightC)
 				H = ContainerHeightC - Top;
-			if ((Left + W) > (float)page.Width * sf)
-				W = (float)page.Width * sf - Left;
+			if ((Left + W) > page.Width * sf)
+				W = page.Width * sf - Left;
 			return new RectangleF(Left, Top, W, H);
 		}
 		/// <summary>
@@ -521,7 +521,7 @@ namespace BRIMEVEL.IDRF
 				}
 				OffsetI.Y = Convert.ToInt32(Convert.ToSingle(PrevBottomC) / sf);
 				// Pages are stacked with a 2-pixel gap between them.
-				PrevBottomC += (int)((((float)page.Height) * sf)) + 2;
+				PrevBottomC += (int)(page.Height * sf) + 2;
 			}
 			return new RectangleF(Left, Top, Right - Left, Bottom - Top);
 		}

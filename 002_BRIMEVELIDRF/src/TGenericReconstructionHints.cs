@@ -511,7 +511,7 @@ namespace BRIMEVEL.IDRF
             
             // Tolerances are in units of one fifth of the height. Example: Height 50 gives a
             // factor of 10, and Top 1.25 gives 13 after rounding up.
-            float scaleFactor = (float)Height / 5f;            
+            float scaleFactor = Height / 5f;            
             normalized.Bottom = (int)(Math.Ceiling((double)(this.Bottom * scaleFactor)));
             normalized.Top = (int)(Math.Ceiling((double)(this.Top * scaleFactor)));
             normalized.Left = (int)(Math.Ceiling((double)(this.Left * scaleFactor)));

@@ -839,13 +839,13 @@ namespace BRIMEVEL.IDRF
                     case (int)InternalBrushParam.PathGradientAlt_CenterPoint_2:
                         // The centre point is built only when the X element was seen first;
                         // FocusScales follows the same rule below.
-                        if ((cnt = BitConverter.ToInt32(Buffer, vals + 4)) != 0 && f11 != null) p1 = new PointF((float)f11.Value, BitConverter.ToSingle(Buffer, vals + 8));
+                        if ((cnt = BitConverter.ToInt32(Buffer, vals + 4)) != 0 && f11 != null) p1 = new PointF(f11.Value, BitConverter.ToSingle(Buffer, vals + 8));
                         break;
                     case (int)InternalBrushParam.PathGradientAlt_FocusScales_1:
                         if ((cnt = BitConverter.ToInt32(Buffer, vals + 4)) != 0) f12 = BitConverter.ToSingle(Buffer, vals + 8);
                         break;
                     case (int)InternalBrushParam.PathGradientAlt_FocusScales_2:
-                        if ((cnt = BitConverter.ToInt32(Buffer, vals + 4)) != 0 && f12 != null) p2 = new PointF((float)f12.Value, BitConverter.ToSingle(Buffer, vals + 8));
+                        if ((cnt = BitConverter.ToInt32(Buffer, vals + 4)) != 0 && f12 != null) p2 = new PointF(f12.Value, BitConverter.ToSingle(Buffer, vals + 8));
                         break;
                     case (int)InternalBrushParam.PathGradientAlt_WrapMode:
                         if ((cnt = BitConverter.ToInt32(Buffer, vals + 4)) != 0) wrap = (WrapMode)BitConverter.ToInt32(Buffer, vals + 8);

@@ -445,7 +445,7 @@ namespace BRIMEVEL.IDRF
                             // header by name happens under its common lock.
                             lock (BinRes.Mode.CommonLockObject)
                             {
-                                BinRes.AddWholeEntry(NewHeader.Name, (ISaveable)NewHeader);
+                                BinRes.AddWholeEntry(NewHeader.Name, NewHeader);
                             }
                         }
                         break;
@@ -456,7 +456,7 @@ namespace BRIMEVEL.IDRF
                             NewFooter = TFooter.FromArray(Buffer, BinRes, (iStart + 8), length);
                             lock (BinRes.Mode.CommonLockObject)
                             {
-                                BinRes.AddWholeEntry(NewFooter.Name, (ISaveable)NewFooter);
+                                BinRes.AddWholeEntry(NewFooter.Name, NewFooter);
                             }
                         }
                         break;
@@ -512,7 +512,7 @@ namespace BRIMEVEL.IDRF
                 }
                 // Advances past the 8-byte field header and its data; for example a 4-byte float
                 // field moves iStart on by 12.
-                iStart += ((int)length + 8);
+                iStart += (length + 8);
             }
 
             // Make Sure that we read all the Members

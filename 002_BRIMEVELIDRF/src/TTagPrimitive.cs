@@ -164,7 +164,7 @@ namespace BRIMEVEL.IDRF
                         break;
                     case 33619968:
                         if ((InnerDataSize = BitConverter.ToInt32(Buffer, RunningOffset + 4)) != 0)
-                            Location = TLocation.FromArray(Buffer, (IDRFBinaryProcessor)null, RunningOffset + 8, InnerDataSize);
+                            Location = TLocation.FromArray(Buffer, null, RunningOffset + 8, InnerDataSize);
                         break;
                     case 33685504:
                         if ((InnerDataSize = BitConverter.ToInt32(Buffer, RunningOffset + 4)) != 0)

@@ -681,7 +681,7 @@ namespace BRIMEVEL.IDRF.IntervalTree
             IDRF.Document.SetAutoDecompression(MutexProcessors.TREEFUNCTIONS_CreateAnchor);
             try
             {
-                TAnchor anchor = IDRF.Document.IAnchorProcessor.CreateAnchor(location as TLocation);
+                TAnchor anchor = IDRF.Document.IAnchorProcessor.CreateAnchor(location);
                 // A new anchor is kept only if it overlaps the selection and lies outside the
                 // multirun area; otherwise null is returned and nothing is added.
                 if (anchor == null || InvalidSelection(anchor.Location, location) || InsideMultirun(anchor, null)) return null;
@@ -2031,10 +2031,9 @@ namespace BRIMEVEL.IDRF.IntervalTree
                     }
                     else if (Coordinate > table.Cols[i].Left && Coordinate <= table.Cols[i].Right)
                     {
-                        double LocationDelta = (float)(table.Cols[i].Right - table.Cols[i].Left);
-                        double WidthDelta = (float)(Coordinate - table.Cols[i].Left);
-                        double Ratio = WidthDelta / LocationDelta;
-                        return Ratio;
+                        double LocationDelta = table.Cols[i].Right - table.Cols[i].Left;
+                        double WidthDelta = Coordinate - table.Cols[i].Left;
+                        return WidthDelta / LocationDelta;
                     }
                 }
             }
