@@ -210,9 +210,9 @@ namespace BRIMEVEL.IDRF
             deflate.Close();
             long dataPosition = DestinationStream.Position;
             DestinationStream.Seek(headerPosition, SeekOrigin.Begin);
-            WriteHeader(DestinationStream, TypeBlock, Convert.ToInt32(dataPosition - headerPosition - 20), 0, Reserved1, Reserved2);
+            WriteHeader(DestinationStream, TypeBlock, Convert.ToInt32(dataPosition - headerPosition - CWDHeaderLength), 0, Reserved1, Reserved2);
             DestinationStream.Write(BitConverter.GetBytes(TypeData), 0, 4);
-            DestinationStream.Write(BitConverter.GetBytes(dataPosition - headerPosition - 20 - 8), 0, 4);
+            DestinationStream.Write(BitConverter.GetBytes(dataPosition - headerPosition - CWDHeaderLength - MandatoryControlBlockLength), 0, 4);
             DestinationStream.Seek(dataPosition, SeekOrigin.Begin);
         }
 
@@ -234,9 +234,9 @@ namespace BRIMEVEL.IDRF
             deflate.Close();
             long dataPosition = DestinationStream.Position;
             DestinationStream.Seek(headerPosition, SeekOrigin.Begin);
-            WriteHeader(DestinationStream, TypeBlock, Convert.ToInt32(dataPosition - headerPosition - 20), 0, Reserved1, Reserved2);
+            WriteHeader(DestinationStream, TypeBlock, Convert.ToInt32(dataPosition - headerPosition - CWDHeaderLength), 0, Reserved1, Reserved2);
             DestinationStream.Write(BitConverter.GetBytes(TypeData), 0, 4);
-            DestinationStream.Write(BitConverter.GetBytes(dataPosition - headerPosition - 20 - 8), 0, 4);
+            DestinationStream.Write(BitConverter.GetBytes(dataPosition - headerPosition - CWDHeaderLength - MandatoryControlBlockLength), 0, 4);
             DestinationStream.Seek(dataPosition, SeekOrigin.Begin);
         }
 
@@ -244,8 +244,8 @@ namespace BRIMEVEL.IDRF
         {
             int length = 0;
             foreach (byte[] buffer in Data)
-                length += buffer.Length + 8;
-            return new byte[20 + length];
+                length += buffer.Length + MandatoryControlBlockLength;
+            return new byte[CWDHeaderLength + length];
         }
 
         internal byte[] AllocateMemory(int InternalsLength)
@@ -255,7 +255,7 @@ namespace BRIMEVEL.IDRF
 
         internal byte[] AllocateMemory(int InternalsLength, int ReferencesLength)
         {
-            return new byte[20 + InternalsLength + ReferencesLength];
+            return new byte[CWDHeaderLength + InternalsLength + ReferencesLength];
         }
 
         internal int GetExpectedBufferLength(params byte[][] Buffer)
@@ -263,7 +263,7 @@ namespace BRIMEVEL.IDRF
             int length = 0;
             foreach (byte[] data in Buffer)
                 if (data.Length != 0)
-                    length += data.Length + 8;
+                    length += data.Length + MandatoryControlBlockLength;
             return length;
         }
         #endregion //HelperMethodsRegion

@@ -99,7 +99,7 @@ namespace BRIMEVEL.IDRF
 			elmwriter.WriteHeader(ToReturn, (int)IDRFElementBinTypes.edtS3TN, pktLength, 0, 0, 0);
 			// Sub-elements start after the 20-byte header, matching the reader's
 			// ExpectedEntityLength.
-			elmwriter.SetRunningOffset(20);
+			elmwriter.SetRunningOffset(ElementWriter.CWDHeaderLength);
 
 			elmwriter.WriteDataElement(name, ToReturn, (int)IDRFElementBinTypes.edtS3NN);
 			elmwriter.WriteDataElement(type, ToReturn, (int)IDRFElementBinTypes.edtS3ND);

@@ -189,7 +189,7 @@ namespace BRIMEVEL.IDRF
         {
             // 20 bytes is the smallest header; a null buffer, a shorter block or a wrong first tag
             // gives null rather than an exception.
-            if (Buffer == null || Count < 20 || BitConverter.ToInt32(Buffer, Start) != (int)TElementTag.Hint_Header)
+            if (Buffer == null || Count < ElementWriter.CWDHeaderLength || BitConverter.ToInt32(Buffer, Start) != (int)TElementTag.Hint_Header)
                 return null;
 
             int length = BitConverter.ToInt32(Buffer, Start + ElementWriter.TagLength);
@@ -202,7 +202,7 @@ namespace BRIMEVEL.IDRF
 
             // The end is clamped to the buffer, and the sum is done in long, so a huge length
             // cannot overflow or read past the end.
-            int ReconstructionDataEndPos = (int)Math.Min((long)Start + 20 + length, Buffer.Length);
+            int ReconstructionDataEndPos = (int)Math.Min((long)Start + ElementWriter.CWDHeaderLength + length, Buffer.Length);
             int MandatoryEndPos = (int)Math.Min((long)ReconstructionDataEndPos + mandatoryLength, Buffer.Length);
 
             if (length + mandatoryLength <= 0)
@@ -325,7 +325,7 @@ namespace BRIMEVEL.IDRF
                         length2 = BitConverter.ToInt32(Buffer, currPos + ElementWriter.TagLength);
                         // The offset 8 here plays the same part as MandatoryControlBlockLength in
                         // the other cases.
-                        if (length2 != 0) TB = BitConverter.ToSingle(Buffer, currPos + 8);
+                        if (length2 != 0) TB = BitConverter.ToSingle(Buffer, currPos + ElementWriter.MandatoryControlBlockLength);
                         break;
 
                     /// Keyword creation boundaries left             
@@ -336,7 +336,7 @@ namespace BRIMEVEL.IDRF
                         break;
                     case (int)TElementTag.Hint_CreationBoundaries_Left_Double:
                         length2 = BitConverter.ToInt32(Buffer, currPos + ElementWriter.TagLength);
-                        if (length2 != 0) LB = BitConverter.ToSingle(Buffer, currPos + 8);
+                        if (length2 != 0) LB = BitConverter.ToSingle(Buffer, currPos + ElementWriter.MandatoryControlBlockLength);
                         break;
 
                     /// Keyword creation boundaries bottom             
@@ -347,7 +347,7 @@ namespace BRIMEVEL.IDRF
                         break;
                     case (int)TElementTag.Hint_CreationBoundaries_Bottom_Double:
                         length2 = BitConverter.ToInt32(Buffer, currPos + ElementWriter.TagLength);
-                        if (length2 != 0) DB = BitConverter.ToSingle(Buffer, currPos + 8);
+                        if (length2 != 0) DB = BitConverter.ToSingle(Buffer, currPos + ElementWriter.MandatoryControlBlockLength);
                         break;
 
                     /// Keyword creation boundaries right             
@@ -358,7 +358,7 @@ namespace BRIMEVEL.IDRF
                         break;
                     case (int)TElementTag.Hint_CreationBoundaries_Right_Double:
                         length2 = BitConverter.ToInt32(Buffer, currPos + ElementWriter.TagLength);
-                        if (length2 != 0) RB = BitConverter.ToSingle(Buffer, currPos + 8);
+                        if (length2 != 0) RB = BitConverter.ToSingle(Buffer, currPos + ElementWriter.MandatoryControlBlockLength);
                         break;
 
                     /// Keyword Mandatory              

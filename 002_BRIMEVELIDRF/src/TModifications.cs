@@ -139,15 +139,15 @@ namespace BRIMEVEL.IDRF
                 Command_args.Add(cmd);
                 // Each element adds 8 bytes of control data (tag and length) to its 4 data bytes,
                 // so each command takes 36 bytes.
-                Length += cmd.Length + 8;
+                Length += cmd.Length + ElementWriter.MandatoryControlBlockLength;
 
                 byte[] arg1 = BitConverter.GetBytes(modcom.Argument1);
                 Command_args.Add(arg1);
-                Length += arg1.Length + 8;
+                Length += arg1.Length + ElementWriter.MandatoryControlBlockLength;
 
                 byte[] arg2 = BitConverter.GetBytes(modcom.Argument2);
                 Command_args.Add(arg2);
-                Length += arg2.Length + 8;
+                Length += arg2.Length + ElementWriter.MandatoryControlBlockLength;
             }
 
             byte[] buffer = ew.AllocateMemory(Length, 0);
@@ -175,7 +175,7 @@ namespace BRIMEVEL.IDRF
         internal static TModifications FromArray(byte[] Buffer, IDRFBinaryProcessor BinRes, int Start, int Count)
         {
             // A block shorter than the 20-byte header, or one with the wrong tag, gives null.
-            if (Buffer == null || Count < 20 || BitConverter.ToInt32(Buffer, Start) != (int)TElementTag.ModifiedCommands_Header)
+            if (Buffer == null || Count < ElementWriter.CWDHeaderLength || BitConverter.ToInt32(Buffer, Start) != (int)TElementTag.ModifiedCommands_Header)
                 return null;
 
             int length = BitConverter.ToInt32(Buffer, Start + ElementWriter.TagLength);
@@ -184,11 +184,11 @@ namespace BRIMEVEL.IDRF
                 return null;
 
             // Done in long and clamped to the buffer so that a large length cannot overflow.
-            int ActionEndPos = (int)Math.Min((long)Start + 20 + length, Buffer.Length);
+            int ActionEndPos = (int)Math.Min((long)Start + ElementWriter.CWDHeaderLength + length, Buffer.Length);
 
             List<ModifiedCommands> actions = new List<ModifiedCommands>();
 
-            int currPos = Start + 20;
+            int currPos = Start + ElementWriter.CWDHeaderLength;
             int length2 = 0;
 
             while (currPos < ActionEndPos)

@@ -55,7 +55,7 @@ namespace BRIMEVEL.IDRF
 			elmwriter.WriteHeader(ToReturn, (int)IDRFElementBinTypes.edtTTState, pktLength, 0, 0, 0);
 			// Sub-elements start at offset 20, after the header written above; this must match
 			// ElementReader.ExpectedEntityLength used when reading.
-			elmwriter.SetRunningOffset(20);
+			elmwriter.SetRunningOffset(ElementWriter.CWDHeaderLength);
 
 			elmwriter.WriteDataElement(STState, ToReturn, (int)IDRFElementBinTypes.edtTTStateBinary);
 
