@@ -3887,8 +3887,8 @@ namespace BRIMEVEL.IDRF
         /// <returns></returns>
         public List<TParagraph> GetParagraphsRow(T2DNode NodeBegin, float YMergeTolerance, bool OnlyRowsWithNoOtherElements, out T2DNode StartNode, out T2DNode EndNode, String[] FilteredSubStrings, TTableReconstructionHints RH)
         {
-            List<IDocumentElement> TableErrors = new List<IDocumentElement>();
-            return GetParagraphsRow(NodeBegin, YMergeTolerance, OnlyRowsWithNoOtherElements, out StartNode, out EndNode, TableErrors, -1, -1, FilteredSubStrings, RH);
+            List<IDocumentElement> ForeignElems = new List<IDocumentElement>();
+            return GetParagraphsRow(NodeBegin, YMergeTolerance, OnlyRowsWithNoOtherElements, out StartNode, out EndNode, ForeignElems, -1, -1, FilteredSubStrings, RH);
         }
 
         /// <summary>
@@ -4426,14 +4426,14 @@ namespace BRIMEVEL.IDRF
         /// <returns></returns>
         public T2DNode FindBeginNode(float Coordinate, int PageIndex, Dimention d)
         {
-            bool p = false;
+            bool exactMatch = false;
             ITree pageTree = this[PageIndex]; //this selects the correct tree from tree2d hierarchy...
-            // FindNode reports through p whether the value matched exactly. Without a match, the
-            // result is nudged forward toward the first node at or after Coordinate.
-            T2DNode node = FindNode(pageTree.Root(d), Coordinate, out p, d);
+            // FindNode reports through exactMatch whether the value matched exactly. Without a
+            // match, the result is nudged forward toward the first node at or after Coordinate.
+            T2DNode node = FindNode(pageTree.Root(d), Coordinate, out exactMatch, d);
             if (node == null)
                 return null;
-            if (!p && node != null)
+            if (!exactMatch && node != null)
             {
                 if (node.Value(d) < Coordinate)
                 {
@@ -4472,16 +4472,16 @@ namespace BRIMEVEL.IDRF
         /// <returns></returns>
         public T2DNode FindEndNode(float Coordinate, int PageIndex, Dimention d)
         {
-            bool p = false;
+            bool exactMatch = false;
             // A page index past the end is clamped to the last page.
             if (PageIndex >= m_Pages.Count)
                 PageIndex = m_Pages.Count - 1;
             ITree pageTree = this[PageIndex];
-            T2DNode node = FindNode(pageTree.Root(d), Coordinate, out p, d);
+            T2DNode node = FindNode(pageTree.Root(d), Coordinate, out exactMatch, d);
             if (node == null)
                 return null;
 
-            if (!p && node != null)
+            if (!exactMatch && node != null)
             {
                 T2DNode prev = GetPrevNode(node, d);
                 if (prev != null && node.Value(d) > Coordinate)
