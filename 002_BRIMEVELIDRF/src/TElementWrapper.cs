@@ -84,6 +84,25 @@ namespace BRIMEVEL.IDRF
 			return m_type == typeof(TSentinel).Name;
 		}
 
+		/// <summary>
+		/// Walks back over the previous-sibling wrappers of a multi-run chain without restoring
+		/// elements, stopping at a sentinel or a missing link, and returns the name of the first
+		/// element. The element passed in must have a previous sibling.
+		/// </summary>
+		internal static string FirstSiblingName(IMultirunElement element)
+		{
+			IMultirunElement first = element;
+			IMultirunElement previous = element.PrevSiblingEW.GetElementWithoutRestoring() as IMultirunElement;
+			while (previous != null && !(previous is TSentinel))
+			{
+				first = previous;
+				if (first.PrevSiblingEW == null)
+					break;
+				previous = first.PrevSiblingEW.GetElementWithoutRestoring() as IMultirunElement;
+			}
+			return (first as IDocumentElement).Name;
+		}
+
 		public byte[] ToArray()
 		{
             ElementWriter elmwriter = new ElementWriter();

@@ -378,19 +378,8 @@ namespace BRIMEVEL.IDRF
 			}
 			else
 			{
-				IMultirunElement current = this;
-				IMultirunElement candidate = this.PrevSiblingEW.GetElementWithoutRestoring() as IMultirunElement;
-				while (candidate != null && !(candidate is TSentinel))
-				{
-					current = candidate;
-					if (current.PrevSiblingEW == null)
-					{
-						break;
-					}
-					candidate = (current.PrevSiblingEW.GetElementWithoutRestoring() as IMultirunElement);
-				}
 				// The result can be null if the document has no graph with that name.
-				result = this.m_parent.GetGraph((current as IDocumentElement).Name);
+				result = this.m_parent.GetGraph(TElementWrapper.FirstSiblingName(this));
 			}
 			return result;
 		}

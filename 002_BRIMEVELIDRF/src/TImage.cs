@@ -249,18 +249,7 @@ namespace BRIMEVEL.IDRF
             if (PrevSiblingEW == null)
                 return this;
 
-            IMultirunElement ime = this;
-            IMultirunElement prevElement = PrevSiblingEW.GetElementWithoutRestoring() as IMultirunElement;
-            while (prevElement != null && !(prevElement is TSentinel))
-            {
-                ime = prevElement;
-
-                if (ime.PrevSiblingEW == null)
-                    break;
-
-                prevElement = ime.PrevSiblingEW.GetElementWithoutRestoring() as IMultirunElement;
-            }
-            return m_parent.GetImage((ime as IDocumentElement).Name);
+            return m_parent.GetImage(TElementWrapper.FirstSiblingName(this));
         }
 
         internal void SetParent(TDocument doc)

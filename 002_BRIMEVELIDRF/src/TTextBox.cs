@@ -232,23 +232,11 @@ namespace BRIMEVEL.IDRF
         /// </summary>
         public IMultirunElement MRBaseElement()
         {
-            // Walks previous-sibling wrappers without restoring elements, stopping at a sentinel
-            // or a missing link, then fetches the first one by name from the document.
+            // The first element of the chain is fetched by name from the document.
             if (PrevSiblingEW == null)
                 return this;
 
-            IMultirunElement ime = this;
-            IMultirunElement prevElement = PrevSiblingEW.GetElementWithoutRestoring() as IMultirunElement;
-            while (prevElement != null && !(prevElement is TSentinel))
-            {
-                ime = prevElement;
-
-                if (ime.PrevSiblingEW == null)
-                    break;
-
-                prevElement = ime.PrevSiblingEW.GetElementWithoutRestoring() as IMultirunElement;
-            }
-            return m_parent.GetTextBox((ime as IDocumentElement).Name);
+            return m_parent.GetTextBox(TElementWrapper.FirstSiblingName(this));
         }
 
         /// <summary>
