@@ -4,6 +4,7 @@ using System.Text;
 using System.IO;
 using System.IO.Compression;
 using System.Xml;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using BRIMEVEL.General;
 using BRIMEVEL.General.CryptoWrappers;
@@ -40,6 +41,9 @@ namespace BRIMEVEL.IDRF
         int m_epid;
         int m_generation;
         public delegate void TagUpdateDlg(TTagPrimitive Tag);
+        // The holder that listens is not written with the pattern, so a loaded pattern holds no
+        // delegate, which PatternBinder refuses.
+        [field: NonSerialized]
         public event TagUpdateDlg TagUpdateEvt;
 
         /// <summary>
@@ -518,6 +522,7 @@ namespace BRIMEVEL.IDRF
                 
 
                 BinaryFormatter bf = new BinaryFormatter();
+                bf.Binder = new PatternBinder();
                 TFRP nptn = (TFRP)bf.Deserialize(msnew);
                 dfl.Close();
                 msnew.Close();
@@ -530,6 +535,38 @@ namespace BRIMEVEL.IDRF
             catch (Exception ex)
             {
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// Lets the formatter build only the types a pattern is made of: this library's own
+        /// classes except delegates, primitives, strings, their arrays and the generic collections
+        /// over them. Any other type in the stream ends the load.
+        /// </summary>
+        sealed class PatternBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName, false);
+                if (type == null || !IsPatternType(type))
+                    throw new SerializationException("A pattern does not hold the type " + typeName);
+                return type;
+            }
+
+            static bool IsPatternType(Type type)
+            {
+                if (type.IsArray)
+                    return IsPatternType(type.GetElementType());
+                if (typeof(Delegate).IsAssignableFrom(type))
+                    return false;
+                if (type.Assembly == typeof(TFRP).Assembly || type.IsPrimitive || type == typeof(string))
+                    return true;
+                if (!type.IsGenericType || type.Namespace != "System.Collections.Generic")
+                    return false;
+                foreach (Type argument in type.GetGenericArguments())
+                    if (!IsPatternType(argument))
+                        return false;
+                return true;
             }
         }
 

@@ -53,6 +53,13 @@ namespace BRIMEVEL.Tests.IDRF
             AssertSamePattern(frp, TFRP.GetDeserializedFPN(frp.GetSerializedFPNStream()));
             AssertSamePattern(frp, TFRP.GetDeserializedFPN(frp.GetSerializedFPNBuffer()));
             AssertSamePattern(frp, TFRP.GetDeserializedFPN(frp.GetSerializedFPNBase64()));
+
+            // A pattern that a holder listens to loads back too; the holder is not written with it.
+            TDictionaryHolder holder = TDictionaryHolder.GetInstance();
+            holder.ResetDHS();
+            holder.AddPattern(frp);
+            AssertSamePattern(frp, TFRP.GetDeserializedFPN(frp.GetSerializedFPNBuffer()));
+            holder.ResetDHS();
         }
 
         [Fact]
