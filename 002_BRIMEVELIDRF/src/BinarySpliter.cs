@@ -115,7 +115,7 @@ namespace BRIMEVEL.IDRF
                         case 0x7F080000:
                             int bot2 = BitConverter.ToInt32(ByteBuffer, index + 12);
                             int top2 = BitConverter.ToInt32(ByteBuffer, index + 16);
-                            if (bot2 == top2 && m_pageData.ContainsKey(bot2))
+                            if (bot2 == top2 && m_pageData.ContainsKey(bot2) && m_pageData[bot2].Container != null)
                             {
                                 // The append copies the whole container each time, so many
                                 // appended blocks cost quadratic copying.
@@ -196,11 +196,9 @@ namespace BRIMEVEL.IDRF
             MemoryStream ms = new MemoryStream();
             lock (m_pageData)
             {
-                // Looks pages up as 0..Count-1, so the page keys must be contiguous from 0 or the
-                // lookup throws.
-                for (int i = 0; i < m_pageData.Count; i++)
+                // Takes every page group's mutex, whatever the page keys are.
+                foreach (BinaryPageGroup bpg in m_pageData.Values)
                 {
-                    BinaryPageGroup bpg = m_pageData[i];
                     bpg.BPGMutex.WaitOne();
                     // Releases and takes the mutex again until no compressor is pending for this
                     // page, letting the pending compressors finish before the page is written.
@@ -229,6 +227,9 @@ namespace BRIMEVEL.IDRF
                     foreach (KeyValuePair<int, List<byte[]>> kvp in m_tableData)
                         foreach (byte[] table in kvp.Value)
                             ms.Write(table, 0, table.Length);
+                    // The blocks are rejoined in another order and may have been replaced, so the
+                    // integrity hash is written again.
+                    IDRFBinaryProcessor.SealIntegrityHash(ms.GetBuffer(), (int)ms.Length);
                 }
                 catch (Exception)
                 {

@@ -226,6 +226,7 @@ public class IDRFBinaryProcessor
                   charHeight = BitConverter.ToSingle(g.Container, p + 8);
                 break;
               case EXT_METRICS_PAGE_GRAPHICS:
+                l = BitConverter.ToInt32(g.Container, p + 4);
                 break;
               case EXT_COUNTERS_ANCHORS:
                 if ((l = BitConverter.ToInt32(g.Container, p + 4)) != 0)
@@ -696,11 +697,12 @@ public class IDRFBinaryProcessor
 
         prevRootLength = 0;
 
-        // We need to figure out if we actually allow DEFLATE compression over the tImages
+        // Deflate unless the uncompressed format is asked for; forced image compression deflates
+        // in any case.
         if ((BinaryProcessorFlags & BinaryProcessorFlagsEnum.ForceTImageCompression) 
-          != BinaryProcessorFlagsEnum.ForceTImageCompression 
+          == BinaryProcessorFlagsEnum.ForceTImageCompression 
           || (BinaryProcessorFlags & BinaryProcessorFlagsEnum.SaveUncompressed) 
-          == BinaryProcessorFlagsEnum.SaveUncompressed)
+          != BinaryProcessorFlagsEnum.SaveUncompressed)
         {
           // Deflate everything except the images
           outDump = new byte[idrfheader.Length + document.Length + pagesLength - dumpLength];
@@ -1070,7 +1072,7 @@ public class IDRFBinaryProcessor
                               Buffer.BlockCopy(ByteBuffer, ctr + doc_element_length, 
                                 purgedByteBuffer, ctr, ByteBuffer.Length - doc_element_length - ctr);
               
-                              return purgedByteBuffer;
+                              return SealIntegrityHash(purgedByteBuffer);
                             }
                             else
                               shouldBreak = true;
@@ -1105,6 +1107,28 @@ public class IDRFBinaryProcessor
       return null;
     }
     return ByteBuffer;    
+  }
+
+  /// <summary>
+  /// Writes the SHA-256 of everything after the prologue into the signature at offset 25, as
+  /// GetStreamBuffer does, so a changed buffer passes the parser's integrity check. A buffer whose
+  /// flags ignore the check is left as it is.
+  /// </summary>
+  internal static byte[] SealIntegrityHash(byte[] Buffer, int Length)
+  {
+    BinaryProcessorFlagsEnum flags = (BinaryProcessorFlagsEnum)(short) BitConverter.ToInt32(Buffer, 21);
+    if ((flags & BinaryProcessorFlagsEnum.IgnoreIntegrityCheck) != BinaryProcessorFlagsEnum.IgnoreIntegrityCheck)
+    {
+      int idrf_header_length = BitConverter.ToInt32(Buffer, 5) + 9;
+      byte[] sha256 = new SHA2Cw(SHA2CwHashVariant.SHA256).ComputeHash(Buffer, idrf_header_length, Length - idrf_header_length);
+      System.Buffer.BlockCopy(sha256, 0, Buffer, 25, sha256.Length);
+    }
+    return Buffer;
+  }
+
+  static byte[] SealIntegrityHash(byte[] Buffer)
+  {
+    return SealIntegrityHash(Buffer, Buffer.Length);
   }
 
   // ============================================================
@@ -1370,7 +1394,7 @@ public class IDRFBinaryProcessor
                   }
                   
                   ms.Seek(0, SeekOrigin.Begin);
-                  return ms.ToArray();
+                  return SealIntegrityHash(ms.ToArray());
                 }
                 catch (Exception)
                 {
@@ -1548,7 +1572,7 @@ public class IDRFBinaryProcessor
           }
           
           ms.Seek(0, SeekOrigin.Begin);
-          return ms.ToArray();
+          return SealIntegrityHash(ms.ToArray());
     } else
       return null;
   }
@@ -1895,6 +1919,9 @@ public class IDRFBinaryProcessor
                   cw.FontSize = w.FontSize;
                   cw.Angle = w.Angle;
                   cw.Weight = w.Weight;
+                  cw.CharSpacing = w.CharSpacing;
+                  cw.ElementFlags = w.ElementFlags;
+                  cw.ElementFlags.Parent = cw;
                   if (!ContainsName(cw.Name))
                     AddWholeEntry(cw.Name, cw);
                 } else {
@@ -2718,6 +2745,9 @@ public class IDRFBinaryProcessor
               cw.FontSize = w.FontSize;
               cw.Angle = w.Angle;
               cw.Weight = w.Weight;
+              cw.CharSpacing = w.CharSpacing;
+              cw.ElementFlags = w.ElementFlags;
+              cw.ElementFlags.Parent = cw;
               lock (Mode.CommonLockObject) {
                 if (!ContainsName(cw.Name))
                   AddWholeEntry(cw.Name, cw);

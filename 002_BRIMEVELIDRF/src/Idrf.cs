@@ -282,9 +282,10 @@ namespace BRIMEVEL.IDRF
                         break;
                     case (int)ElementTypes.TStateElementType:
                         DataLength = BitConverter.ToInt32(Buffer, i + 4);
-                        // The parsed state is held in a local only and never assigned to the root.
+                        // A state that does not parse leaves the root's current one.
                         if (DataLength != 0)
                             State = TState.FromArray(Buffer, BinRes, i + 8, DataLength);
+                        IDRF.m_state = State ?? IDRF.m_state;
                         break;
                     case (int)ElementTypes.TMetaDataElementType:
                         DataLength = BitConverter.ToInt32(Buffer, i + 4);

@@ -203,10 +203,18 @@ namespace BRIMEVEL.IDRF
 
         public TWord Clone()
         {
-            // Only the location, text and index are copied. Font, colour, angle, weight, spacing,
-            // parent, flags and a custom name are not carried over, and the name is rebuilt from
-            // the index.
-            return new TWord(this.Location.Clone() as TLocation, this.Text, this.Index);
+            // The copy has the same location, text, index, name, font, colour, angle, weight and
+            // spacing. Parent and flags are not carried over.
+            TWord copy = new TWord(this.Location.Clone() as TLocation, this.Text, this.Index);
+            copy.Name = this.Name;
+            copy.FontName = this.FontName;
+            copy.FontSize = this.FontSize;
+            copy.FontStyle = this.FontStyle;
+            copy.FontColour = this.FontColour;
+            copy.Angle = this.Angle;
+            copy.Weight = this.Weight;
+            copy.CharSpacing = this.CharSpacing;
+            return copy;
         }
 
         #region To & From Array
@@ -466,9 +474,9 @@ namespace BRIMEVEL.IDRF
                     pos2 += length + 8;
                 }
 
-                // Every field except charSpacing and fontName must be present, otherwise null is
-                // returned. Records without a spacing element keep the default of 0. The flags that were
-                // decoded are never applied, and cellIndex is required here but not assigned.
+                // Every field except flags, charSpacing and fontName must be present, otherwise
+                // null is returned. Records without a spacing element keep the default of 0, and
+                // cellIndex is required here but not assigned.
                 if (
                     location != null
                     && fontStyle != null
@@ -492,6 +500,11 @@ namespace BRIMEVEL.IDRF
                     word.FontSize = (int)fontSize;
                     word.Angle = (float)angle;
                     word.Weight = (float)weight;
+                    if (flags != null)
+                    {
+                        word.ElementFlags = flags;
+                        word.ElementFlags.Parent = word;
+                    }
                     if (charSpacing != null)
                         word.CharSpacing = (float)charSpacing;
 

@@ -55,6 +55,12 @@ namespace BRIMEVEL.Tests.IDRF
             Assert.Same(graph, doc.GetGraph(graph.Name));
             Assert.Same(meta, doc.GetMetaTag(meta.Name));
             Assert.Same(note, doc.GetParagraph(note.Name));
+
+            // A copy of a word keeps its name and font.
+            title.Words[0].FontName = "Arial";
+            title.Words[0].FontSize = 11;
+            TWord copy = title.Words[0].Clone();
+            Assert.Equal(new object[] { title.Words[0].Name, "Arial", 11 }, new object[] { copy.Name, copy.FontName, copy.FontSize });
         }
 
         [Fact]

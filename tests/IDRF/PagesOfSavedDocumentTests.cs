@@ -13,8 +13,7 @@ namespace BRIMEVEL.Tests.IDRF
     public class PagesOfSavedDocumentTests
     {
         /// <summary>
-        /// The page operations change blocks without writing a new hash, so their buffers are saved
-        /// without the integrity check (as TIDRF.NewClone does).
+        /// A page-based buffer saved without the integrity check (as TIDRF.NewClone does).
         /// </summary>
         static byte[] Saved(TIDRF idrf)
         {
@@ -65,9 +64,14 @@ namespace BRIMEVEL.Tests.IDRF
             List<string> back = TestDocuments.Describe(Load(processor.ReplacePage(edited, saved, 1)).Document);
             Assert.Equal(TestDocuments.Describe(idrf.Document).Concat(TestDocuments.Describe(edited.Document).Where(line => line.EndsWith(" Replaced"))), back);
 
+            // A buffer saved with the integrity check gets a new hash and loads with the check.
+            byte[] sealedBuffer = processor.GetBinaryBuffer(idrf, BinaryProcessorFlagsEnum.PerPageProcessing);
+            Assert.Equal(back, TestDocuments.Describe(Load(processor.ReplacePage(edited, sealedBuffer, 1)).Document));
+
             // A page past the last one is added to the end.
             edited.Document.AddPage(800, 600, 40, 40);
             TestDocuments.Paragraph(edited.Document, 2, 100, 50, "Third");
+            Assert.Equal(3, Load(processor.ReplacePage(edited, sealedBuffer, 2)).Document.PagesCount);
             TIDRF grown = Load(processor.ReplacePage(edited, saved, 2));
             Assert.Equal(3, grown.Document.PagesCount);
             Assert.EndsWith(" Third", TestDocuments.Describe(grown.Document).Last());
@@ -112,17 +116,24 @@ namespace BRIMEVEL.Tests.IDRF
         public void ReplacePageDividedPutsTheEditedPageIntoTheDividedBinary()
         {
             IDRFBinaryProcessor processor = new IDRFBinaryProcessor();
-            byte[] saved = Saved(TestDocuments.TwoPages());
+            byte[] saved = new IDRFBinaryProcessor().GetBinaryBuffer(TestDocuments.TwoPages(), BinaryProcessorFlagsEnum.PerPageProcessing);
             TIDRF edited = Load(saved);
             TestDocuments.Paragraph(edited.Document, 1, 700, 50, "Replaced");
             DividedBinary divided = processor.BuildDividedBinary(saved);
 
             Assert.Same(divided, processor.ReplacePageDivided(edited, divided, 1));
 
+            // The rejoined buffer carries a new hash and loads with the integrity check.
             TIDRF back = Load(divided.GetBinaryBuffer());
             Assert.Equal(TestDocuments.Describe(edited.Document).OrderBy(line => line), TestDocuments.Describe(back.Document).OrderBy(line => line));
             Assert.Null(processor.ReplacePageDivided(edited, divided, -1));
             Assert.Null(processor.ReplacePageDivided(null, divided, 1));
+
+            // Pages that are not numbered 0, 1, 2... still join into one buffer.
+            edited.Document.AddPage(800, 600, 40, 40);
+            edited.Document.AddPage(800, 600, 40, 40);
+            processor.ReplacePageDivided(edited, divided, 3);
+            Assert.NotNull(divided.GetBinaryBuffer());
         }
 
         [Fact]
@@ -156,6 +167,9 @@ namespace BRIMEVEL.Tests.IDRF
             TIDRF back = Load(processor.DeleteTableFromBinaryBuffer(saved, table, 1, 1));
 
             Assert.Equal(0, back.Document.TablesCount);
+            // A buffer saved with the integrity check gets a new hash and loads with the check.
+            byte[] sealedBuffer = processor.GetBinaryBuffer(idrf, BinaryProcessorFlagsEnum.PerPageProcessing);
+            Assert.Equal(0, Load(processor.DeleteTableFromBinaryBuffer(sealedBuffer, table, 1, 1)).Document.TablesCount);
             Assert.Equal(TestDocuments.Describe(idrf.Document).Where(line => !line.StartsWith("TTable ")), TestDocuments.Describe(back.Document));
             // Another name or other pages leave the buffer as it is; only page-based buffers are accepted.
             Assert.Same(saved, processor.DeleteTableFromBinaryBuffer(saved, "NoSuchTable", 1, 1));

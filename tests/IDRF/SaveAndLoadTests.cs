@@ -10,6 +10,9 @@ namespace BRIMEVEL.Tests.IDRF
         {
             TIDRF idrf = TestDocuments.TwoPages();
             TDocument doc = idrf.Document;
+            idrf.State.IsPreprocessed = true;
+            doc.GetParagraph(0).Words[0].ElementFlags.IsRTL = true;
+            doc.GetParagraph(0).Words[0].CharSpacing = 1.5f;
 
             TIDRF loaded = TestDocuments.SaveAndLoad(idrf);
 
@@ -33,6 +36,10 @@ namespace BRIMEVEL.Tests.IDRF
                 Assert.Equal(paragraph.ToStringWithSpaces(), found.ToStringWithSpaces());
                 Assert.Equal(paragraph.Location, found.Location);
             }
+            Assert.True(loaded.State.IsPreprocessed);
+            TWord word = back.GetParagraph(doc.GetParagraph(0).Name).Words[0];
+            Assert.True(word.ElementFlags.IsRTL);
+            Assert.Equal(1.5f, word.CharSpacing);
         }
     }
 }

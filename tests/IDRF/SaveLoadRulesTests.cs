@@ -99,9 +99,17 @@ namespace BRIMEVEL.Tests.IDRF
             List<string> expected = TestDocuments.Describe(idrf.Document);
             IDRFBinaryProcessor processor = new IDRFBinaryProcessor();
 
-            // Not per page: one deflated root block, or with forced image compression one plain block.
-            Assert.Equal(expected, TestDocuments.Describe(Load(processor.GetBinaryBuffer(idrf, BinaryProcessorFlagsEnum.NoneSet)).Document));
+            // Not per page: one deflated root block, or with the uncompressed flag one plain block.
+            byte[] deflated = processor.GetBinaryBuffer(idrf, BinaryProcessorFlagsEnum.NoneSet);
+            byte[] plain = processor.GetBinaryBuffer(idrf, BinaryProcessorFlagsEnum.SaveUncompressed);
+            Assert.Equal(expected, TestDocuments.Describe(Load(deflated).Document));
+            Assert.Equal(expected, TestDocuments.Describe(Load(plain).Document));
             Assert.Equal(expected, TestDocuments.Describe(Load(processor.GetStreamBuffer(idrf, BinaryProcessorFlagsEnum.ForceTImageCompression).ToArray()).Document));
+            // Byte for byte, through a one-byte-per-character encoding.
+            Encoding bytes = Encoding.GetEncoding(28591);
+            string invoice = bytes.GetString(Encoding.Unicode.GetBytes("Invoice"));
+            Assert.Contains(invoice, bytes.GetString(plain));
+            Assert.DoesNotContain(invoice, bytes.GetString(deflated));
 
             MemoryStream perPage = processor.GetStreamBuffer(idrf, BinaryProcessorFlagsEnum.PerPageProcessing);
             Assert.Equal(0, perPage.Position);
