@@ -847,8 +847,8 @@ namespace FlowChartGraphics
                                     }
 
                                     // A word that cannot join a line is cut character by character
-                                    // into pieces no wider than Width - 37. There are sq / (Width
-                                    // - 37) passes, using integer division.
+                                    // into pieces no wider than Width - 37, one line each, until
+                                    // only its trailing space is left.
                                     if (!success || curline == "" || isrest)
                                     {
                                         isrest = false;
@@ -857,7 +857,7 @@ namespace FlowChartGraphics
                                         rct1 = MeasureStringInPixels(g, curline, framefont);
                                         width = Convert.ToInt32(rct1.Width);
                                         int sq = Convert.ToInt32(rct1.Width);
-                                        for (int cntr2 = 0; cntr2 < sq / (wfi.Width - 37); cntr2++)
+                                        for (int cntr2 = 0; curline.Length > 1; cntr2++)
                                         {
                                             int width2 = 0;
                                             string curline2 = "";
@@ -867,8 +867,7 @@ namespace FlowChartGraphics
                                             for (int i2 = 0; i2 != leng; i2++)
                                             {
                                                 if (curline.Length == 0) { break; }
-                                                string s = curline.Substring(0, 1);
-                                                curline = curline.Substring(1, curline.Length - 1);
+                                                string s = curline.Substring(i2, 1);
                                                 rct1 = MeasureStringInPixels(g, s, framefont);
                                                 if (width2 + Convert.ToInt32(rct1.Width) > wfi.Width - 37)
                                                     break;
@@ -892,8 +891,8 @@ namespace FlowChartGraphics
                                             wD.FontSize = (int)f.Size;
                                             wD.FontName = font_name;
                                             i += 18;
-                                            if (curline.Length > curline2.Length)
-                                                curline = curline.Substring(curline2.Length - 1, curline.Length - curline2.Length);
+                                            if (curline.Length >= curline2.Length)
+                                                curline = curline.Substring(curline2.Length, curline.Length - curline2.Length);
                                             curline2 = "";
                                             if (curline.Length <= 1) { break; }
                                         }

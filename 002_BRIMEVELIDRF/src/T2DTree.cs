@@ -118,17 +118,15 @@ namespace BRIMEVEL.IDRF
 
 			for (Int32 i = 0; i < treeNodes.Count; ++i)
 			{
-				// The walk does not descend below any element that is neither a paragraph nor
-				// named in the parent document, so its whole subtree is left out. The result is in
-				// breadth-first order, not sorted.
-				if (!(treeNodes[i].Element is TParagraph) && !Parent.ContainsName(treeNodes[i].Element.Name))
-					continue;
-
+				// The walk visits every node, but lists only paragraphs and elements named in the
+				// parent document. The result is in breadth-first order, not sorted.
 				if (!treeNodes[i].Left[dim].IsNill)
 					treeNodes.Add(treeNodes[i].Left[dim]);
 				if (!treeNodes[i].Right[dim].IsNill)
 					treeNodes.Add(treeNodes[i].Right[dim]);
-				elements.Add(treeNodes[i].Element);
+
+				if (treeNodes[i].Element is TParagraph || Parent.ContainsName(treeNodes[i].Element.Name))
+					elements.Add(treeNodes[i].Element);
 			}
 
 			return elements;

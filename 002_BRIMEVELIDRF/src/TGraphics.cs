@@ -4337,7 +4337,7 @@ namespace BRIMEVEL.IDRF
 
                         case typeManuallyReplaceGraphicsPath_FillMode:
                             if ((len = BitConverter.ToInt32(Buffer, loopRunningOffset + 4)) != 0)
-                                _fm = (FillMode)(int)BitConverter.ToSingle(Buffer, loopRunningOffset + 8);
+                                _fm = (FillMode)BitConverter.ToInt32(Buffer, loopRunningOffset + 8);
                             break;
 
                         case typeManuallyReplaceGraphicsPath_PathTypes:
@@ -6824,16 +6824,18 @@ namespace BRIMEVEL.IDRF
             if (gOp == null || Wrappers == null || Wrappers.Count == 0) return;
             try
             {
-                for (int i = 0; Wrappers.Count < i; i++)
+                for (int i = 0; Wrappers.Count > i; i++)
                     if (Wrappers[i] != null)
                     {
                         for (int j = 0; Wrappers[i].GraphicalOperations.Count > j; j++)
                         {
                             if (Wrappers[i].GraphicalOperations[j] != null && Wrappers[i].GraphicalOperations[j].Index == gOp.Index)
                             {
+                                // Once per wrapper: the inserted operation matches its own index.
                                 Wrappers[i].GraphicalOperations.Insert(index, gOp);
                                 Wrappers[i].AlwaysRender |= gOp is SetClippingPathNonZero;
                                 Wrappers[i].GfxStateManip |= (gOp is PushGraphicsStack) || (gOp is PopGraphicsStack);
+                                break;
                             }
                         }
                     }

@@ -302,6 +302,15 @@ namespace BRIMEVEL.Tests.FlowChart
             Assert.Equal(stage.custommessage, string.Join(" ", lines.Skip(1).Select(w => w.Text)));
             Assert.All(lines, w => Assert.True(w.Location.Right <= stage.Left + stage.Width, w.Text + " " + w.Location));
             Assert.True(stage.Height >= lines.Last().Location.Bottom - stage.Top);
+
+            // A word wider than the box is cut over as many lines as it takes, losing no character.
+            TIDRF cut = OnePage();
+            FlowChartGraphicalItem narrow = Stage(100, 100, "Document", "Note");
+            narrow.custommessage = "Check INV2024000123456789ABCDEFGHIJKLMNOPQRSTU now";
+            Draw(cut, narrow);
+            List<TWord> pieces = Words(cut).Where(w => w.Location.Left == 117 && w.Location.Top >= 165).OrderBy(w => w.Location.Top).Skip(1).ToList();
+            Assert.Equal(narrow.custommessage.Replace(" ", ""), string.Concat(pieces.Select(w => w.Text)));
+            Assert.All(pieces, w => Assert.True(w.Location.Right <= narrow.Left + narrow.Width, w.Text));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Linq;
 using BRIMEVEL.IDRF;
 using Xunit;
 
@@ -93,7 +94,7 @@ namespace BRIMEVEL.Tests.IDRF
             TGraphics g = page.Graphics;
             TInternalPen pen = new TInternalPen(Color.Blue, 2);
             pen.DashPattern = new float[] { 3, 1 };
-            GraphicsPath path = new GraphicsPath();
+            GraphicsPath path = new GraphicsPath(FillMode.Winding);
             path.AddRectangle(new RectangleF(1, 2, 3, 4));
             Add(page, new TGraphics.PushPen(g, pen), new TGraphics.ChangeLineWidth(g, 3), new TGraphics.ChangeMiterLimit(g, 4),
                 new TGraphics.ChangePenDashPath(g, 1, new float[] { 5, 2 }), new TGraphics.ChangeStrokingColor(g, Color.Green),
@@ -245,9 +246,9 @@ namespace BRIMEVEL.Tests.IDRF
                 g.Clear(Color.White);
                 page.Graphics.SignalStartPhasedExecution(g);
                 TGraphics gfx = page.Graphics;
+                TGraphics.IGraphicalOperation rectangle = new TGraphics.AppendRectangleAlt(gfx, 10, 10, 20, 20);
                 foreach (TGraphics.IGraphicalOperation op in new TGraphics.IGraphicalOperation[] {
-                    new TGraphics.ChangeNonStrokingColor(gfx, Color.Red), new TGraphics.BeginNewSubPath(gfx, 10, 10),
-                    new TGraphics.AppendRectangleAlt(gfx, 10, 10, 20, 20) })
+                    new TGraphics.ChangeNonStrokingColor(gfx, Color.Red), new TGraphics.BeginNewSubPath(gfx, 10, 10), rectangle })
                 {
                     page.AddGraphicalOperation(op);
                     page.Graphics.ExecuteLast();
@@ -259,6 +260,11 @@ namespace BRIMEVEL.Tests.IDRF
 
                 Assert.True(Near(bitmap.GetPixel(20, 20), Color.Red));
                 Assert.True(Near(bitmap.GetPixel(40, 20), Color.White));
+
+                // An operation given another's index is inserted once, into that one's wrapper.
+                TGraphics.IGraphicalOperation line = new TGraphics.AppendStraightLineSegment(gfx, 30, 30) { Index = rectangle.Index };
+                gfx.InsertOperationInToWrapper(0, line);
+                Assert.Equal(new[] { line, rectangle }, gfx.Wrappers.SelectMany(w => w.GraphicalOperations).Where(op => op == line || op == rectangle));
             }
         }
 
