@@ -856,8 +856,7 @@ namespace FlowChartGraphics
                                         curline = words[cntr] + ' ';
                                         rct1 = MeasureStringInPixels(g, curline, framefont);
                                         width = Convert.ToInt32(rct1.Width);
-                                        int sq = Convert.ToInt32(rct1.Width);
-                                        for (int cntr2 = 0; curline.Length > 1; cntr2++)
+                                        while (curline.Length > 1)
                                         {
                                             int width2 = 0;
                                             string curline2 = "";
@@ -866,7 +865,6 @@ namespace FlowChartGraphics
                                             int leng = curline.Length;
                                             for (int i2 = 0; i2 != leng; i2++)
                                             {
-                                                if (curline.Length == 0) { break; }
                                                 string s = curline.Substring(i2, 1);
                                                 rct1 = MeasureStringInPixels(g, s, framefont);
                                                 if (width2 + Convert.ToInt32(rct1.Width) > wfi.Width - 37)
@@ -891,10 +889,8 @@ namespace FlowChartGraphics
                                             wD.FontSize = (int)f.Size;
                                             wD.FontName = font_name;
                                             i += 18;
-                                            if (curline.Length >= curline2.Length)
-                                                curline = curline.Substring(curline2.Length, curline.Length - curline2.Length);
+                                            curline = curline.Substring(curline2.Length, curline.Length - curline2.Length);
                                             curline2 = "";
-                                            if (curline.Length <= 1) { break; }
                                         }
                                         curline = "";
                                         curline_len = 0;
